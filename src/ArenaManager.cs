@@ -416,9 +416,10 @@ namespace WeltaVik
                 SetSideSpawn(plugin, selectedNpc, false);
             else if (which == 2)
             {
-                Vector3 normal;
-                if (TerrainGround.Aim(out arenaCenter, out normal))
+                Vector3 point, normal;
+                if (TerrainGround.Aim(out point, out normal))
                 {
+                    arenaCenter = point;
                     arenaCenterSet = true;
                     RefreshMarkers();
                     plugin.Report(plugin.T("Центр арены установлен.", "Arena center marked."));
@@ -648,7 +649,10 @@ namespace WeltaVik
             GUILayout.Space(10f);
             GUILayout.Label(plugin.T("СЕРИИ ВОЛН · РЕЖИМ АРЕНЫ (ТЕСТ)", "STAGED ENCOUNTERS · TEST"));
             GUILayout.Label(plugin.T("Количество волн: ", "Number of waves: ") + autoWaveCount);
+            // Locked during a series: raising it after the last wave would leave no end and no reward.
+            bool waveCountEnabled = GUI.enabled; GUI.enabled = waveCountEnabled && !autoWaveActive;
             autoWaveCount = Mathf.RoundToInt(GUILayout.HorizontalSlider(autoWaveCount, 2f, 30f));
+            GUI.enabled = waveCountEnabled;
             GUILayout.Label(plugin.T("Начальный размер стороны: ", "Starting side size: ") + autoWaveBaseSize);
             autoWaveBaseSize = Mathf.RoundToInt(GUILayout.HorizontalSlider(autoWaveBaseSize, 1f, 12f));
             GUILayout.Label(plugin.T("Рост каждой стороны за волну: ", "Extra per side each wave: ") + autoWaveIncrement);

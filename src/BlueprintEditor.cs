@@ -1283,6 +1283,9 @@ namespace WeltaVik
                 nudgeEast = parsedEast;
                 nudgeNorth = parsedNorth;
             }
+            float parsedLift;
+            if (float.TryParse(heightOffset.Trim().Replace(',', '.'), NumberStyles.Float, Inv, out parsedLift) && !float.IsNaN(parsedLift) && !float.IsInfinity(parsedLift))
+                lift = parsedLift;
             // An empty blueprint fails here, before any aim or prefab work.
             if (blueprint.Count == 0) { placementFailure = "No blueprint selected"; return false; }
             if (anchorMode == 0 && FloorCount() == 0)
@@ -2238,9 +2241,9 @@ namespace WeltaVik
             GUILayout.EndHorizontal();
             GUILayout.Label(plugin.T("ИСТОРИЯ ВСТАВКИ · ТОЛЬКО ТЕКУЩАЯ СЕССИЯ", "PASTE HISTORY · CURRENT SESSION ONLY"));
             GUILayout.BeginHorizontal();
-            GUI.enabled = !running && !waitingFoundation && !pasteUndoRunning;
             if (running && GUILayout.Button(plugin.T("Остановить текущую вставку", "Stop current paste")))
                 CancelCurrentPaste(plugin);
+            GUI.enabled = !running && !waitingFoundation && !pasteUndoRunning;
             if (GUILayout.Button(plugin.T("Отменить вставку (2 нажатия)", "Undo paste (2 presses)"))) UndoLastPaste(plugin);
             if (GUILayout.Button(plugin.T("Повторить вставку (2 нажатия)", "Redo paste (2 presses)"))) RedoLastPaste(plugin);
             GUI.enabled = true;

@@ -162,6 +162,7 @@ namespace WeltaVik
 
         private void Refresh()
         {
+            string keptId = selection >= 0 && selection < crops.Count ? crops[selection].Id : null;
             crops.Clear();
             object zNetScene = GameBridge.Get(GameBridge.Type("ZNetScene"), "instance") ?? GameBridge.Get(GameBridge.Type("ZNetScene"), "m_instance");
             IDictionary prefabs = GameBridge.Get(zNetScene, "m_namedPrefabs") as IDictionary;
@@ -204,12 +205,16 @@ namespace WeltaVik
             lastLanguageRussian = true;
             localeRevision = PrefabLocalization.Revision;
             // The fallback list above means there is always at least one crop here, so the clamp
-            // range is never negative.
-            selection = Mathf.Clamp(selection, 0, crops.Count - 1);
+            // range is never negative. The selection is kept by prefab Id across rescans.
+            int kept = keptId == null ? -1 : crops.FindIndex(c => c.Id == keptId);
+            selection = kept >= 0 ? kept : Mathf.Clamp(selection, 0, crops.Count - 1);
             // Default spacing is twice the grow radius plus 0.1, with a floor of 1 m. A radius of
-            // 0.5 gives 1.1, which matches the initial value.
-            spacing = Mathf.Max(1f, crops[selection].Radius * 2f + 0.1f);
-            customSpacing = spacing.ToString("0.0", CultureInfo.InvariantCulture);
+            // 0.5 gives 1.1, which matches the initial value. A typed pitch stays while the crop does.
+            if (kept < 0)
+            {
+                spacing = Mathf.Max(1f, crops[selection].Radius * 2f + 0.1f);
+                customSpacing = spacing.ToString("0.0", CultureInfo.InvariantCulture);
+            }
             // The prefab scan repeats every 30 s, so crops loaded later still appear.
             nextScan = Time.unscaledTime + 30f;
         }

@@ -51,7 +51,7 @@ namespace WeltaVik {
             GUILayout.Label(plugin.T("Выходи из мира перед резервированием .db/.fwl. Cloud-only миры могут отсутствовать в локальной папке.","Leave the world before backing up .db/.fwl. Cloud-only worlds may not be present locally."));
             if(GUILayout.Button(plugin.T("Архивировать локальные миры + настройки","Back up local worlds and settings"),GUILayout.Height(32))) Snapshot(plugin,true);
             // The report goes to its own text file and does not touch the zip archives.
-            GUILayout.Space(10); if(GUILayout.Button(plugin.T("Сохранить короткий диагностический отчёт","Save diagnostic snapshot"),GUILayout.Height(30))){ try{Directory.CreateDirectory(Dir); destination=Path.Combine(Dir,"EvroNex_Diagnostics_"+DateTime.UtcNow.ToString("yyyyMMdd_HHmmss")+".txt"); File.WriteAllText(destination,Diagnostics(plugin),Encoding.UTF8); plugin.Report(plugin.T("Диагностика сохранена.","Diagnostic saved."));}catch(Exception ex){plugin.Report("Diagnostics: "+ex.Message);}}
+            GUILayout.Space(10); if(GUILayout.Button(plugin.T("Сохранить короткий диагностический отчёт","Save diagnostic snapshot"),GUILayout.Height(30))){ try{Directory.CreateDirectory(Dir); string file=Path.Combine(Dir,"EvroNex_Diagnostics_"+DateTime.UtcNow.ToString("yyyyMMdd_HHmmss")+".txt"); File.WriteAllText(file,Diagnostics(plugin),Encoding.UTF8); destination=file; plugin.Report(plugin.T("Диагностика сохранена.","Diagnostic saved."));}catch(Exception ex){plugin.Report("Diagnostics: "+ex.Message);}}
             GUILayout.Label(plugin.T("Папка: ","Folder: ")+Dir); if(destination.Length>0)GUILayout.Label(plugin.T("Последний файл: ","Latest file: ")+destination); if(result.Length>0)GUILayout.Label(result);
         }
         /// <summary>

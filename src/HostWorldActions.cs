@@ -771,7 +771,7 @@ namespace WeltaVik
                     cmd[0] == "TREES" || cmd[0] == "CROPS" || cmd[0] == "HARVEST" || cmd[0] == "MAINTAIN" || cmd[0] == "JOB_STOP" ||
                     cmd[0] == "ARENA_SERIES" || cmd[0] == "ARENA_STOP" || cmd[0] == "NPC_AI_TARGET" ||
                     cmd[0] == "NPC_AI_RADIUS" || cmd[0] == "DELETE_TARGET" || cmd[0] == "DELETE_DROPS" || cmd[0] == "DELETE_AREA") && !senderPositionKnown)
-                { result = "DENIED: sender position unavailable"; return; }
+                { result = "DENIED: sender position unavailable (" + cmd[0] + ")"; return; }
                 // Long-running jobs are offered to the job handler first. When it accepts, it has
                 // already filled in the reply and the chain below is skipped.
                 if (guestJobs.TryAccept(sender, cmd, playerPosition, senderPositionKnown, out result)) return;

@@ -170,7 +170,7 @@ internal sealed class HostWorldJobs
         if (plugin == null || !GameBridge.IsWorldOwner()) return true;
         // JOB_STOP maps to no capability, so a guest can always cancel its own jobs.
         string capability = kind == "HARVEST" ? "harvest" : kind == "MAINTAIN" ? "maintenance" : kind == "CROPS" ? "farming" : kind.StartsWith("ARENA", StringComparison.Ordinal) ? "arena" : "";
-        if (capability.Length > 0 && !plugin.TerrainAccess.ServerAllows(sender, capability)) { response = "DENIED: host permission required for " + capability; return true; }
+        if (capability.Length > 0 && !plugin.TerrainAccess.ServerAllows(sender, capability)) { response = "DENIED: host permission required for " + capability + " (" + kind + ")"; return true; }
 
         if (kind == "JOB_STOP")
         {
@@ -190,18 +190,18 @@ internal sealed class HostWorldJobs
             // increment, delay, alive cap, scatter, and two points at fields 9 and 12.
             if (a.Length != 15 || (string.IsNullOrEmpty(a[1]) && string.IsNullOrEmpty(a[2])) ||
                 (!string.IsNullOrEmpty(a[1]) && !SafeName(a[1])) || (!string.IsNullOrEmpty(a[2]) && !SafeName(a[2])) || series.Count >= 3)
-            { response = "DENIED: invalid arena series or server queue full"; return true; }
-            foreach (Series existing in series) if (existing.Sender == sender) { response = "DENIED: this player already runs an arena series"; return true; }
+            { response = "DENIED: invalid ARENA_SERIES or server queue full"; return true; }
+            foreach (Series existing in series) if (existing.Sender == sender) { response = "DENIED: this player already runs an ARENA_SERIES"; return true; }
             if (!Integer(a[3], 2, 30, out int waves) || !Integer(a[4], 1, 12, out int baseSize) || !Integer(a[5], 0, 3, out int increment) ||
                 !Float(a[6], out float delay) || delay < 8 || delay > 90 || !Integer(a[7], 10, 100, out int cap) || !Float(a[8], out float scatter) || scatter < 0 || scatter > 40 ||
                 !Point(a, 9, out Vector3 first) || !Point(a, 12, out Vector3 second) || Vector3.Distance(origin, first) > 120f || Vector3.Distance(origin, second) > 120f)
-            { response = "DENIED: invalid arena series parameters"; return true; }
+            { response = "DENIED: invalid ARENA_SERIES parameters"; return true; }
             Type character = GameBridge.Type("Character"), player = GameBridge.Type("Player"), view = GameBridge.Type("ZNetView");
             GameObject f = string.IsNullOrEmpty(a[1]) ? null : Prefab(a[1]), s = string.IsNullOrEmpty(a[2]) ? null : Prefab(a[2]);
             // Each named prefab must be a networked Character and must not be a Player.
             if (character == null || view == null || !string.IsNullOrEmpty(a[1]) && (f == null || f.GetComponent(character) == null || f.GetComponent(view) == null || player != null && f.GetComponent(player) != null) ||
                 !string.IsNullOrEmpty(a[2]) && (s == null || s.GetComponent(character) == null || s.GetComponent(view) == null || player != null && s.GetComponent(player) != null))
-            { response = "DENIED: unknown/non-networked NPC"; return true; }
+            { response = "DENIED: ARENA_SERIES unknown/non-networked NPC"; return true; }
             // The first wave starts 3s after acceptance.
             series.Add(new Series { Sender = sender, World = World(), Origin = origin, First = f, Second = s, FirstPoint = first, SecondPoint = second, Count = waves, BaseSize = baseSize, Increment = increment, AliveCap = cap, Delay = delay, Scatter = scatter, NextStep = Time.unscaledTime + 3 });
             response = "OK: ARENA_SERIES scheduled " + waves + " waves";

@@ -433,10 +433,10 @@ namespace WeltaVik
                 // up, so the last tile may overhang B. Example: a 5 m span at 2 m pitch gives
                 // ceil(2.5) = 3 tiles centred at 1, 3 and 5 m. All tiles take A's height.
                 float originX=Mathf.Min(a.x,b.x),originZ=Mathf.Min(a.z,b.z);
-                // 80 × 80 cells is more than 4096, so large floors hit the truncation flag before
-                // this clamp.
+                // A side over 80 cells is clamped and flagged, so a partial plan is never built.
                 int cols=Mathf.Clamp(Mathf.CeilToInt(Mathf.Abs(b.x-a.x)/dx),1,80);
                 int planRows=Mathf.Clamp(Mathf.CeilToInt(Mathf.Abs(b.z-a.z)/dz),1,80);
+                if(Mathf.CeilToInt(Mathf.Abs(b.x-a.x)/dx)>80||Mathf.CeilToInt(Mathf.Abs(b.z-a.z)/dz)>80)previewTruncated=true;
                 for(int ix=0;ix<cols;ix++)for(int iz=0;iz<planRows;iz++)AddPreview(new Vector3(originX+(ix+.5f)*dx,a.y,originZ+(iz+.5f)*dz),Vector3.forward);
             }
             else if(shape<=3)
@@ -444,6 +444,7 @@ namespace WeltaVik
                 // Both ends get a piece: a 10 m line at 2 m pitch gives floor(5) + 1 = 6 pieces,
                 // at 0, 2, … 10 m.
                 int cols=Mathf.Clamp(Mathf.FloorToInt(length/step)+1,1,80);
+                if(Mathf.FloorToInt(length/step)+1>80)previewTruncated=true;
                 for(int row=0;row<rows;row++)for(int i=0;i<cols;i++)
                 {
                     // Walls stack rows upward; beams and roofs use the first row only.
@@ -685,8 +686,8 @@ namespace WeltaVik
             GUI.enabled=armed&&!placing;
             if(GUILayout.Button(plugin.T("ПОСТРОИТЬ ПО ПЛАНУ (2 НАЖАТИЯ)","BUILD PLANNED PIECES (CONFIRM TWICE)"),GUILayout.Height(33f)))Start(plugin);
             // Enabled while any reference remains, even a destroyed one; Undo counts live pieces
-            // itself.
-            GUI.enabled=!placing&&!undoing&&lastCreated.Count>0;
+            // itself. A guest's pieces are placed and tracked by the host, so a guest may always ask.
+            GUI.enabled=!placing&&!undoing&&(lastCreated.Count>0||!GameBridge.IsWorldOwner());
             if(GUILayout.Button(plugin.T("ОТМЕНИТЬ ПОСЛЕДНЮЮ МАССОВУЮ СТРОЙКУ (2 НАЖАТИЯ)","UNDO LAST MASS BUILD (CLICK TWICE)"),GUILayout.Height(30f)))Undo(plugin);
             GUI.enabled=!placing&&!undoing&&redoReady;
             if(GUILayout.Button(plugin.T("ПОВТОРИТЬ ОТМЕНЁННУЮ СТРОЙКУ (2 НАЖАТИЯ)","REDO UNDONE BUILD (CONFIRM TWICE)"),GUILayout.Height(30f)))Redo(plugin);

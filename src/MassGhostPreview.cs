@@ -20,6 +20,8 @@ namespace WeltaVik
             // to destroy each one itself.
             root = new GameObject("Hackheim_MassFloor_GhostMesh_LocalOnly"); root.hideFlags = HideFlags.HideAndDontSave;
             mesh = new Mesh(); mesh.name = "Hackheim_MassFloor_Ghost"; mesh.hideFlags = HideFlags.HideAndDontSave;
+            // 36 vertices a tile overflow 16-bit indices past 1,820 tiles; previews allow 4,096.
+            mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
             root.AddComponent<MeshFilter>().sharedMesh = mesh;
             translucent = new Material(shader); redOutline = new Material(shader);
             translucent.hideFlags = HideFlags.HideAndDontSave; redOutline.hideFlags = HideFlags.HideAndDontSave;

@@ -540,8 +540,9 @@ namespace WeltaVik
             if (GUILayout.Button(plugin.T("Предпросмотр", "Preview"))) Plan(plugin, false, true);
             if (GUILayout.Button(plugin.T("Выполнить", "Apply"))) TriggerAtCrosshair(plugin);
             // Stop keeps pending and index, so the status line shows how far the job got; the
-            // compiler cache is dropped and a foundation job restores the saved zone size.
-            if (GUILayout.Button(plugin.T("Стоп", "Stop"))) { if (running) { running = false; terrainCompCache.Clear(); plugin.EndWork(false, plugin.T("Обработка остановлена пользователем", "Processing stopped by user")); } if (foundationJob) { foundationJob = false; length = savedLength; width = savedWidth; } current = "Stopped"; lastSuccess = false; }
+            // compiler cache is dropped, the applied part becomes the undo step, and a foundation
+            // job restores the saved zone size.
+            if (GUILayout.Button(plugin.T("Стоп", "Stop"))) { if (running) { running = false; terrainCompCache.Clear(); if (taskKind == 0 && completed.Count > 0) undoHistory = new List<Vertex>(completed); plugin.EndWork(false, plugin.T("Обработка остановлена пользователем", "Processing stopped by user")); } if (foundationJob) { foundationJob = false; length = savedLength; width = savedWidth; } current = "Stopped"; lastSuccess = false; }
             GUILayout.EndHorizontal();
             GUILayout.BeginHorizontal();
             if (GUILayout.Button(plugin.T("Отменить последнее", "Undo last"))) Undo(plugin);
@@ -577,9 +578,9 @@ namespace WeltaVik
             // plus Finish, Stop and the aborts in Tick, puts the saved values back.
             savedLength=length; savedWidth=width; length=spanX; width=spanZ;
             // The scan runs as a sharp-cornered level zone so the perimeter and wall filters do
-            // not apply; try/finally restores mode and corner even if the scan throws.
-            int oldMode=mode; float oldCorner=cornerRadius; mode=3; cornerRadius=0;
-            List<Vertex> vertices; try { vertices=CollectVertices(feather?featherWidth:0); } finally { mode=oldMode; cornerRadius=oldCorner; }
+            // not apply; try/finally restores mode, corner and circle even if the scan throws.
+            int oldMode=mode; float oldCorner=cornerRadius; bool oldCircular=circularBrush; mode=3; cornerRadius=0; circularBrush=false;
+            List<Vertex> vertices; try { vertices=CollectVertices(feather?featherWidth:0); } finally { mode=oldMode; cornerRadius=oldCorner; circularBrush=oldCircular; }
             if(vertices.Count==0||vertices.Count>6000){length=savedLength;width=savedWidth;error="No ground grid / area too large";return false;}
             pending.Clear();completed.Clear();index=0;taskKind=0;
             foreach(Vertex v in vertices)
@@ -671,7 +672,7 @@ namespace WeltaVik
             if (!running) return;
             // Each batch is saved at the end of its own tick, so stopping here leaves nothing
             // unsaved.
-            if (GameBridge.Player() == null || Plugin.Instance == null || !Plugin.Instance.CanEditTerrain) { running = false; lastSuccess = false; if (foundationJob) { foundationJob = false; length = savedLength; width = savedWidth; } current = "Stopped: no authority"; if (Plugin.Instance != null) Plugin.Instance.EndWork(false, Plugin.Instance.T("Нет разрешения на обработку грунта", "Terrain permission lost")); return; }
+            if (GameBridge.Player() == null || Plugin.Instance == null || !Plugin.Instance.CanEditTerrain) { running = false; lastSuccess = false; if (taskKind == 0 && completed.Count > 0) undoHistory = new List<Vertex>(completed); if (foundationJob) { foundationJob = false; length = savedLength; width = savedWidth; } current = "Stopped: no authority"; if (Plugin.Instance != null) Plugin.Instance.EndWork(false, Plugin.Instance.T("Нет разрешения на обработку грунта", "Terrain permission lost")); return; }
             var dirty = new Dictionary<Component, object>();
             try
             {
@@ -696,7 +697,7 @@ namespace WeltaVik
             }
             if (Plugin.Instance != null && !foundationJob) Plugin.Instance.UpdateWork(Plugin.Instance.T("Обработка вершин грунта", "Processing terrain vertices"), index, pending.Count);
             // The aim refresh is forced so the outline follows the new ground right away.
-            if (index >= pending.Count) { terrainCompCache.Clear(); Finish(); RefreshGroundClutter(); nextAimRefresh = 0f; }
+            if (index >= pending.Count) { terrainCompCache.Clear(); RefreshGroundClutter(); Finish(); nextAimRefresh = 0f; }
         }
 
         private bool ApplyVertex(Vertex v, Dictionary<Component, object> dirty)

@@ -166,8 +166,8 @@ namespace WeltaVik
                 // The host applies weather itself before broadcasting, so it ignores copies that
                 // come back to it.
                 if (GameBridge.IsWorldOwner()) return;
-                object znet = GameBridge.Get(GameBridge.Type("ZNet"), "m_instance") ?? GameBridge.Get(GameBridge.Type("ZNet"), "instance");
-                object server = GameBridge.Call(znet, "GetServerPeerID");
+                // The game keeps the server peer id on ZRoutedRpc, as TerrainPermissions.ServerPeer reads it.
+                object server = GameBridge.Call(TerrainPermissions.CurrentRouted(), "GetServerPeerID");
                 // Weather is accepted only from the server peer. A message from any other sender
                 // is dropped.
                 if (server == null || Convert.ToInt64(server, CultureInfo.InvariantCulture) != sender) return;
@@ -459,7 +459,7 @@ namespace WeltaVik
                 float hours = Convert.ToSingle(fraction, CultureInfo.InvariantCulture) * 24f;
                 object current = GameBridge.Call(env, "GetCurrentEnvironment");
                 string currentName = AsText(GameBridge.Get(current, "m_name"));
-                GUILayout.Label(plugin.T("Сейчас: день ", "Currently: day ") + (day?.ToString()) + ", " + hours.ToString("00.0", CultureInfo.InvariantCulture) + ":00 / " + WeatherLabel(currentName, plugin.RU));
+                GUILayout.Label(plugin.T("Сейчас: день ", "Currently: day ") + (day?.ToString()) + ", " + FormatTime(hours) + " / " + WeatherLabel(currentName, plugin.RU));
             }
             catch { GUILayout.Label(plugin.T("Статус игрового времени недоступен.", "Time status unavailable.")); }
             GUILayout.Space(8f);
