@@ -16,6 +16,12 @@ internal static class BuildingPieceNames
         {"wood_floor", new[]{"Деревянный пол 2×2","Wood floor 2x2"}},{"wood_floor_1x1", new[]{"Деревянный пол 1×1","Wood floor 1x1"}},{"wood_floor_2x2", new[]{"Деревянный пол 2×2","Wood floor 2x2"}},{"stone_floor_2x2", new[]{"Каменный пол 2×2","Stone floor 2x2"}},{"iron_floor_2x2", new[]{"Железный пол 2×2","Iron floor 2x2"}},
         {"piece_grausten_floor_1x1", new[]{"Пол из граустена 1×1","Grausten floor 1x1"}},{"piece_grausten_floor_2x2", new[]{"Пол из граустена 2×2","Grausten floor 2x2"}},
         {"blackmarble_tile_floor_2x2", new[]{"Мраморная плита пола 2×2","Black marble floor tile 2x2"}},{"blackmarble_tile_floor_2x4", new[]{"Мраморная плита пола 2×4","Black marble floor tile 2x4"}},{"darkwood_beam", new[]{"Балка из тёмного дерева","Darkwood beam"}},{"wood_beam", new[]{"Деревянная балка","Wood beam"}}};
+    // Curated names first (they carry the sizes); every other piece is named from the game's tables.
+    internal static string Display(GameObject prefab, bool russian)
+    {
+        string[] pair;
+        return exact.TryGetValue(GameBridge.Label(prefab), out pair) ? pair[russian ? 0 : 1] : PrefabLocalization.Display(prefab, russian);
+    }
 }
 internal sealed class BuildingPreviewCatalog
 {

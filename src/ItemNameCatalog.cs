@@ -61,5 +61,12 @@ namespace WeltaVik
             { "Lingondricka", new[] { "Брусничный сок", "Lingonberry Juice" } },
             { "MeatballsMashedPoteitr", new[] { "Фрикадельки с потейртом", "Meatballs and Poteitr" } },
         };
+
+        // Null when the id is not listed, so callers fall through to their next source.
+        internal static string Name(string id, bool russian)
+        {
+            string[] pair;
+            return id != null && Known.TryGetValue(id, out pair) ? pair[russian ? 0 : 1] : null;
+        }
     }
 }

@@ -57,9 +57,8 @@ namespace WeltaVik
 
         static string ReadManifest(string id)
         {
-            foreach (string url in new[] {
-                "https://drive.usercontent.google.com/download?id=" + id + "&export=download&confirm=t",
-                "https://drive.google.com/uc?export=download&id=" + id + "&confirm=t" })
+            // The addresses are the Updates.ManifestUrls setting, so a run can point the check elsewhere.
+            foreach (string url in Plugin.Instance.UpdateManifestUrls.Value.Replace("{id}", id).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 try
                 {

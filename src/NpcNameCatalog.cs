@@ -120,6 +120,22 @@ namespace WeltaVik
             { "BlobLava", new[]{"Лавовый слизень","Lava blob"} },
         };
 
+        /// <summary>
+        /// The curated table wins; the north table is matched by id or by the game's English name,
+        /// so a new creature the game already names in English still gets its Russian name.
+        /// </summary>
+        internal static string Display(GameObject prefab, string id, bool russian)
+        {
+            string[] pair;
+            if (names.TryGetValue(id ?? "", out pair)) return pair[russian ? 0 : 1];
+            string game = prefab == null ? "" : PrefabLocalization.Display(prefab, russian);
+            string english = prefab == null || !russian ? game : PrefabLocalization.Display(prefab, false);
+            foreach (string a in new[] { Normalize(id), Normalize(english) })
+                foreach (string[] d in deepNorth)
+                    if (a.Length > 0 && (a == Normalize(d[0]) || a.StartsWith(Normalize(d[0]) + "0", StringComparison.Ordinal))) return d[russian ? 1 : 2];
+            return game.Length > 0 ? game : Humanize(id);
+        }
+
         internal static bool KnownNorth(string id)
         {
             // The exact, case-insensitive prefab list is checked first. A null id becomes "",
@@ -243,7 +259,7 @@ namespace WeltaVik
             "Tendril","Tendril_back","TentaRoot_wild","TrollFrost","Troll_sleeping","Wolf_spiritcaller","Writhan",
         };
 
-        private static string Humanize(string id)
+        internal static string Humanize(string id)
         {
             // A null or empty id yields "".
             if (string.IsNullOrEmpty(id)) return "";
