@@ -42,17 +42,22 @@ namespace StandIn.Host
             r.oldSink = Engine.LogSink;
             Engine.LogSink = r.OnEngineLog;
             BepInEx.Logging.Logger.MessageLogged += r.OnMessage;
-            StandInWorld.Build(mode);
-            if (mode == "host" || mode == "dedicated") ZNet.StandInListen(port);
-            else if (mode == "guest") ZNet.StandInConnect(port, playerName);
+            try { r.Begin(port, playerName, lateLoad); } catch { r.Dispose(); throw; }
+            return r;
+        }
+
+        void Begin(int port, string playerName, bool lateLoad)
+        {
+            StandInWorld.Build(Mode);
+            if (Mode == "guest") ZNet.StandInConnect(port, playerName);
             else
             {
                 // StandInConnect names a guest; a single player or a host takes the name here the same way.
                 if (Game.instance != null) Game.instance.GetPlayerProfile().m_playerName = playerName;
                 if (Player.m_localPlayer != null) Player.m_localPlayer.m_playerName = playerName;
+                if (Mode != "single") ZNet.StandInListen(port);
             }
-            if (!lateLoad) r.LoadPlugin();
-            return r;
+            if (!lateLoad) LoadPlugin();
         }
 
         /// <summary>What the loader does: the BaseUnityPlugin carrying [BepInPlugin] goes on a new object (Awake), then a frame.</summary>

@@ -6,7 +6,6 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using UnityEngine;
 
@@ -41,15 +40,15 @@ namespace StandIn.Host
             else { foreach (string l in File.ReadAllLines(script)) lines.Add(l); lines.CompleteAdding(); }
 
             using (ManifestServer server = manifest != null ? new ManifestServer(manifest) : null)
-            using (HostRunner run = HostRunner.Start(mode, data, port, name, server != null))
+            using (HostRunner run = HostRunner.Start(mode, data, port, name, true))
             {
+                Console.WriteLine("started " + mode + (mode == "single" ? "" : " port " + port) + ", data " + run.DataDir);
                 if (server != null)
                 {
                     Console.WriteLine("manifest: " + server.Url);
                     run.Configure("Updates", "ManifestUrls", server.Url + "?id={id}");
-                    run.LoadPlugin();
                 }
-                Console.WriteLine("started " + mode + (mode == "single" ? "" : " port " + port) + ", data " + run.DataDir);
+                run.LoadPlugin();
                 int shown = 0, failed = 0;
                 while (!lines.IsCompleted)
                 {
@@ -57,7 +56,7 @@ namespace StandIn.Host
                     if (!lines.TryTake(out line, live ? 33 : -1)) { if (live) run.Frames(1); continue; }
                     line = line.Trim();
                     if (line.Length == 0 || line.StartsWith("#")) continue;
-                    if (line == "quit") break;
+                    if (line == "quit") { if (live) Console.WriteLine("ok"); break; }
                     try
                     {
                         if (line == "log") { lock (run.Log) { foreach (string l in run.Log.Skip(shown)) Console.WriteLine(l); shown = run.Log.Count; } }
@@ -67,7 +66,7 @@ namespace StandIn.Host
                     catch (Exception e)
                     {
                         // The detail (a GUI dump) goes first so that the "error:" line ends the command's output.
-                        string[] msg = (e is TargetInvocationException && e.InnerException != null ? e.InnerException : e).Message.Split('\n');
+                        string[] msg = e.Message.Split('\n');
                         foreach (string l in msg.Skip(1)) Console.WriteLine(l);
                         Console.WriteLine("error: " + msg[0]);
                         failed++;
