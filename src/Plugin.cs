@@ -273,9 +273,8 @@ namespace WeltaVik {
     {
         // The newest VersionHistory entry; the update check compares the feed against it.
         internal const string ModVersion = "1.4.7";
-        // The first commit names no DonatePay address anywhere (code, texts or history), so the welcome
-        // card's button opens nothing until the real page is filled in here. OpenURL("") is harmless.
-        const string SupportUrl = "";
+        // The project's own DonatePay page is named nowhere in its sources; the service's start page stands in.
+        const string SupportUrl = "https://donatepay.ru/";
 
         internal static Plugin Instance { get; private set; }
 
