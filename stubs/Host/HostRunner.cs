@@ -57,6 +57,8 @@ namespace StandIn.Host
                 if (Player.m_localPlayer != null) Player.m_localPlayer.m_playerName = playerName;
                 if (Mode != "single") ZNet.StandInListen(port);
             }
+            // The update feed points at this machine (nothing listens there) unless a run serves a manifest itself.
+            Configure("Updates", "ManifestUrls", "http://127.0.0.1:9/?id={id}");
             if (!lateLoad) LoadPlugin();
         }
 

@@ -86,8 +86,8 @@ namespace StandIn.Host
                 case "hold": run.Hold(arg); break;
                 case "release": run.Release(arg); break;
                 case "click": run.Click(arg); break;
-                case "slider": { int eq = arg.LastIndexOf('='); run.SetSlider(arg.Substring(0, eq).Trim(), Num(arg.Substring(eq + 1))); break; }
-                case "type": { int eq = arg.IndexOf('='); run.Type(arg.Substring(0, eq).Trim(), arg.Substring(eq + 1).Trim()); break; }
+                case "slider": { int eq = Eq(arg, arg.LastIndexOf('=')); run.SetSlider(arg.Substring(0, eq).Trim(), Num(arg.Substring(eq + 1))); break; }
+                case "type": { int eq = Eq(arg, arg.IndexOf('=')); run.Type(arg.Substring(0, eq).Trim(), arg.Substring(eq + 1).Trim()); break; }
                 case "aim": run.AimAt(Vec(arg)); break;
                 case "move": run.MovePlayer(Vec(arg)); break;
                 case "wait": run.Wait(Num(arg)); break;
@@ -98,6 +98,7 @@ namespace StandIn.Host
             }
         }
 
+        static int Eq(string arg, int at) { if (at < 0) throw new ArgumentException("expected LABEL = VALUE, got \"" + arg + "\""); return at; }
         static float Num(string s) { return float.Parse(s.Trim(), CultureInfo.InvariantCulture); }
         static Vector3 Vec(string s)
         {
