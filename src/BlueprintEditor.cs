@@ -1984,7 +1984,7 @@ namespace WeltaVik
         /// Draws a screen-space line with IMGUI, so it only works inside OnGUI. IMGUI's y axis
         /// points down, hence the flip.
         /// </summary>
-        static void DrawLine3D(Camera cam, Vector3 from, Vector3 to, Color tint, float thickness)
+        internal static void DrawLine3D(Camera cam, Vector3 from, Vector3 to, Color tint, float thickness)
         {
             Vector3 a = cam.WorldToScreenPoint(from), b = cam.WorldToScreenPoint(to);
             // If either end is behind the camera the whole segment is skipped; it is not clipped.

@@ -391,7 +391,7 @@ namespace WeltaVik
             MarkerVisualSettings palette = Plugin.Instance == null ? null : Plugin.Instance.VisualMarkers;
             Color outline = palette != null ? palette.Get("delete_outline") : new Color(1f, .47f, .48f, 1f);
             outline.a = Mathf.Max(outline.a, .6f);
-            if (drawn == 1) Line(cam, cornerA + Vector3.up * .18f, cornerB + Vector3.up * .18f, outline, 2.5f);
+            if (drawn == 1) BlueprintEditor.DrawLine3D(cam, cornerA + Vector3.up * .18f, cornerB + Vector3.up * .18f, outline, 2.5f);
             if (drawn >= 2) Outline(cam, new[] { drawnBox.A, drawnBox.B, drawnBox.C, drawnBox.D }, drawn == 3 ? drawnHeight : 0f, outline);
             if (shownTarget != null)
             {
@@ -407,26 +407,11 @@ namespace WeltaVik
             for (int i = 0; i < 4; i++)
             {
                 Vector3 a = floor[i], b = floor[(i + 1) % 4];
-                Line(cam, a, b, tint, 2.3f);
+                BlueprintEditor.DrawLine3D(cam, a, b, tint, 2.3f);
                 if (h <= 0f) continue;
-                Line(cam, a + Vector3.up * h, b + Vector3.up * h, tint, 2.3f);
-                Line(cam, a, a + Vector3.up * h, tint, 2.3f);
+                BlueprintEditor.DrawLine3D(cam, a + Vector3.up * h, b + Vector3.up * h, tint, 2.3f);
+                BlueprintEditor.DrawLine3D(cam, a, a + Vector3.up * h, tint, 2.3f);
             }
-        }
-
-        // IMGUI's y axis points down, hence the flip; a segment with an end behind the camera is skipped.
-        static void Line(Camera cam, Vector3 from, Vector3 to, Color tint, float thickness)
-        {
-            Vector3 a = cam.WorldToScreenPoint(from), b = cam.WorldToScreenPoint(to);
-            if (a.z <= 0f || b.z <= 0f) return;
-            a.y = Screen.height - a.y; b.y = Screen.height - b.y;
-            Vector2 delta = new Vector2(b.x - a.x, b.y - a.y);
-            if (delta.sqrMagnitude < 1f) return;
-            Matrix4x4 oldMatrix = GUI.matrix; Color oldColour = GUI.color;
-            GUI.color = tint;
-            GUIUtility.RotateAroundPivot(Mathf.Atan2(delta.y, delta.x) * Mathf.Rad2Deg, new Vector2(a.x, a.y));
-            GUI.DrawTexture(new Rect(a.x, a.y, delta.magnitude, thickness), Texture2D.whiteTexture);
-            GUI.matrix = oldMatrix; GUI.color = oldColour;
         }
 
         internal void Draw(Plugin plugin)

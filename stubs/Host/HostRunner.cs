@@ -34,7 +34,7 @@ namespace StandIn.Host
 
         public static HostRunner Start(string mode = "single", string dataDir = null, int port = 0, string playerName = "Tester", bool lateLoad = false)
         {
-            HostRunner r = new HostRunner { Mode = mode, RealTime = mode != "single" };
+            HostRunner r = new HostRunner { Mode = mode, RealTime = mode != "single" && mode != "menu" };
             r.DataDir = Path.GetFullPath(dataDir ?? Path.Combine(Path.GetTempPath(), "weltavik-" + Guid.NewGuid().ToString("N").Substring(0, 8)));
             Engine.ResetScene();
             Engine.PersistentDataPath = Directory.CreateDirectory(Path.Combine(r.DataDir, "persistent")).FullName;
@@ -55,7 +55,7 @@ namespace StandIn.Host
                 // StandInConnect names a guest; a single player or a host takes the name here the same way.
                 if (Game.instance != null) Game.instance.GetPlayerProfile().m_playerName = playerName;
                 if (Player.m_localPlayer != null) Player.m_localPlayer.m_playerName = playerName;
-                if (Mode != "single") ZNet.StandInListen(port);
+                if (Mode == "host" || Mode == "dedicated") ZNet.StandInListen(port);
             }
             // The update feed points at this machine (nothing listens there) unless a run serves a manifest itself.
             Configure("Updates", "ManifestUrls", "http://127.0.0.1:9/?id={id}");

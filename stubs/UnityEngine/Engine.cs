@@ -19,7 +19,7 @@ namespace UnityEngine.StandIn
         public static readonly List<string> OpenedUrls = new List<string>();
         public static readonly List<string> PlayedSounds = new List<string>();
         public static string PersistentDataPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "standin-persistent");
-        public static Vector3 MousePosition { get => InputState.mouse; set => InputState.mouse = value; }
+        public static Vector3 MousePosition { get => InputState.mouse; set => InputState.Move(value); }
         public static IReadOnlyList<GuiControl> Controls => Gui.last;
 
         // Exceptions from callbacks: stderr and Errors, so a frame goes on and a test can see them.

@@ -51,6 +51,13 @@ namespace UnityEngine
             else { e.type = isDown ? EventType.KeyDown : EventType.KeyUp; e.keyCode = k; if (k >= KeyCode.A && k <= KeyCode.Z || k >= KeyCode.Alpha0 && k <= KeyCode.Alpha9 || k == KeyCode.Space) e.character = (char)k; }
             return e;
         }
+        // A move with a mouse button held reaches OnGUI as a drag (GUI y grows downward), as in Unity.
+        internal static void Move(Vector3 to)
+        {
+            for (int b = 0; b < 7; b++)
+                if (held.Contains(KeyCode.Mouse0 + b)) { events.Add(new Event { type = EventType.MouseDrag, button = b, delta = new Vector2(to.x - mouse.x, mouse.y - to.y), guiPos = new Vector2(to.x, Screen.height - to.y) }); break; }
+            mouse = to;
+        }
         internal static void BeginFrame()
         {
             down.Clear(); up.Clear();
