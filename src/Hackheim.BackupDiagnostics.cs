@@ -19,7 +19,7 @@ namespace WeltaVik {
         private static string Diagnostics(Plugin plugin){
             var sb=new StringBuilder();
             sb.AppendLine("Hackheim Menu diagnostic snapshot (no player names, tokens or server IDs)");
-            sb.AppendLine("UTC: "+DateTime.UtcNow.ToString("o")); sb.AppendLine("Version: 1.1.8"); sb.AppendLine("Unity: "+Application.unityVersion);
+            sb.AppendLine("UTC: "+DateTime.UtcNow.ToString("o")); sb.AppendLine("Version: "+Plugin.ModVersion); sb.AppendLine("Unity: "+Application.unityVersion);
             sb.AppendLine("Game world currently loaded: "+(GameBridge.Player()!=null)); sb.AppendLine("Local world host: "+GameBridge.IsWorldOwner());
             sb.AppendLine("Player API available: "+(GameBridge.Type("Player")!=null)); sb.AppendLine("TerrainComp API available: "+(GameBridge.Type("TerrainComp")!=null)); sb.AppendLine("ZNetScene API available: "+(GameBridge.Type("ZNetScene")!=null));
             sb.AppendLine("Game build info: use BepInEx/LogOutput.log on your computer for further errors.");
