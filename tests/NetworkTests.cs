@@ -342,6 +342,30 @@ namespace WeltaVik.Tests
             Set("Enable object removal", false);
         }
 
+        [Fact]
+        public void NET16_Arena_waves_are_spawned_for_one_side_or_both()
+        {
+            Arena();
+            int deer = Count("Deer");
+            G("click SPAWN SIDE A WAVE");
+            Shows("OK: NPCs created 2 / 2");
+            G("click SPAWN BOTH SIDES");
+            Shows("OK: arena A=2/2, B=2/2");
+            Assert.Equal(deer + 6, Count("Deer"));
+        }
+
+        [Fact]
+        public void NET17_Arena_clear_removes_only_the_guests_arena_creatures()
+        {
+            Arena();
+            int deer = Count("Deer");
+            G("click SPAWN BOTH SIDES");
+            Shows("OK: arena A=2/2, B=2/2");
+            G("click Remove arena-spawned creatures only", "click Remove arena-spawned creatures only");
+            Shows("OK: arena creatures cleared 4; remaining=0");
+            Assert.Equal(deer, Count("Deer"));
+        }
+
         IList Series() => (IList)Mod.Get(Mod.Get(lan.Part("hostWorldActions"), "guestJobs"), "series");
 
         [Fact]
