@@ -15,7 +15,7 @@ namespace StandIn.Host
 
     public static class Program
     {
-        const string Usage = "usage: Host [--mode single|host|guest|dedicated] [--port N] [--name P] [--data DIR] [--manifest FILE|DIR] <script file | ->";
+        const string Usage = "usage: Host [--mode single|host|guest|dedicated|menu] [--port N] [--name P] [--data DIR] [--manifest FILE|DIR] <script file | ->";
 
         public static int Main(string[] args)
         {
@@ -32,7 +32,7 @@ namespace StandIn.Host
                 else if (a == "--manifest") manifest = args[++i];
                 else script = a;
             }
-            if (script == null || !new[] { "single", "host", "guest", "dedicated" }.Contains(mode)) { Console.Error.WriteLine(Usage); return 2; }
+            if (script == null || !new[] { "single", "host", "guest", "dedicated", "menu" }.Contains(mode)) { Console.Error.WriteLine(Usage); return 2; }
             if (port == 0 && mode != "single") port = 27999;
             bool live = script == "-";
             BlockingCollection<string> lines = new BlockingCollection<string>();
