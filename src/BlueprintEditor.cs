@@ -639,7 +639,7 @@ namespace WeltaVik
         /// Markers with a RunicWorldMarker are driven through it; plain objects are moved and
         /// toggled directly. The position is only written when the marker is being shown.
         /// </summary>
-        static void SetRune(GameObject marker, Vector3 position, bool visible)
+        internal static void SetRune(GameObject marker, Vector3 position, bool visible)
         {
             if (marker == null)
                 return;

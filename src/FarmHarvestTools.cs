@@ -103,6 +103,7 @@ namespace WeltaVik
 
         internal void Draw(Plugin plugin)
         {
+            bool wasEnabled = GUI.enabled;
             GUILayout.Label(plugin.T("СБОР УРОЖАЯ", "HARVEST"), GUI.skin.box);
             GUILayout.Label(plugin.T("Собирает созревшие растения штатным взаимодействием игры, не более 64 за раз. Гость отправляет запрос хосту.", "Picks ripe crops through the game's own interaction, at most 64 at a time. A guest asks the host."));
             GUI.enabled = !running;
@@ -112,7 +113,7 @@ namespace WeltaVik
             // Changed settings void a pending confirmation, which counted with the old ones.
             if (next != radius || wild != includeWild) { radius = next; includeWild = wild; confirmUntil = 0f; }
             if (GUILayout.Button(plugin.T("СОБРАТЬ УРОЖАЙ (ПОДТВЕРДИ ДВАЖДЫ)", "HARVEST (CLICK TWICE)"), GUILayout.Height(34f))) Begin(plugin);
-            GUI.enabled = true;
+            GUI.enabled = wasEnabled;
         }
     }
 }

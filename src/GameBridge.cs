@@ -39,24 +39,39 @@ namespace WeltaVik
             }
         }
 
+        // Lookups repeat every frame (about a hundred call sites), so members and method candidates are
+        // kept per type; an absent member is kept too, since a loaded type never gains one.
+        static readonly Dictionary<(Type, string, bool), MemberInfo> members = new Dictionary<(Type, string, bool), MemberInfo>();
+        static readonly Dictionary<(Type, string, bool), MethodInfo[]> methods = new Dictionary<(Type, string, bool), MethodInfo[]>();
+
         static MemberInfo Member(Type t, string name, bool statics)
         {
-            BindingFlags f = (statics ? BindingFlags.Static : BindingFlags.Instance | BindingFlags.Static) | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy;
-            for (Type k = t; k != null; k = k.BaseType)
+            lock (members)
             {
-                FieldInfo fi = k.GetField(name, f | BindingFlags.DeclaredOnly);
-                if (fi != null) return fi;
-                PropertyInfo pi = k.GetProperties(f | BindingFlags.DeclaredOnly).FirstOrDefault(p => p.Name == name && p.GetIndexParameters().Length == 0);
-                if (pi != null) return pi;
+                if (members.TryGetValue((t, name, statics), out MemberInfo cached)) return cached;
+                BindingFlags f = (statics ? BindingFlags.Static : BindingFlags.Instance | BindingFlags.Static) | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+                MemberInfo found = null;
+                for (Type k = t; k != null && found == null; k = k.BaseType)
+                    found = (MemberInfo)k.GetField(name, f) ?? k.GetProperties(f).FirstOrDefault(p => p.Name == name && p.GetIndexParameters().Length == 0);
+                return members[(t, name, statics)] = found;
             }
-            return null;
+        }
+
+        static MethodInfo[] Methods(Type t, string name, bool statics)
+        {
+            lock (methods)
+            {
+                if (methods.TryGetValue((t, name, statics), out MethodInfo[] cached)) return cached;
+                BindingFlags f = (statics ? BindingFlags.Static : BindingFlags.Instance | BindingFlags.Static) | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy;
+                return methods[(t, name, statics)] = t.GetMethods(f).Where(m => m.Name == name && !m.IsGenericMethodDefinition).ToArray();
+            }
         }
 
         /// <summary>Field or property; a Type target reads statics. Arrays and lists come back live.</summary>
         internal static object Get(object target, string member)
         {
             if (target == null || string.IsNullOrEmpty(member)) return null;
-            if (target is UnityEngine.Object uo && !(target is Type) && uo == null) return null;
+            if (target is UnityEngine.Object uo && uo == null) return null;
             Type statics = target as Type;
             MemberInfo m = Member(statics ?? target.GetType(), member, statics != null);
             object instance = statics != null ? null : target;
@@ -94,11 +109,9 @@ namespace WeltaVik
             args = args ?? new object[0];
             Type statics = target as Type;
             Type t = statics ?? target.GetType();
-            BindingFlags f = (statics != null ? BindingFlags.Static : BindingFlags.Instance | BindingFlags.Static) | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy;
             MethodInfo best = null; object[] bestArgs = null; int bestScore = int.MaxValue;
-            foreach (MethodInfo mi in t.GetMethods(f))
+            foreach (MethodInfo mi in Methods(t, method, statics != null))
             {
-                if (mi.Name != method || mi.IsGenericMethodDefinition) continue;
                 object[] packed = Fit(mi.GetParameters(), args, out int score);
                 if (packed != null && score < bestScore) { best = mi; bestArgs = packed; bestScore = score; }
             }

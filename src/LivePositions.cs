@@ -40,7 +40,7 @@ namespace WeltaVik
                 foreach (KeyValuePair<string, Seen> kv in positions) if (Time.unscaledTime - kv.Value.At > StaleAfter) stale.Add(kv.Key);
                 foreach (string name in stale) positions.Remove(name);
             }
-            if (!GameBridge.IsWorldOwner() || Time.unscaledTime < nextSend || Plugin.Instance == null) return;
+            if (Time.unscaledTime < nextSend || Plugin.Instance == null || !GameBridge.IsWorldOwner()) return;
             nextSend = Time.unscaledTime + .5f;
             StringBuilder payload = new StringBuilder("POS");
             foreach (TeleportModule.Target t in Plugin.Instance.TeleportAccess.GetPublicPlayerPositions())

@@ -18,7 +18,6 @@ namespace WeltaVik
         object revealedMap;
         bool[] savedExplored, savedOthers;
         Color32[] savedFog;
-        readonly List<Vector3> walked = new List<Vector3>();
         float nextPoiCheck;
 
         static object Minimap()
@@ -42,15 +41,14 @@ namespace WeltaVik
             savedExplored = (bool[])explored.Clone();
             savedOthers = (GameBridge.Get(map, "m_exploredOthers") as bool[])?.Clone() as bool[];
             savedFog = fog.GetPixels32();
-            revealedMap = map; walked.Clear(); tempReveal = true;
+            revealedMap = map; tempReveal = true;
             GameBridge.Call(map, "ExploreAll");
             p?.ShowInfo(p.T("Вся карта временно открыта. Нажми ещё раз, чтобы вернуть прежнюю.", "Whole map revealed for now. Press again to restore it."));
         }
 
         /// <summary>
-        /// The masks are written into the game's own arrays, which the minimap keeps referencing.
-        /// Ground the player really crossed during the reveal is explored again afterwards, so
-        /// the restore loses nothing genuinely discovered.
+        /// The masks are written into the game's own arrays, which the minimap keeps referencing,
+        /// so the map is exactly as explored as before the reveal.
         /// </summary>
         void Restore()
         {
@@ -61,22 +59,17 @@ namespace WeltaVik
                 if (GameBridge.Get(map, "m_explored") is bool[] explored) Array.Copy(savedExplored, explored, Math.Min(explored.Length, savedExplored.Length));
                 if (savedOthers != null && GameBridge.Get(map, "m_exploredOthers") is bool[] others) Array.Copy(savedOthers, others, Math.Min(others.Length, savedOthers.Length));
                 if (GameBridge.Get(map, "m_fogTexture") is Texture2D fog) { fog.SetPixels32(savedFog); fog.Apply(); }
-                float radius = GameBridge.Get(map, "m_exploreRadius") is float r ? r : 100f;
-                foreach (Vector3 at in walked) GameBridge.Call(map, "Explore", at, radius);
             }
-            savedExplored = savedOthers = null; savedFog = null; walked.Clear();
+            savedExplored = savedOthers = null; savedFog = null;
         }
 
         /// <summary>
-        /// While revealed, notes where the player goes (every 10 m) for the restore. A different or
-        /// missing minimap means the world went away with the reveal: nothing is left to restore.
+        /// A different or missing minimap means the world went away with the reveal: nothing is
+        /// left to restore.
         /// </summary>
         internal void TickTemporary()
         {
-            if (!tempReveal) return;
-            if (revealedMap != Minimap()) { revealedMap = null; Restore(); return; }
-            if (GameBridge.Player() is Component player && (walked.Count == 0 || (walked[walked.Count - 1] - player.transform.position).sqrMagnitude > 100f))
-                walked.Add(player.transform.position);
+            if (tempReveal && revealedMap != Minimap()) { revealedMap = null; Restore(); }
         }
 
         /// <summary>

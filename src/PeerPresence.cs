@@ -69,7 +69,7 @@ namespace WeltaVik
         {
             object rpc = TerrainPermissions.CurrentRouted();
             if (!Ready(rpc, ref registered, ref retryAt, Rpc, OnRoster)) { if (rpc == null) roster.Clear(); return; }
-            if (!GameBridge.IsWorldOwner() || Time.unscaledTime < nextSend) return;
+            if (Time.unscaledTime < nextSend || !GameBridge.IsWorldOwner()) return;
             nextSend = Time.unscaledTime + 5f;
             List<TerrainPermissions.PeerInfo> peers = tp.HostPeers();
             roster.Clear();

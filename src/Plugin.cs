@@ -719,7 +719,7 @@ namespace WeltaVik {
             }
         }
 
-        void Switch(ConfigEntry<bool> e,string caption){bool v=ModeToggle(e.Value,caption);if(v!=e.Value)e.Value=v;}
+        internal void Switch(ConfigEntry<bool> e,string caption){bool v=ModeToggle(e.Value,caption);if(v!=e.Value)e.Value=v;}
         void Slider(ConfigEntry<float> e,string caption,float min,float max,string format){
             GUILayout.BeginHorizontal();GUILayout.Label(caption+": "+e.Value.ToString(format),label,GUILayout.Width(240));
             float v=GUILayout.HorizontalSlider(e.Value,min,max,GUILayout.Width(260));GUILayout.EndHorizontal();
@@ -742,16 +742,19 @@ namespace WeltaVik {
 
         void CombatPage(){
             GUILayout.Label(T("БОЙ","COMBAT"),header);
-            GUILayout.BeginHorizontal();GUILayout.Label(T("Радиус зачистки: ","Cleanup radius: ")+combatRadius.ToString("0")+" m",label,GUILayout.Width(240));
+            GUILayout.BeginHorizontal();GUILayout.Label(T("Радиус зачистки: ","Cleanup radius: ")+combatRadius.ToString("0")+T(" м"," m"),label,GUILayout.Width(240));
             combatRadius=Mathf.Round(GUILayout.HorizontalSlider(combatRadius,5f,150f,GUILayout.Width(260)));GUILayout.EndHorizontal();
             if(GUILayout.Button(T("Убить враждебных существ в радиусе","Kill hostiles within radius"),GUILayout.Height(30))){
                 if(!GameBridge.IsWorldOwner())HostActions.RequestHostileCleanup(combatRadius);
                 else{
                     Component player=GameBridge.Player() as Component;string error="";
-                    int killed=player==null?0:CombatTools.KillHostilesNear(player.transform.position,combatRadius,out error);
                     if(player==null)Warn(T("Персонаж не загружен.","Player not loaded."));
-                    else if(!string.IsNullOrEmpty(error))Warn(error);
-                    else Report(T("Убито враждебных существ: ","Hostiles killed: ")+killed);
+                    else{
+                        int killed=CombatTools.KillHostilesNear(player.transform.position,combatRadius,out error);
+                        // One creature that refused the hit must not hide the count of the others.
+                        if(!string.IsNullOrEmpty(error))LogInternalWarning("Hostile cleanup: "+error);
+                        Report(T("Убито враждебных существ: ","Hostiles killed: ")+killed);
+                    }
                 }
             }
             GUILayout.Label(T("Игроки и приручённые существа не затрагиваются. Гость отправляет запрос хосту (право «Боевые команды»).","Players and tamed creatures are spared. A guest asks the host (combat grant)."),tiny);

@@ -13,7 +13,7 @@ namespace WeltaVik
     {
         private static object source;
         private static string sourceLanguage;
-        private static int revision;
+        private static int revision, syncedFrame = -1;
         /// <summary>Index 0 Russian, 1 English; null until first asked for.</summary>
         private static readonly IDictionary[] tables = new IDictionary[2];
 
@@ -23,6 +23,9 @@ namespace WeltaVik
         // makes the cached tables stale.
         private static void Sync()
         {
+            // Names are asked for by the hundred in one frame; the game's table cannot change within it.
+            if (Time.frameCount == syncedFrame) return;
+            syncedFrame = Time.frameCount;
             object game = GameBridge.Get(GameBridge.Type("Localization"), "m_instance");
             string language = null;
             try { language = game == null ? null : Convert.ToString(GameBridge.Call(game, "GetSelectedLanguage")); } catch { }

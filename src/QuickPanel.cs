@@ -22,17 +22,11 @@ namespace WeltaVik
         {
             GUILayout.BeginArea(new Rect(Screen.width - 250f, 120f, 234f, 190f), GUI.skin.box);
             GUILayout.Label(plugin.T("БЫСТРАЯ ПАНЕЛЬ", "QUICK PANEL"));
-            Switch(plugin, plugin.God, plugin.T("Бессмертие", "God mode"));
-            Switch(plugin, plugin.Fly, plugin.T("Полёт", "Flight"));
-            Switch(plugin, plugin.SpeedEnabled, plugin.T("Ускорение", "Speed"));
-            Switch(plugin, plugin.FreeBuild, plugin.T("Стройка без материалов", "Free building"));
+            plugin.Switch(plugin.God, plugin.T("Бессмертие", "God mode"));
+            plugin.Switch(plugin.Fly, plugin.T("Полёт", "Flight"));
+            plugin.Switch(plugin.SpeedEnabled, plugin.T("Ускорение", "Speed"));
+            plugin.Switch(plugin.FreeBuild, plugin.T("Стройка без материалов", "Free building"));
             GUILayout.EndArea();
-        }
-
-        static void Switch(Plugin plugin, ConfigEntry<bool> entry, string caption)
-        {
-            bool value = plugin.ModeToggle(entry.Value, caption);
-            if (value != entry.Value) entry.Value = value;
         }
     }
 }

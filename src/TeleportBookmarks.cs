@@ -98,6 +98,7 @@ namespace WeltaVik
 
         internal void Draw(Plugin plugin)
         {
+            bool wasEnabled = GUI.enabled;
             Load();
             GUILayout.Label(plugin.T("ЗАКЛАДКИ ТЕЛЕПОРТА", "TELEPORT BOOKMARKS"), GUI.skin.box);
             GUILayout.BeginHorizontal();
@@ -131,7 +132,7 @@ namespace WeltaVik
                 else { pendingDelete = selected; pendingUntil = Time.unscaledTime + 10f; plugin.ShowConfirmation(plugin.T("Нажми «Удалить» ещё раз в течение 10 секунд.", "Press Delete again within 10 seconds.")); }
             }
             GUILayout.EndHorizontal();
-            GUI.enabled = true;
+            GUI.enabled = wasEnabled;
             GUILayout.Label(plugin.T("Клавиши: сохранить ", "Keys: save ") + plugin.BookmarkSaveKey.Value + plugin.T(", телепорт к выбранной ", ", teleport to selected ") + plugin.BookmarkTeleportKey.Value);
         }
     }

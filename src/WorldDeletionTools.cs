@@ -362,22 +362,14 @@ namespace WeltaVik
             if (show && step == 2 && TerrainGround.Aim(out Vector3 live, out _) && Footprint(cornerA, cornerB, live, out drawnBox)) { third = live; boxed = true; }
             drawnHeight = height;
             if (show && step == 3 && TryAimedHeight(out float aimed)) drawnHeight = aimed;
-            Rune(runeA, cornerA, show);
-            Rune(runeB, cornerB, show && step >= 2);
-            Rune(runeC, third, boxed);
-            Rune(runeTop, drawnBox.Center + Vector3.up * drawnHeight, boxed && step >= 3);
+            BlueprintEditor.SetRune(runeA, cornerA, show);
+            BlueprintEditor.SetRune(runeB, cornerB, show && step >= 2);
+            BlueprintEditor.SetRune(runeC, third, boxed);
+            BlueprintEditor.SetRune(runeTop, drawnBox.Center + Vector3.up * drawnHeight, boxed && step >= 3);
             drawn = !show ? 0 : !boxed ? (step >= 2 ? 1 : 0) : step >= 3 ? 3 : 2;
             if (drawn == 3) areaFill.SetExtrudedQuad(drawnBox.A, drawnBox.B, drawnBox.C, drawnBox.D, drawnHeight);
             else if (drawn == 2) areaFill.SetQuad(drawnBox.A, drawnBox.B, drawnBox.C, drawnBox.D);
             else areaFill.Hide();
-        }
-
-        static void Rune(GameObject marker, Vector3 position, bool visible)
-        {
-            RunicWorldMarker rune = marker == null ? null : marker.GetComponent<RunicWorldMarker>();
-            if (rune == null) return;
-            if (visible) rune.SetTarget(position);
-            rune.SetVisible(visible);
         }
 
         /// <summary>
@@ -387,7 +379,7 @@ namespace WeltaVik
         internal void DrawPreview()
         {
             Camera cam = Camera.main;
-            if (cam == null || !targetMode) return;
+            if (cam == null || !targetMode || Event.current.type != EventType.Repaint) return;
             MarkerVisualSettings palette = Plugin.Instance == null ? null : Plugin.Instance.VisualMarkers;
             Color outline = palette != null ? palette.Get("delete_outline") : new Color(1f, .47f, .48f, 1f);
             outline.a = Mathf.Max(outline.a, .6f);
@@ -416,6 +408,7 @@ namespace WeltaVik
 
         internal void Draw(Plugin plugin)
         {
+            bool wasEnabled = GUI.enabled;
             GUILayout.Label(plugin.T("УДАЛЕНИЕ ОБЪЕКТОВ", "OBJECT REMOVAL"), GUI.skin.box);
             bool on = plugin.ModeToggle(targetMode, plugin.T("Включить удаление объектов", "Enable object removal") + " [" + plugin.TargetDeleteModeKey.Value + "]");
             if (on != targetMode) SetTargetMode(plugin, on);
@@ -437,7 +430,7 @@ namespace WeltaVik
             if (GUILayout.Button(plugin.T("Сбросить область", "Reset area") + " [" + plugin.AreaDeleteResetKey.Value + "]")) ResetAreaByHotkey(plugin);
             if (GUILayout.Button(plugin.T("Удалить область (дважды)", "Delete area (press twice)") + " [" + plugin.AreaDeleteExecuteKey.Value + "]")) DeleteSelectedArea(plugin);
             GUILayout.EndHorizontal();
-            GUI.enabled = true;
+            GUI.enabled = wasEnabled;
             GUILayout.Label(plugin.T("Игроки не удаляются. За один раз не более 500 объектов области и 250 предметов. Сохрани копию мира.", "Players are never removed. At most 500 area objects and 250 ground items per press. Back up the world."));
         }
 
