@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using System.Text;
 using UnityEngine;
 
@@ -32,22 +31,7 @@ namespace WeltaVik
             retryAt = Time.unscaledTime + 5f;
             try
             {
-                foreach (MethodInfo method in rpc.GetType().GetMethods(GameBridge.Flags))
-                {
-                    if (method.Name != "Register") continue;
-                    MethodInfo candidate = method;
-                    // A generic Register is closed over string so the (long, string) handler fits.
-                    if (candidate.IsGenericMethodDefinition)
-                    {
-                        if (candidate.GetGenericArguments().Length != 1) continue;
-                        candidate = candidate.MakeGenericMethod(typeof(string));
-                    }
-                    ParameterInfo[] p = candidate.GetParameters();
-                    if (p.Length != 2 || p[0].ParameterType != typeof(string) || !p[1].ParameterType.IsInstanceOfType(handler)) continue;
-                    candidate.Invoke(rpc, new object[] { name, handler });
-                    registered = rpc;
-                    return true;
-                }
+                if (TerrainPermissions.Register(rpc, name, handler)) { registered = rpc; return true; }
             }
             catch (Exception e) { Plugin.Instance?.LogInternalWarning(name + " registration: " + e.GetType().Name); }
             return false;

@@ -28,6 +28,8 @@ namespace WeltaVik
             if (!hide) { if (changed || hidden.Count > 0) Restore(); return; }
             if (!changed && Time.unscaledTime < nextScan) return;
             nextScan = Time.unscaledTime + .5f;
+            // Picked-up and despawned items take their hidden children with them.
+            hidden.RemoveAll(g => g == null);
             Component player = GameBridge.Player() as Component;
             Type vis = GameBridge.Type("VisEquipment"), drop = GameBridge.Type("ItemDrop");
             Component equipment = player == null || vis == null ? null : player.GetComponent(vis);

@@ -148,7 +148,7 @@ internal sealed class TerrainPermissions
     /// Register&lt;T&gt; is closed over string first. Returns false if no overload accepts this
     /// delegate type.
     /// </summary>
-    private static bool Register(object rpc, string name, Action<long, string> callback)
+    internal static bool Register(object rpc, string name, Action<long, string> callback)
     {
         foreach (var mi in rpc.GetType().GetMethods(GameBridge.Flags))
         {

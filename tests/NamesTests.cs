@@ -44,13 +44,14 @@ namespace WeltaVik.Tests
         {
             int before = (int)Mod.Get(Mod.Type("PrefabLocalization"), "Revision");
             Localization.instance.SetLanguage("Russian");
+            run.Frames(1);
             try
             {
                 Assert.NotEqual(before, (int)Mod.Get(Mod.Type("PrefabLocalization"), "Revision"));
                 Assert.Equal("Wood", Call("PrefabLocalization", "Token", "$item_wood", false));
                 Assert.Equal("Дерево", Call("PrefabLocalization", "Token", "$item_wood", true));
             }
-            finally { Localization.instance.SetLanguage("English"); }
+            finally { Localization.instance.SetLanguage("English"); run.Frames(1); }
         }
 
         [Fact]
