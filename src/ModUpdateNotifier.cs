@@ -55,10 +55,11 @@ namespace WeltaVik
             return TryNormalizeVersion(value, out parsed) ? parsed.Major + "." + parsed.Minor + "." + parsed.Build : "";
         }
 
-        static string ReadManifest(string id)
+        // The addresses are the Updates.ManifestUrls setting, so a run can point the check elsewhere; it is read
+        // on the main thread when the poll starts, not on the worker.
+        static string ReadManifest(string id, string urls)
         {
-            // The addresses are the Updates.ManifestUrls setting, so a run can point the check elsewhere.
-            foreach (string url in Plugin.Instance.UpdateManifestUrls.Value.Replace("{id}", id).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string url in urls.Replace("{id}", id).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 try
                 {
@@ -162,7 +163,8 @@ namespace WeltaVik
             if (pendingMod == null && Time.unscaledTime >= nextModPoll)
             {
                 nextModPoll = Time.unscaledTime + FeedIntervalSeconds;
-                pendingMod = Task.Run(delegate { return ReadManifest(ModManifestId); });
+                string urls = Plugin.Instance.UpdateManifestUrls.Value;
+                pendingMod = Task.Run(delegate { return ReadManifest(ModManifestId, urls); });
             }
             if (Time.unscaledTime >= nextSignalPoll)
             {
@@ -177,7 +179,8 @@ namespace WeltaVik
             if (pendingLauncher == null && Time.unscaledTime >= nextLauncherFeedPoll && observedLauncherVersion.Length > 0)
             {
                 nextLauncherFeedPoll = Time.unscaledTime + FeedIntervalSeconds;
-                pendingLauncher = Task.Run(delegate { return ReadManifest(LauncherManifestId); });
+                string urls = Plugin.Instance.UpdateManifestUrls.Value;
+                pendingLauncher = Task.Run(delegate { return ReadManifest(LauncherManifestId, urls); });
             }
         }
 
