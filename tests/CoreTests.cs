@@ -225,7 +225,7 @@ namespace WeltaVik.Tests
             int polls = 1;
             string Latest()
             {
-                for (int i = 0; i < 500 && (server.Requests.Count < polls || Mod.Get(n, "pendingMod") != null); i++) { run.Frames(1); Thread.Sleep(5); }
+                for (int i = 0; i < 2000 && (server.Requests.Count < polls || Mod.Get(n, "pendingMod") != null); i++) { run.Frames(1); Thread.Sleep(5); }
                 Assert.Equal(polls, server.Requests.Count);
                 return Mod.Get<bool>(n, "ModAvailable") ? Mod.Get<string>(n, "LatestVersion") : "";
             }

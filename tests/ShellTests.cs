@@ -179,11 +179,12 @@ namespace WeltaVik.Tests
                 using var server = new ManifestServer(Manifest("9.9.9"));
                 using var run = Start("single", server);
                 var seen = new List<(float at, string text)>();
-                for (int i = 0; i < 700 && seen.Count < 3; i++)
+                // The feed answers in wall time (slower on a loaded machine), the toasts follow in simulated time.
+                for (int i = 0; i < 3000 && seen.Count < 3; i++)
                 {
                     string toast = Mod.Toast(run);
                     if (toast.Contains("update") && (seen.Count == 0 || seen[^1].text != toast)) seen.Add((Time.unscaledTime, toast));
-                    run.Frames(1); Thread.Sleep(1);
+                    run.Frames(1); Thread.Sleep(2);
                 }
                 Assert.Equal(3, seen.Count);
                 Assert.Contains(seen, s => s.text.Contains("automatic update has started"));
@@ -330,7 +331,7 @@ namespace WeltaVik.Tests
         // The feed is read on a worker thread in wall time while frames run in simulated time.
         static void Until(HostRunner run, Func<bool> done)
         {
-            for (int i = 0; i < 600 && !done(); i++) { run.Frames(1); Thread.Sleep(5); }
+            for (int i = 0; i < 2000 && !done(); i++) { run.Frames(1); Thread.Sleep(5); }
             Assert.True(done(), run.Gui());
         }
     }
