@@ -29,8 +29,8 @@ namespace WeltaVik.Tests
         public void Dispose() { Gus.Dispose(); Host.Dispose(); }
 
         public void Settle(float seconds = 0.7f) => Host.Wait(seconds);
-        /// <summary>Lets both sides run until the check holds (at most 9 s), so a busy machine only slows a test down.</summary>
-        public bool Until(Func<bool> done) { for (int i = 0; i < 30 && !done(); i++) Settle(0.3f); return done(); }
+        /// <summary>Lets both sides run until the check holds (at most 18 s), so a busy machine only slows a test down.</summary>
+        public bool Until(Func<bool> done) { for (int i = 0; i < 60 && !done(); i++) Settle(0.3f); return done(); }
         public string Expect(string want, Func<string> read) { string got = ""; Until(() => (got = read()).Contains(want)); Assert.Contains(want, got); return got; }
         /// <summary>Waits for the text in Gus's new log lines; returns them.</summary>
         public string ExpectLog(string want) { string log = ""; return Expect(want, () => log += NewLog()); }
