@@ -7,6 +7,7 @@ using StandIn.Host;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
+using static WeltaVik.Tests.Ground;
 using Object = UnityEngine.Object;
 
 namespace WeltaVik.Tests
@@ -18,7 +19,6 @@ namespace WeltaVik.Tests
         public BlueprintTests(World w) { run = w.Run; }
 
         static string Dir => Path.Combine(BepInEx.Paths.ConfigPath, "EvroNex_Blueprints");
-        static Vector3 G(float x, float z) => new Vector3(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)), z);
         static string Part(string id, float x, float y, float z) =>
             Convert.ToBase64String(Encoding.UTF8.GetBytes(id)) + string.Format(CultureInfo.InvariantCulture, "\t{0}\t{1}\t{2}\t0\t0\t0\t1", x, y, z);
         // A v2 file: two floors side by side and a wall on the first (3 × 2 Wood).

@@ -4,6 +4,7 @@ using StandIn.Host;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
+using static WeltaVik.Tests.Ground;
 using Object = UnityEngine.Object;
 
 namespace WeltaVik.Tests
@@ -16,7 +17,6 @@ namespace WeltaVik.Tests
         public DeletionTests(World w) { run = w.Run; deletion = Mod.Get(run.Plugin, "worldDeletion"); }
 
         bool TargetMode => Mod.Get<bool>(deletion, "TargetMode");
-        static Vector3 G(float x, float z) => new Vector3(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)), z);
         static GameObject Find(string name) => Object.FindObjectsOfType<GameObject>().FirstOrDefault(g => g.name == name);
 
         // Target mode as set on the Object removal page, the menu closed again.

@@ -5,6 +5,7 @@ using StandIn.Host;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
+using static WeltaVik.Tests.Ground;
 using Object = UnityEngine.Object;
 
 namespace WeltaVik.Tests
@@ -17,7 +18,6 @@ namespace WeltaVik.Tests
         public FarmTests(World w) { run = w.Run; farm = Mod.Get(run.Plugin, "farmPlanner"); }
 
         bool Shown => Mod.Get<bool>(farm, "IsVisible");
-        static float H(float x, float z) => ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z));
         Vector3 Aim(float x, float z) { Vector3 p = new Vector3(x, H(x, z), z); run.AimAt(p); return p; }
         static List<GameObject> Cells() => Object.FindObjectsOfType<GameObject>().Where(g => g.name.StartsWith("Hackheim_Farm_Cell_")).ToList();
         static int Seedlings() => Object.FindObjectsOfType<Plant>().Count(p => p.name.StartsWith("sapling_carrot"));

@@ -4,6 +4,7 @@ using StandIn.Host;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
+using static WeltaVik.Tests.Ground;
 using Object = UnityEngine.Object;
 
 namespace WeltaVik.Tests
@@ -16,8 +17,6 @@ namespace WeltaVik.Tests
         public MassBuildTests(World w) { run = w.Run; mass = Mod.Get(run.Plugin, "massBuildPlanner"); }
 
         bool Armed => Mod.Get<bool>(mass, "ModeEnabled");
-        static float H(float x, float z) => ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z));
-        static Vector3 G(float x, float z) => new Vector3(x, H(x, z), z);
         static int Count(string id) => Object.FindObjectsOfType<Piece>().Count(p => p.name == id + "(Clone)");
         static GameObject Marker(string name) => Object.FindObjectsOfType<GameObject>().FirstOrDefault(g => g.name == name);
 

@@ -30,6 +30,13 @@ namespace WeltaVik.Tests
         public static void Dismiss(HostRunner run) { run.Frames(2); run.Press("N"); }
     }
 
+    /// <summary>The stand-in world's ground: its height, and the point on it, at (x, z).</summary>
+    public static class Ground
+    {
+        public static float H(float x, float z) => ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z));
+        public static Vector3 G(float x, float z) => new Vector3(x, H(x, z), z);
+    }
+
     public static class Mod
     {
         const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;

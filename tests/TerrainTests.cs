@@ -5,6 +5,7 @@ using StandIn.Host;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
+using static WeltaVik.Tests.Ground;
 using Object = UnityEngine.Object;
 
 namespace WeltaVik.Tests
@@ -17,7 +18,6 @@ namespace WeltaVik.Tests
         public TerrainTests(World w) { run = w.Run; terrain = Mod.Get(run.Plugin, "terrain"); }
 
         bool On => Mod.Get<bool>(terrain, "ModeEnabled");
-        static float H(float x, float z) => ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z));
 
         // Stands the player at (x, z) looking at the ground 8 m north.
         Vector3 Spot(float x, float z)
