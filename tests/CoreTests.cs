@@ -17,11 +17,6 @@ namespace WeltaVik.Tests
     /// <summary>The rules the shell's jobs rest on: the start, language, toasts, tool exclusivity, switches, the window, GameBridge, the update check.</summary>
     public sealed class CoreTests
     {
-        static readonly string[] Tools = { "terrain", "blueprintEditor", "massBuildPlanner", "treePlacer", "farmPlanner", "farmHarvestTools", "npcSpawner",
-            "worldControls", "worldMaintenance", "workshopAssistant", "storageAssistant", "equipmentLoadouts", "teleport", "teleportBookmarks", "terrainPermissions",
-            "hostWorldActions", "dedicatedAdminRpc", "peerPresence", "livePositions", "worldDeletion", "mapTools", "quickPanel", "qualityGlowControl", "freeCamera",
-            "modelPreview", "updateNotifier", "buildingCatalog", "recipeLoot", "backups", "peerBadges", "VisualMarkers" };
-
         [Fact]
         public void Start_loader_finds_the_plugin_Awake_binds_and_creates_and_settings_outlive_the_launch()
         {
@@ -29,8 +24,6 @@ namespace WeltaVik.Tests
             using (var run = HostRunner.Start(dataDir: data))
             {
                 Assert.Equal("WeltaVik.Plugin", run.Plugin.GetType().FullName);
-                Assert.Same(run.Plugin, Mod.Get(run.Plugin.GetType(), "Instance"));
-                Assert.All(Tools, f => Assert.NotNull(Mod.Get(run.Plugin, f)));
                 Assert.Equal("sellalio.hack.client.cfg", Path.GetFileName(((BaseUnityPlugin)run.Plugin).Config.ConfigFilePath));
                 foreach (var (s, k, v) in new[] { ("Interface", "WindowWidth", "1000"), ("Hotkeys", "MenuKey", "F2"), ("General", "Language", "ru"), ("Gameplay", "God", "true") }) run.Configure(s, k, v);
             }

@@ -80,17 +80,14 @@ namespace WeltaVik.Tests
 
         protected string Since() { guest.Log(); return string.Join("\n", guest.Output.Skip(mark).Where(l => l != "ok")); }
 
-        /// <summary>Lets both sides run (the host by frames, the guest in wall time) until the condition holds.</summary>
+        /// <summary>Lets both sides run in wall time until the condition holds.</summary>
         protected bool Until(Func<bool> done, float seconds = 8)
         {
             for (float t = 0; t < seconds && !done(); t += 0.3f) guest.Wait(0.3f);
             return done();
         }
 
-        /// <summary>
-        /// The same with the host in wall time: while the guest answers, the host runs frames unpaced (about a
-        /// hundred times wall time), too fast for its 18 s presence and 40 s pending timers against 5 s polls.
-        /// </summary>
+        /// <summary>The same, waiting on the host's side alone (the guest runs on by itself).</summary>
         protected bool HostUntil(Func<bool> done)
         {
             for (int i = 0; i < 40 && !done(); i++) host.Wait(0.2f);
@@ -450,7 +447,7 @@ namespace WeltaVik.Tests
                 Page("Teleport", "Refresh list");
                 G("click Hosty", "click Force teleport to me", "click Force teleport to me");
                 Shows("OK: Телепорт хоста запущен / Host teleport started");
-                Assert.True(Flat(Player.m_localPlayer.transform.position, -4, 2) < 0.5f);
+                Assert.True(HostUntil(() => Flat(Player.m_localPlayer.transform.position, -4, 2) < 0.5f));
             }
             finally { G("move 0 0 0"); }
         }
@@ -462,7 +459,8 @@ namespace WeltaVik.Tests
             G("type Player name = Troll", "click Ban");
             Shows("OK: Host ban request sent: Troll");
             Assert.True(ZNet.instance.m_bannedList.Contains("Troll"));
-            G("click Unban");
+            // The host takes one ADMIN request a sender per 1.5 s.
+            G("wait 1.6", "click Unban");
             Shows("OK: Host unban request sent: Troll");
             Assert.False(ZNet.instance.m_bannedList.Contains("Troll"));
         }
@@ -525,7 +523,7 @@ namespace WeltaVik.Tests
                 G("click Gus", "click Grant admin (confirm twice)", "click Grant admin (confirm twice)");
                 Shows("Server confirmed admin change:");
                 Assert.True(ZNet.instance.m_adminList.Contains(id));
-                guest.Wait(0.2f); // past the host's 1.5 s cooldown (host time)
+                guest.Wait(1.6f); // past the host's 1.5 s cooldown
                 G("click Revoke admin (confirm twice)", "click Revoke admin (confirm twice)");
                 Assert.True(Until(() => !ZNet.instance.m_adminList.Contains(id)));
             }

@@ -85,7 +85,7 @@ namespace WeltaVik.Tests
 
     /// <summary>
     /// A second start, joined as a guest to the host running in this process, driven line by line through the
-    /// start's stdin protocol. While it answers, the host keeps running frames so that requests cross both ways.
+    /// start's stdin protocol. While it answers, the host keeps running frames in wall time so that requests cross both ways.
     /// </summary>
     public sealed class Guest : IDisposable
     {
@@ -142,7 +142,8 @@ namespace WeltaVik.Tests
                 lock (lines)
                     for (; seen < lines.Count; seen++)
                         if (done(lines[seen])) return lines.Take(seen + 1).ToList();
-                if (host != null) host.Frames(1); else arrived.WaitOne(30);
+                // The host's frames keep to wall time (HostRunner.Wait paces them), so game time never runs ahead.
+                if (host != null) host.Wait(HostRunner.Dt); else arrived.WaitOne(30);
                 if (process.HasExited) break;
             }
             lock (lines) throw new TimeoutException("guest did not answer:\n" + string.Join("\n", lines));
