@@ -239,10 +239,10 @@ namespace WeltaVik.Tests
             Fight();
             Container chest = ChestsNear(A).Single();
             Assert.Equal(new[] { "Ruby:3" }, chest.GetInventory().GetAllItems().Select(i => i.m_dropPrefab.name + ":" + i.m_stack));
-            chest.SetInUse(true); run.Wait(0.5f);
-            chest.GetInventory().GetAllItems().Clear(); run.Wait(0.5f);
+            run.MovePlayer(chest.transform.position + Vector3.back); run.Use("piece_chest_wood"); run.Wait(0.5f);
+            run.Take(); run.Wait(0.5f);
             Assert.True(chest != null);
-            chest.SetInUse(false); run.Wait(1f);
+            run.Use("piece_chest_wood"); run.Wait(1f);
             Assert.True(chest == null);
             Reward(false);
         }

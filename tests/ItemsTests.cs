@@ -108,7 +108,7 @@ namespace WeltaVik.Tests
         {
             ItemDrop.ItemData axe = Item("AxeStone"), club = Item("Club");
             axe.m_durability = 10f; club.m_durability = 10f;
-            UnityEngine.Object.FindObjectOfType<CraftingStation>().Interact(Player.m_localPlayer, false, false);
+            run.MovePlayer(new Vector3(3f, 0f, 3f)); run.Use("piece_workbench");
             Mod.Open(run, "Items", "Workshop");
             run.Click("REPAIR ALL ELIGIBLE"); run.Click("Stop");
             run.Wait(1f);
@@ -119,7 +119,7 @@ namespace WeltaVik.Tests
             Assert.Equal("Items repaired: 1", Mod.Status(run));
             Assert.Equal(axe.GetMaxDurability(), axe.m_durability);
             Assert.Equal(club.GetMaxDurability(), club.m_durability);
-            InventoryGui.instance.Hide();
+            run.Use("piece_workbench");
         }
 
         [Fact]

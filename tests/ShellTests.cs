@@ -51,8 +51,7 @@ namespace WeltaVik.Tests
             Rect grip = Engine.Controls.First(c => c.Text == "◢").Rect;
             Engine.MousePosition = new Vector3(grip.center.x, Screen.height - grip.center.y, 0f);
             run.Hold("Mouse0"); run.Click("◢");
-            Engine.MousePosition += new Vector3(120f, -90f, 0f);
-            run.Frames(1); run.Release("Mouse0");
+            run.Drag(120f, -90f); run.Release("Mouse0");
             Assert.Contains("WindowWidth = 1100", Cfg(run));
             Assert.Contains("WindowHeight = 730", Cfg(run));
             Assert.Equal("Settings saved", Mod.Toast(run));
@@ -60,8 +59,7 @@ namespace WeltaVik.Tests
             run.Frames(1); grip = Engine.Controls.First(c => c.Text == "◢").Rect;
             Engine.MousePosition = new Vector3(grip.center.x, Screen.height - grip.center.y, 0f);
             run.Hold("Mouse0"); run.Click("◢");
-            Engine.MousePosition += new Vector3(-900f, 900f, 0f);
-            run.Frames(1); run.Release("Mouse0");
+            run.Drag(-900f, 900f); run.Release("Mouse0");
             Assert.Contains("WindowWidth = 790", Cfg(run));
             Assert.Contains("WindowHeight = 530", Cfg(run));
             Mod.Close(run);

@@ -140,9 +140,9 @@ namespace WeltaVik.Tests
             Spot(-60f, -60f);
             Brush("Raise");
             Mod.Close(run);
-            Engine.Scroll(2f); run.Frames(2);
+            run.Wheel(2f); run.Frames(1);
             Assert.Equal("Height / depth: 2.50 m", Mod.Status(run));
-            Engine.Scroll(-1f); run.Frames(2);
+            run.Wheel(-1f); run.Frames(1);
             Mod.Open(run, "Building", "Landscape");
             Assert.Contains(Engine.Controls, c => c.Kind == "TextField" && c.Label == "Height / depth" && c.Text == "2.25");
         }

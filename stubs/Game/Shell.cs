@@ -244,8 +244,19 @@ public class InventoryGui : MonoBehaviour
     void OnDestroy() { if (m_instance == this) m_instance = null; }
 
     public static bool IsVisible() => m_instance != null && m_instance.m_visible;
-    public void Show(Container container) { m_visible = true; m_currentContainer = container; }
-    public void Hide() { m_visible = false; m_currentContainer = null; }
+    // The open container is in use until the window closes (Escape, or using it again).
+    public void Show(Container container) { m_visible = true; m_currentContainer = container; if (container != null) container.SetInUse(true); }
+    public void Hide() { if (m_currentContainer != null) m_currentContainer.SetInUse(false); m_visible = false; m_currentContainer = null; }
+    void LateUpdate() { if (m_visible && Input.GetKeyDown(KeyCode.Escape)) Hide(); }
+
+    // "Take all": the open container's items go into the local player's inventory as far as they fit.
+    public void OnTakeAll()
+    {
+        Player player = Player.m_localPlayer;
+        if (m_currentContainer == null || player == null) return;
+        Inventory from = m_currentContainer.GetInventory();
+        foreach (ItemDrop.ItemData item in from.GetAllItems().ToArray()) player.GetInventory().MoveItemToThis(from, item);
+    }
 
     public bool HaveRepairableItems() => Repairable() != null;
     public void RepairOneItem()
@@ -413,7 +424,7 @@ public class CinematicsManager : MonoBehaviour
     public void Stop() { m_isPlaying = false; m_current = ""; }
 }
 
-// The pause menu: Escape opens it and closes it again.
+// The pause menu: Escape opens it and closes it again (not the Escape that closes the inventory window).
 public class Menu : MonoBehaviour
 {
     public static Menu m_instance;
@@ -423,5 +434,5 @@ public class Menu : MonoBehaviour
     void OnDestroy() { if (m_instance == this) m_instance = null; }
     public static bool IsVisible() => m_instance != null && m_instance.m_visible;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void Update() { if (Input.GetKeyDown(KeyCode.Escape)) m_visible = !m_visible; }
+    void Update() { if (Input.GetKeyDown(KeyCode.Escape) && !InventoryGui.IsVisible()) m_visible = !m_visible; }
 }

@@ -91,9 +91,15 @@ namespace StandIn.Host
             new ConfigFile(Path.Combine(Paths.ConfigPath, guid + ".cfg"), false).Bind(def, "").Value = value;
         }
 
-        public void Dispose()
+        /// <summary>What the loader does at shutdown: the plug-in's object is destroyed (OnDestroy); the world goes on.</summary>
+        public void Unload()
         {
             if (manager != null) { Object.Destroy(manager); Frames(1); manager = null; }
+        }
+
+        public void Dispose()
+        {
+            Unload();
             StandInWorld.Teardown();
             Engine.ResetScene();
             BepInEx.Logging.Logger.MessageLogged -= OnMessage;
@@ -143,12 +149,56 @@ namespace StandIn.Host
         public void Release(string combo) { foreach (KeyCode k in Keys(combo).Reverse()) Engine.KeyUp(k); Frames(1); }
         public void Press(string combo) { Hold(combo); Release(combo); }
 
-        public void Click(string text) { Act(Engine.Click(text), "control \"" + text + "\""); }
+        public void Click(string text, int nth = 1) { Act(Engine.Click(text, nth), "control \"" + text + "\"" + (nth > 1 ? " #" + nth : "")); }
         public void SetSlider(string label, float value) { Act(Engine.SetSlider(label, value), "slider \"" + label + "\""); }
         public void Type(string label, string text) { Act(Engine.TypeText(label, text), "text field \"" + label + "\""); }
         void Act(bool seen, string what)
         {
             if (!seen) throw new InvalidOperationException("no " + what + " in the last frame:\n" + Engine.DumpGui());
+            Frames(1);
+        }
+
+        /// <summary>The mouse wheel turned by N notches for one frame.</summary>
+        public void Wheel(float notches) { Engine.Scroll(notches); Frames(1); }
+
+        /// <summary>The mouse moved by dx, dy pixels (screen, y up) over some frames, with the "Mouse X"/"Mouse Y" axes (0.1 a pixel) while it moves.</summary>
+        public void Drag(float dx, float dy, int frames = 5)
+        {
+            for (int i = 0; i < frames; i++)
+            {
+                Engine.SetAxis("Mouse X", dx / frames * 0.1f); Engine.SetAxis("Mouse Y", dy / frames * 0.1f);
+                Engine.MousePosition += new Vector3(dx / frames, dy / frames, 0f);
+                Frames(1);
+            }
+            Engine.SetAxis("Mouse X", 0f); Engine.SetAxis("Mouse Y", 0f);
+        }
+
+        /// <summary>
+        /// The game's use key: with the inventory window open it closes it; else the nearest station or container of
+        /// that prefab name within reach is used (a container opens in the inventory window, in use).
+        /// </summary>
+        public void Use(string name)
+        {
+            Player player = Player.m_localPlayer ?? throw new InvalidOperationException("no local player in a " + Mode + " world");
+            if (InventoryGui.IsVisible()) { InventoryGui.instance.Hide(); Frames(1); return; }
+            Vector3 at = player.transform.position;
+            GameObject target = Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject)
+                .Where(g => Utils.GetPrefabName(g) == name && Vector3.Distance(g.transform.position, at) <= UseReach)
+                .OrderBy(g => Vector3.Distance(g.transform.position, at)).FirstOrDefault()
+                ?? throw new InvalidOperationException("no " + name + " within " + UseReach + " m");
+            Container box = target.GetComponent<Container>();
+            CraftingStation station = target.GetComponent<CraftingStation>();
+            bool used = box != null ? box.Interact(player, false, false) : station != null && station.Interact(player, false, false);
+            if (!used) throw new InvalidOperationException(name + " can't be used now");
+            Frames(1);
+        }
+        const float UseReach = 5f;
+
+        /// <summary>The inventory window's "Take all" on the open container.</summary>
+        public void Take()
+        {
+            if (InventoryGui.instance == null || InventoryGui.instance.m_currentContainer == null) throw new InvalidOperationException("no container is open");
+            InventoryGui.instance.OnTakeAll();
             Frames(1);
         }
 

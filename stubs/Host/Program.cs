@@ -6,6 +6,7 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using UnityEngine;
 
@@ -85,7 +86,24 @@ namespace StandIn.Host
                 case "press": run.Press(arg); break;
                 case "hold": run.Hold(arg); break;
                 case "release": run.Release(arg); break;
-                case "click": run.Click(arg); break;
+                case "click":
+                    {
+                        // "click TEXT #N": the N-th control with that text.
+                        Match m = Regex.Match(arg, @"^(.*\S)\s+#(\d+)$");
+                        if (m.Success) run.Click(m.Groups[1].Value, int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture)); else run.Click(arg);
+                        break;
+                    }
+                case "wheel": run.Wheel(Num(arg)); break;
+                case "drag":
+                    {
+                        float[] v = Nums(arg);
+                        if (v.Length < 2 || v.Length > 3) throw new ArgumentException("expected DX DY [FRAMES], got \"" + arg + "\"");
+                        run.Drag(v[0], v[1], v.Length > 2 ? (int)v[2] : 5);
+                        break;
+                    }
+                case "use": run.Use(arg); break;
+                case "take": run.Take(); break;
+                case "unload": run.Unload(); break;
                 case "slider": { int eq = Eq(arg, arg.LastIndexOf('=')); run.SetSlider(arg.Substring(0, eq).Trim(), Num(arg.Substring(eq + 1))); break; }
                 case "type": { int eq = Eq(arg, arg.IndexOf('=')); run.Type(arg.Substring(0, eq).Trim(), arg.Substring(eq + 1).Trim()); break; }
                 case "aim": run.AimAt(Vec(arg)); break;
@@ -100,9 +118,10 @@ namespace StandIn.Host
 
         static int Eq(string arg, int at) { if (at < 0) throw new ArgumentException("expected LABEL = VALUE, got \"" + arg + "\""); return at; }
         static float Num(string s) { return float.Parse(s.Trim(), CultureInfo.InvariantCulture); }
+        static float[] Nums(string s) { return s.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(Num).ToArray(); }
         static Vector3 Vec(string s)
         {
-            float[] v = s.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(Num).ToArray();
+            float[] v = Nums(s);
             if (v.Length != 3) throw new ArgumentException("expected X Y Z, got \"" + s + "\"");
             return new Vector3(v[0], v[1], v[2]);
         }

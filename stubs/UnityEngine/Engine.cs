@@ -58,7 +58,7 @@ namespace UnityEngine.StandIn
         // Focus change as the player window would report it.
         public static void SetFocus(bool focused) { Application.isFocused = focused; foreach (var mb in Behaviours()) Send(mb, "OnApplicationFocus", focused); }
         public static string DumpGui() => Gui.Dump();
-        public static bool Click(string text) => Gui.Queue(new GuiAction { kind = GuiActionKind.Click, key = text });
+        public static bool Click(string text, int nth = 1) => Gui.Queue(new GuiAction { kind = GuiActionKind.Click, key = text, nth = nth });
         public static bool SetSlider(string label, float value) => Gui.Queue(new GuiAction { kind = GuiActionKind.Slider, key = label, value = value });
         public static bool TypeText(string label, string text) => Gui.Queue(new GuiAction { kind = GuiActionKind.Text, key = label, text = text });
 

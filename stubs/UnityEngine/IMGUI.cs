@@ -223,7 +223,7 @@ namespace UnityEngine.StandIn
         }
     }
     internal enum GuiActionKind { Click, Slider, Text }
-    internal sealed class GuiAction { public GuiActionKind kind; public string key, text; public float value; public string tkind, ttext; public int ordinal = -1; public Vector2 at; public bool done; }
+    internal sealed class GuiAction { public GuiActionKind kind; public string key, text; public float value; public string tkind, ttext; public int ordinal = -1, nth = 1; public Vector2 at; public bool done; }
 
     // Per-pass GUI state: origins of groups/windows, the layout flow, the records and the action being applied.
     internal static class Gui
@@ -253,7 +253,9 @@ namespace UnityEngine.StandIn
                 : a.kind == GuiActionKind.Slider ? c.Kind.EndsWith("Slider") || c.Kind.EndsWith("Scrollbar") : c.Kind == "TextField" || c.Kind == "TextArea" || c.Kind == "PasswordField";
             string Key(GuiControl c) => a.kind == GuiActionKind.Click ? c.Text : c.Label;
             var cands = last.Where(c => c.Enabled && Match(c) && Key(c) != null).ToList();
-            var hit = cands.FirstOrDefault(c => Key(c) == a.key) ?? cands.FirstOrDefault(c => Key(c).Contains(a.key));
+            // The nth of the exact matches, else of those containing the text.
+            var exact = cands.Where(c => Key(c) == a.key).ToList();
+            var hit = (exact.Count > 0 ? exact : cands.Where(c => Key(c).Contains(a.key))).Skip(a.nth - 1).FirstOrDefault();
             if (hit != null) { a.tkind = hit.Kind; a.ttext = hit.Text; a.ordinal = hit.ordinal; a.at = hit.Rect.center; }
             queued.Add(a);
             return hit != null;

@@ -27,7 +27,8 @@ namespace UnityEngine
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static float GetAxis(string name) => InputState.axes.TryGetValue(name, out var v) ? v : 0f;
-        public static float GetAxisRaw(string name) { float v = GetAxis(name); return v > 0 ? 1 : v < 0 ? -1 : 0; }
+        // Only the mouse axes are read raw; as in Unity they are the frame's movement, not clamped to ±1.
+        public static float GetAxisRaw(string name) => GetAxis(name);
         public static Vector3 mousePosition => InputState.mouse;
         public static Vector2 mouseScrollDelta => new Vector2(0, InputState.scroll);
     }
