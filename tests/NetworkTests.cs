@@ -1,6 +1,7 @@
 // NET: the guest → host requests. A host world runs in this process and a guest start (a second process) clicks
 // its own pages, so each request crosses the stand-in network as the routed RPC it is. Each start has its own copy
-// of the world: the host's side is checked (objects, clock, weather, events, lists), and the reply the guest shows.
+// of the world but for the players' characters: the host's side is checked (objects, clock, weather, events,
+// lists), and the reply the guest shows.
 using System;
 using System.Collections;
 using System.Linq;
@@ -198,19 +199,13 @@ namespace WeltaVik.Tests
         [Fact]
         public void NET6_Harvest_picks_ripe_crops_with_the_guests_own_character()
         {
-            // The guest's character as the host sees it (the stand-in does not copy peers' objects).
-            GameObject gus = Put("Player", 0.5f, 0.5f);
-            gus.GetComponent<Player>().m_playerName = "Gus";
+            // The host finds the guest's own character (synced beside it) next to the crop.
             Pickable carrot = Put("Pickable_Carrot", 2f, -2f).GetComponent<Pickable>();
-            try
-            {
-                Page("Building", "Farming");
-                G("click HARVEST (CLICK TWICE)", "click HARVEST (CLICK TWICE)");
-                Shows("OK: HARVEST finished");
-                Assert.False(carrot);
-                Assert.NotNull(Near<ItemDrop>("Carrot", 2f, -2f));
-            }
-            finally { Object.Destroy(gus); host.Frames(1); }
+            Page("Building", "Farming");
+            G("click HARVEST (CLICK TWICE)", "click HARVEST (CLICK TWICE)");
+            Shows("OK: HARVEST finished");
+            Assert.False(carrot);
+            Assert.NotNull(Near<ItemDrop>("Carrot", 2f, -2f));
         }
 
         [Fact]

@@ -182,17 +182,18 @@ namespace WeltaVik.Tests
         {
             Mod.Close(host);
             Transform cam = Camera.main.transform;
-            Player gus = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), cam.position + cam.forward * 8f, Quaternion.identity).GetComponent<Player>();
-            gus.m_playerName = "Gus"; // Gus's character as the game shows it on the host
+            // Gus walks to 8 m, then 40 m, in front of the host's camera; the host shows his synced character.
+            Func<float, string> ahead = d => FormattableString.Invariant($"move {cam.position.x + cam.forward.x * d} {cam.position.y + cam.forward.y * d} {cam.position.z + cam.forward.z * d}");
             try
             {
-                host.Frames(2);
+                p.Gus.Do(ahead(8f));
+                p.Until(() => host.Gui().Contains("Label \"Gus\""));
                 Assert.Matches("DrawTexture[^\n]*\nLabel \"Gus\"", host.Gui());
-                gus.transform.position = cam.position + cam.forward * 40f;
-                host.Frames(2);
+                p.Gus.Do(ahead(40f));
+                p.Until(() => !host.Gui().Contains("Label \"Gus\""));
                 Assert.DoesNotContain("Label \"Gus\"", host.Gui());
             }
-            finally { UnityEngine.Object.Destroy(gus.gameObject); host.Frames(1); }
+            finally { p.Gus.Do("move 0 0 0"); }
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the host game's session layer (ZNet, ZNetPeer, ZRpc, ZRoutedRpc, SyncedList): a
 // loopback-only TCP session so routed RPCs, peers, the admin list and the player list really cross
-// between a host start and a guest start. Frames are [int length][byte kind][payload].
+// between a host start and a guest start. Frames are [int length][byte kind][payload]. Of the world's objects
+// only the players' characters cross: each start holds one for every other peer, as the game's own sync does.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -26,6 +27,8 @@ public class ZNet : MonoBehaviour
     // The guest's copy of the host's admin list (sent by SendAdminList).
     public List<string> m_adminListForRpc = new List<string>();
     public List<PlayerInfo> m_players = new List<PlayerInfo>();
+    // The other peers' characters in this world, by peer uid.
+    readonly Dictionary<long, Player> m_characters = new Dictionary<long, Player>();
     internal readonly ConcurrentQueue<KeyValuePair<ZTcpSocket, byte[]>> m_inbox = new ConcurrentQueue<KeyValuePair<ZTcpSocket, byte[]>>();
     readonly ConcurrentQueue<TcpClient> m_accepted = new ConcurrentQueue<TcpClient>();
     readonly List<ZTcpSocket> m_sockets = new List<ZTcpSocket>();
@@ -116,14 +119,52 @@ public class ZNet : MonoBehaviour
             return;
         }
         m_players.Clear();
-        if (local != null) m_players.Add(Info(local.GetPlayerName(), "", Character(local), m_publicReferencePosition, local.transform.position));
-        foreach (var p in m_peers) if (p.m_uid != 0) m_players.Add(Info(p.m_playerName, p.m_socket.GetHostName(), p.m_characterID, p.m_publicRefPos, p.m_refPos));
+        var chars = new List<(long uid, string name, Vector3 pos)>();
+        if (local != null)
+        {
+            m_players.Add(Info(local.GetPlayerName(), "", Character(local), m_publicReferencePosition, local.transform.position));
+            chars.Add((m_uid, local.GetPlayerName(), local.transform.position));
+        }
+        foreach (var p in m_peers)
+            if (p.m_uid != 0)
+            {
+                m_players.Add(Info(p.m_playerName, p.m_socket.GetHostName(), p.m_characterID, p.m_publicRefPos, p.m_refPos));
+                chars.Add((p.m_uid, p.m_playerName, p.m_refPos));
+            }
+        SyncCharacters(chars);
         foreach (var p in m_peers)
             p.m_socket.Send(Players, w =>
             {
                 w.Write(m_netTime); w.Write(m_players.Count);
                 foreach (var i in m_players) { w.Write(i.m_name ?? ""); w.Write(i.m_host ?? ""); w.Write(i.m_characterID.UserID); w.Write(i.m_characterID.ID); w.Write(i.m_publicPosition); WriteVec(w, i.m_position); }
+                // The characters at their real positions, whether or not they are public on the map.
+                w.Write(chars.Count);
+                foreach (var c in chars) { w.Write(c.uid); w.Write(c.name); WriteVec(w, c.pos); }
             });
+    }
+
+    // One character for every other peer listed: made when it first appears, moved, removed when it is gone.
+    void SyncCharacters(List<(long uid, string name, Vector3 pos)> chars)
+    {
+        GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("Player") : null;
+        foreach (var c in chars)
+        {
+            if (c.uid == m_uid || prefab == null) continue;
+            if (!m_characters.TryGetValue(c.uid, out Player p) || p == null)
+            {
+                p = Instantiate(prefab, c.pos, Quaternion.identity).GetComponent<Player>();
+                p.m_playerID = c.uid;
+                p.GetComponent<ZNetView>().GetZDO()?.SetOwner(c.uid);
+                m_characters[c.uid] = p;
+            }
+            p.m_playerName = c.name;
+            p.transform.position = c.pos;
+        }
+        foreach (long gone in m_characters.Keys.Where(k => !chars.Any(c => c.uid == k)).ToList())
+        {
+            if (m_characters[gone] != null) Destroy(m_characters[gone].gameObject);
+            m_characters.Remove(gone);
+        }
     }
 
     static PlayerInfo Info(string name, string host, ZDOID character, bool pub, Vector3 pos) => new PlayerInfo { m_name = name, m_host = host, m_characterID = character, m_publicPosition = pub, m_position = pub ? pos : Vector3.zero };
@@ -169,6 +210,9 @@ public class ZNet : MonoBehaviour
             case Players:
                 m_netTime = r.ReadDouble(); m_players.Clear();
                 for (int n = r.ReadInt32(); n > 0; n--) m_players.Add(new PlayerInfo { m_name = r.ReadString(), m_host = r.ReadString(), m_characterID = new ZDOID(r.ReadInt64(), r.ReadUInt32()), m_publicPosition = r.ReadBoolean(), m_position = ReadVec(r) });
+                var chars = new List<(long, string, Vector3)>();
+                for (int n = r.ReadInt32(); n > 0; n--) chars.Add((r.ReadInt64(), r.ReadString(), ReadVec(r)));
+                SyncCharacters(chars);
                 break;
             case Admins: m_adminListForRpc.Clear(); for (int n = r.ReadInt32(); n > 0; n--) m_adminListForRpc.Add(r.ReadString()); break;
             case AdminCmd:
@@ -186,6 +230,8 @@ public class ZNet : MonoBehaviour
         var peer = m_peers.Find(p => p.m_socket == s);
         if (peer == null) return;
         m_peers.Remove(peer);
+        // A guest that lost its host has no one else left in its world.
+        if (peer.m_server) SyncCharacters(new List<(long, string, Vector3)>());
         Debug.Log("ZNet: peer " + peer.m_playerName + " left (" + why + ")");
     }
 

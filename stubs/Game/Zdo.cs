@@ -1,7 +1,7 @@
 // Stand-in for the host game's networked-object layer (ZNetScene, ZNetView, ZDO, ZDOMan, ZDOVars,
 // ZDOID) and its small helpers (Utils, string hashes): objects carry a ZDO with an owner and typed
 // values; Destroy through ZNetScene removes the object and its ZDO. Objects are not synced between
-// peers.
+// peers, but for the players' characters (ZNet).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
