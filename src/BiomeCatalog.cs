@@ -20,6 +20,8 @@ namespace WeltaVik
             new[] { "Mountain", "silver", "obsidian", "wolf", "dragon", "crystal", "onion", "drake", "fenris", "fenring", "golem" },
             new[] { "Swamp", "iron", "bonemass", "draugr", "ooze", "guck", "entrails", "turnip", "chain", "witheredbone", "blob", "leech", "elderbark" },
             new[] { "BlackForest", "copper", "bronze", "greydwarf", "troll", "carrot", "finewood", "roundlog", "corewood", "surtling", "ancientseed", "blueberr", "thistle", "elder" },
+            new[] { "Ocean", "serpent", "chitin" },
+            new[] { "Meadows", "stone", "flint", "wood", "leather", "rags", "club", "torch", "hammer", "hoe", "raspberr", "honey", "rawmeat", "boar", "deer", "neck", "eikthyr", "antler", "dandelion", "feather" },
         };
 
         internal static string Resolve(string prefabName, object sharedData)

@@ -8,7 +8,7 @@ namespace WeltaVik
 {
     /// <summary>
     /// Every 0.5 s the host sends its modded peers the public map positions of the players it
-    /// knows, so a guest's list and teleports use fresh positions rather than the slower map
+    /// knows and its own, so a guest's list and teleports use fresh positions rather than the slower map
     /// data. An entry older than 3 s is stale and dropped.
     /// </summary>
     internal sealed class LivePositions
@@ -43,7 +43,12 @@ namespace WeltaVik
             if (Time.unscaledTime < nextSend || Plugin.Instance == null || !GameBridge.IsWorldOwner()) return;
             nextSend = Time.unscaledTime + .5f;
             StringBuilder payload = new StringBuilder("POS");
-            foreach (TeleportModule.Target t in Plugin.Instance.TeleportAccess.GetPublicPlayerPositions())
+            List<TeleportModule.Target> targets = Plugin.Instance.TeleportAccess.GetPublicPlayerPositions();
+            // The host's own player too: that list leaves out the local player, which here is the host.
+            Component me = GameBridge.Player() as Component;
+            string myName = Plugin.Instance.TeleportAccess.OwnName;
+            if (me != null && !string.IsNullOrEmpty(myName)) targets.Add(new TeleportModule.Target { name = myName, position = me.transform.position });
+            foreach (TeleportModule.Target t in targets)
             {
                 positions[t.name] = new Seen { Position = t.position, At = Time.unscaledTime };
                 payload.Append('|').Append(PeerPresence.Encode(t.name)).Append(',').Append(t.position.x.ToString("R", Inv))

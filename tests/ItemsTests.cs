@@ -140,7 +140,10 @@ namespace WeltaVik.Tests
             Assert.DoesNotContain("Boar", gui);
             run.Click("Greyling");
             Assert.Contains("Resin · count 1..2 · chance 1", run.Gui());
-            run.Click("Recipes");
+            // The meadow items under their own biome: all categories, then Meadows.
+            run.Click("Recipes"); run.Click("All"); run.Click("Meadows");
+            Assert.Contains("Stone axe  [Weapons]", run.Gui());
+            run.Click("All", 2);
         }
 
         [Fact]

@@ -65,7 +65,9 @@ namespace WeltaVik.Tests
             Assert.Equal("DeepNorth", Call("BiomeCatalog", "Resolve", "Frostwood", null));
             Assert.Equal("Swamp", Call("BiomeCatalog", "Resolve", "IronScrap", null));
             Assert.Equal("Plains", Call("BiomeCatalog", "Resolve", "BlackMetalScrap", null));
-            Assert.Equal("Other", Call("BiomeCatalog", "Resolve", "Wood", null));
+            Assert.Equal("Meadows", Call("BiomeCatalog", "Resolve", "Wood", null));
+            Assert.Equal("Ocean", Call("BiomeCatalog", "Resolve", "SerpentScale", null));
+            Assert.Equal("Other", Call("BiomeCatalog", "Resolve", "Coins", null));
         }
     }
 }

@@ -73,10 +73,13 @@ namespace WeltaVik.Tests
         public void TP1_Refresh_list_shows_positions_with_their_source_myself_and_the_host_crown()
         {
             p.Gus.Do("move 20 0 -30");
+            host.MovePlayer(new Vector3(12f, 0f, -7f));
             p.Expect("Button \"Gus (20, -30) [LIVE]\"", HostList);
-            Assert.Contains("Button \"Hosty [YOU] (", host.Gui());
-            string g = p.Expect("Button \"Gus [YOU] (20, -30) [LIVE]\"", GuestList);
-            Assert.Matches("Label \"♛\"[^\n]*\nButton \"Hosty \\(-?\\d+, -?\\d+\\) \\[≈\\]\"", g);
+            Assert.Contains("Button \"Hosty [YOU] (12, -7)", host.Gui());
+            p.Expect("Button \"Gus [YOU] (20, -30) [LIVE]\"", GuestList);
+            // The host's own live position reaches the guest too.
+            string g = p.Expect("Button \"Hosty (12, -7) [LIVE]\"", GuestList);
+            Assert.Matches("Label \"♛\"[^\n]*\nButton \"Hosty \\(12, -7\\) \\[LIVE\\]\"", g);
         }
 
         [Fact]
