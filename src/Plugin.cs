@@ -397,7 +397,9 @@ namespace WeltaVik {
             backups = new BackupDiagnostics(); peerBadges = new PeerWorldBadge();
             VisualMarkers = new MarkerVisualSettings(Config);
 
-            // Only the three switches with a game-side state are written to the player; the others are read where they act.
+            // Only the three switches with a game-side state are written to the player; the others that act are read where
+            // they act. Sixteen (Stamina, InfiniteEitr, InfiniteItems, FreeCraft, ESP, OneHitKill, OneHitStructures, the damage/XP/buff
+            // switches, AdminMode) are read nowhere: they are bound so that DisableAllGameplayFeatures turns them off.
             God.SettingChanged += (s, e) => GameBridge.GodMode(God.Value);
             Fly.SettingChanged += (s, e) => { GameBridge.Flight(Fly.Value); ApplyFlightSpeed(); };
             FreeBuild.SettingChanged += (s, e) => GameBridge.NoPlacementCost(FreeBuild.Value);

@@ -113,12 +113,6 @@ namespace WeltaVik
             GUI.enabled = chosen != null;
             GUILayout.BeginHorizontal();
             if (GUILayout.Button(plugin.T("Телепорт", "Teleport"), GUILayout.Height(30f))) TeleportSelected(plugin);
-            if (GUILayout.Button(plugin.T("Переименовать в введённое", "Rename to typed name"), GUILayout.Height(30f)))
-            {
-                string name = (inputName ?? "").Trim();
-                if (name.Length == 0 || Find(name) != null) plugin.Warn(plugin.T("Введи новое свободное имя.", "Type a new, unused name."));
-                else { string old = chosen.Name; chosen.Name = name; if (Write(plugin)) { selected = name; inputName = ""; plugin.ShowInfo(plugin.T("Закладка переименована.", "Bookmark renamed.")); } else chosen.Name = old; }
-            }
             if (GUILayout.Button(plugin.T("Удалить", "Delete"), GUILayout.Height(30f)))
             {
                 // A second press on the same bookmark within 10 s deletes it.

@@ -4,6 +4,7 @@
 using System;
 using System.Linq;
 using System.Text;
+using StandIn.Host;
 using Xunit;
 
 namespace WeltaVik.Tests
@@ -12,10 +13,10 @@ namespace WeltaVik.Tests
     {
         public NetworkRulesTests(Lan l) : base(l) { }
 
-        /// <summary>A raw request from the guest, once the per-verb interval has passed (frames: host time).</summary>
+        /// <summary>A raw request from the guest, once the per-verb interval has passed (frames, in wall time).</summary>
         void Ask(string payload, int frames = 50, long sender = 0)
         {
-            host.Frames(frames);
+            host.Wait(frames * HostRunner.Dt);
             Mod.Call(lan.Part("hostWorldActions"), "OnRequest", sender == 0 ? lan.Uid : sender, payload);
         }
 
@@ -90,6 +91,7 @@ namespace WeltaVik.Tests
             Ask("SPAWN|Deer|1|1|0|3|0|3", 5);
             Replies("DENIED: spawn safety quota (12 requests / 10s)");
             Assert.Equal(deer, Count("Deer"));
+            host.Wait(10.1f); // the ten-second window runs out before the next test asks
         }
 
         [Fact]

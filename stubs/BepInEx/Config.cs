@@ -119,12 +119,6 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
-        {
-            entries.TryGetValue(new ConfigDefinition(section, key), out var e);
-            entry = e as ConfigEntry<T>;
-            return entry != null;
-        }
 
         bool loading;
         internal void OnSettingChanged() { if (SaveOnConfigSet && !loading) Save(); }
@@ -225,7 +219,6 @@ namespace BepInEx.Configuration
 
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifierKeyTest();
         public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifierKeyTest();
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifierKeyTest();
 
         bool ModifierKeyTest()
         {

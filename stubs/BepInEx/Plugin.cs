@@ -1,4 +1,4 @@
-// Stand-in for the BepInEx loader's plug-in surface (BepInPlugin, BaseUnityPlugin, PluginInfo, Paths):
+// Stand-in for the BepInEx loader's plug-in surface (BepInPlugin, BaseUnityPlugin, Paths):
 // only what the mod and stubs/Host use. Not the loader itself.
 using System;
 using System.IO;
@@ -17,24 +17,15 @@ namespace BepInEx
         public Version Version { get; }
     }
 
-    public sealed class PluginInfo
-    {
-        public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
-    }
-
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
         protected BaseUnityPlugin()
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             if (meta == null) throw new InvalidOperationException("BepInPlugin attribute missing on " + GetType().FullName);
-            Info = new PluginInfo { Metadata = meta, Instance = this, Location = GetType().Assembly.Location };
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true, meta);
         }
-        public PluginInfo Info { get; }
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
     }
@@ -44,20 +35,17 @@ namespace BepInEx
     {
         public static string BepInExRootPath { get; private set; } = Path.Combine(Path.GetTempPath(), "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
-        public static string GameRootPath => Path.GetDirectoryName(BepInExRootPath);
         public static void SetRoot(string bepInExRoot)
         {
             BepInExRootPath = Path.GetFullPath(bepInExRoot);
             Directory.CreateDirectory(ConfigPath);
-            Directory.CreateDirectory(PluginPath);
         }
     }
 }
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { None = 0, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
 
     public static class Logger
     {
@@ -76,11 +64,8 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public string SourceName { get; }
         public void Log(LogLevel level, object data) => Logger.Raise(level, SourceName, Convert.ToString(data));
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

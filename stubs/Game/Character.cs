@@ -28,12 +28,11 @@ public class HitData
 
 public class Character : MonoBehaviour
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned }
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Boss, Dverger }
     static readonly List<Character> s_characters = new List<Character>();
 
     public string m_name = "";
     public Faction m_faction = Faction.ForestMonsters;
-    public bool m_boss;
     public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
     public float m_health = 10f;
     public float m_speed = 4f, m_walkSpeed = 1.6f, m_runSpeed = 7f, m_swimSpeed = 2f, m_flySlowSpeed = 5f, m_flyFastSpeed = 12f;
@@ -60,7 +59,6 @@ public class Character : MonoBehaviour
     public static List<Character> GetAllCharacters() => s_characters;
     public virtual bool IsPlayer() => false;
     public virtual string GetHoverName() => Localization.instance.Localize(m_name);
-    public Faction GetFaction() => m_faction;
     public SEMan GetSEMan() => m_seman;
     public int GetLevel() => m_level;
     // Stars raise the max health; the share of health left stays the same.
@@ -74,7 +72,6 @@ public class Character : MonoBehaviour
     public float GetHealth() => m_currentHealth;
     public void SetHealth(float health) => m_currentHealth = Mathf.Clamp(health, 0f, GetMaxHealth());
     public float GetHealthPercentage() => GetMaxHealth() > 0f ? m_currentHealth / GetMaxHealth() : 0f;
-    public void Heal(float hp) { if (!m_dead) SetHealth(m_currentHealth + hp); }
     public bool IsDead() => m_dead;
     public bool IsTamed() => m_tamed;
     public void SetTamed(bool tamed) => m_tamed = tamed;

@@ -10,7 +10,7 @@ public class ItemDrop : MonoBehaviour
     [Serializable]
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool }
+        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Legs, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool }
 
         [Serializable]
         public class SharedData
@@ -18,10 +18,9 @@ public class ItemDrop : MonoBehaviour
             public string m_name = "";
             public ItemType m_itemType = ItemType.Material;
             public int m_maxStackSize = 1, m_maxQuality = 1;
-            public float m_weight = 1f;
             public bool m_useDurability, m_canBeReparied = true;
             public float m_maxDurability = 100f, m_durabilityPerLevel = 50f;
-            public float m_food, m_foodStamina, m_foodBurnTime;
+            public float m_food;
         }
 
         public int m_stack = 1;

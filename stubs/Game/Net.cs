@@ -57,7 +57,6 @@ public class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => m_isDedicated;
     public long GetUID() => m_uid;
     public double GetTimeSeconds() => m_netTime;
     public void SetNetTime(double time) => m_netTime = time;
@@ -312,7 +311,6 @@ public class ZTcpSocket
     }
     public string GetPeerID() => m_peerId;
     public string GetHostName() => m_host;
-    public bool IsConnected() => m_tcp.Connected;
     public void Close() { try { m_tcp.Close(); } catch { } }
     internal void Send(byte kind, Action<BinaryWriter> body)
     {

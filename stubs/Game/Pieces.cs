@@ -6,7 +6,7 @@ using UnityEngine;
 
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture }
+    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, Furniture }
 
     [Serializable]
     public class Requirement { public ItemDrop m_resItem; public int m_amount = 1, m_amountPerLevel = 1; public bool m_recover = true; }
@@ -15,7 +15,6 @@ public class Piece : MonoBehaviour
     public PieceCategory m_category;
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
-    public int m_comfort;
     long m_creator;
 
     public long GetCreator() => m_creator;
@@ -108,7 +107,6 @@ public class CraftingStation : MonoBehaviour
 {
     public string m_name = "";
     public bool m_canRepair = true;
-    public float m_rangeBuild = 10f;
 
     // Using the station makes it the player's current one (crafting and repair happen there).
     public bool Interact(Humanoid user, bool hold, bool alt)

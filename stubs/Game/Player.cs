@@ -14,7 +14,6 @@ public class Humanoid : Character
 
     protected override void Awake() { base.Awake(); m_inventory = new Inventory("Inventory", m_inventoryWidth, m_inventoryHeight); }
     public Inventory GetInventory() => m_inventory;
-    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped;
 
     // One item per slot; the slot comes from the item type.
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
@@ -41,18 +40,6 @@ public class Humanoid : Character
         item.m_equipped = true;
     }
 
-    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
-    {
-        if (item == null) return;
-        if (m_rightItem == item) m_rightItem = null;
-        if (m_leftItem == item) m_leftItem = null;
-        if (m_helmetItem == item) m_helmetItem = null;
-        if (m_chestItem == item) m_chestItem = null;
-        if (m_legItem == item) m_legItem = null;
-        if (m_shoulderItem == item) m_shoulderItem = null;
-        if (m_utilityItem == item) m_utilityItem = null;
-        item.m_equipped = false;
-    }
 }
 
 public class Player : Humanoid
@@ -76,7 +63,6 @@ public class Player : Humanoid
     protected override void OnDestroy() { base.OnDestroy(); m_players.Remove(this); if (m_localPlayer == this) m_localPlayer = null; }
 
     public void SetLocalPlayer() => m_localPlayer = this;
-    public static List<Player> GetAllPlayers() => m_players;
     public override bool IsPlayer() => true;
     public override string GetHoverName() => m_playerName;
     public string GetPlayerName() => m_playerName;
@@ -105,7 +91,6 @@ public class Player : Humanoid
         m_teleportTargetRot = rot;
         return true;
     }
-    public bool IsTeleporting() => m_teleporting;
 
     // Not inlined, so a Harmony patch on it holds inside Update too.
     [MethodImpl(MethodImplOptions.NoInlining)]

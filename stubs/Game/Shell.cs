@@ -101,7 +101,7 @@ public class RandEventSystem : MonoBehaviour
 
 public class Minimap : MonoBehaviour
 {
-    public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea }
+    public enum PinType { Icon0, Bed, None, Boss, Player, RandomEvent }
     public class PinData { public string m_name = ""; public PinType m_type; public Vector3 m_pos; public bool m_save; public bool m_checked; public long m_ownerID; }
     public static Minimap m_instance;
     public static Minimap instance => m_instance;
@@ -149,7 +149,6 @@ public class Minimap : MonoBehaviour
         m_explored[y * m_textureSize + x] = true;
         m_fogTexture.SetPixel(x, y, new Color(0f, 0f, 0f, 0f));
     }
-    public bool IsExplored(Vector3 p) { Cell(p, out int x, out int y); return x >= 0 && y >= 0 && x < m_textureSize && y < m_textureSize && m_explored[y * m_textureSize + x]; }
     public void ExploreAll()
     {
         for (int y = 0; y < m_textureSize; y++) for (int x = 0; x < m_textureSize; x++) Mark(x, y);
@@ -367,7 +366,6 @@ public class Localization
 
     Localization() => SetupLanguage(m_language);
     public string GetSelectedLanguage() => m_language;
-    public List<string> GetLanguages() => new List<string>(s_tables.Keys);
     public void SetLanguage(string language) { if (SetupLanguage(language)) m_language = language; }
     // Loads that language's table into m_translations; the selected language stays as it is.
     public bool SetupLanguage(string language)

@@ -33,7 +33,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public long UserID { get; }
     public uint ID { get; }
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-    public bool IsNone() => UserID == 0 && ID == 0;
     public bool Equals(ZDOID o) => o.UserID == UserID && o.ID == ID;
     public override bool Equals(object o) => o is ZDOID z && Equals(z);
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID;
@@ -58,9 +57,7 @@ public class ZDO
 
     public ZDO(ZDOID id, Vector3 position, int prefab) { m_uid = id; m_position = position; m_prefab = prefab; }
     public int GetPrefab() => m_prefab;
-    public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 p) => m_position = p;
-    public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion r) => m_rotation = r;
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
@@ -136,11 +133,6 @@ public class ZNetScene : MonoBehaviour
     public void StandInAddPrefab(GameObject prefab) { m_prefabs.Add(prefab); m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab; }
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var p) ? p : null;
-    public GameObject FindInstance(ZDOID id)
-    {
-        foreach (var kv in m_instances) if (kv.Key.m_uid.Equals(id)) return kv.Value.gameObject;
-        return null;
-    }
 
     // The owner removes the ZDO with the object; anyone else only drops the local object.
     public void Destroy(GameObject go)

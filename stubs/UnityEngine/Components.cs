@@ -6,7 +6,7 @@ namespace UnityEngine
 {
     public class RuntimeAnimatorController : Object { }
     public class Avatar : Object { }
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum AnimatorCullingMode { AlwaysAnimate }
     public sealed class Animator : Behaviour
     {
         public float speed = 1;
@@ -36,9 +36,6 @@ namespace UnityEngine
     {
         public AudioClip clip;
         public float volume = 1;
-        // Every clip started here, oldest first; Engine.PlayedSounds has the names of all.
-        public readonly List<AudioClip> played = new List<AudioClip>();
-        public void PlayOneShot(AudioClip c) { if (c == null) return; played.Add(c); StandIn.Engine.PlayedSounds.Add(c.name); }
         public static void PlayClipAtPoint(AudioClip c, Vector3 position, float volume) { if (c != null) StandIn.Engine.PlayedSounds.Add(c.name); }
     }
 }

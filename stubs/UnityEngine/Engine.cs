@@ -53,10 +53,7 @@ namespace UnityEngine.StandIn
         public static void Press(KeyCode key) { InputState.Down(key); InputState.releaseAfter.Add(key); }
         public static void Scroll(float delta) => InputState.pendingScroll += delta;
         public static void SetAxis(string name, float value) => InputState.axes[name] = value;
-        public static void SetScreen(int width, int height) { Screen.width = width; Screen.height = height; }
-        public static void SetActiveScene(string name) => SceneManagement.SceneManager.active = new SceneManagement.Scene(name);
         // Focus change as the player window would report it.
-        public static void SetFocus(bool focused) { Application.isFocused = focused; foreach (var mb in Behaviours()) Send(mb, "OnApplicationFocus", focused); }
         public static string DumpGui() => Gui.Dump();
         public static bool Click(string text, int nth = 1) => Gui.Queue(new GuiAction { kind = GuiActionKind.Click, key = text, nth = nth });
         public static bool SetSlider(string label, float value) => Gui.Queue(new GuiAction { kind = GuiActionKind.Slider, key = label, value = value });
@@ -213,7 +210,7 @@ namespace UnityEngine
         public static int height { get; internal set; } = 1080;
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
     public static class Cursor
     {
         public static bool visible { get; set; } = true;
@@ -224,7 +221,6 @@ namespace UnityEngine
     {
         public static string persistentDataPath => StandIn.Engine.PersistentDataPath;
         public static string unityVersion => "2022.3.17f1";
-        public static bool isFocused { get; internal set; } = true;
         public static void OpenURL(string url) { StandIn.Engine.OpenedUrls.Add(url); StandIn.Engine.Message("Application.OpenURL: " + url); }
     }
 
@@ -233,21 +229,11 @@ namespace UnityEngine
         public static void Log(object message) => StandIn.Engine.Message(message?.ToString());
         public static void LogWarning(object message) => StandIn.Engine.Message("[Warning] " + message);
         public static void LogError(object message) => StandIn.Engine.Message("[Error] " + message);
-        public static void LogException(Exception e) => StandIn.Engine.Message("[Exception] " + e);
     }
 }
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
-    {
-        readonly string n;
-        internal Scene(string name) { n = name; }
-        public string name => n ?? "";
-    }
-    public static class SceneManager
-    {
-        internal static Scene active = new Scene("main");
-        public static Scene GetActiveScene() => active;
-    }
+    // The namespace the mod's files name; none of its members is called.
+    public static class SceneManager { }
 }

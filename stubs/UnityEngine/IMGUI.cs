@@ -11,14 +11,12 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, DragUpdated = 9, DragPerform = 10, Ignore = 11, Used = 12, ValidateCommand = 13, ExecuteCommand = 14, DragExited = 15, ContextClick = 16, MouseEnterWindow = 20, MouseLeaveWindow = 21 }
-    [Flags] public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, Numeric = 16, CapsLock = 32, FunctionKey = 64 }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
-    public enum TextClipping { Overflow, Clip }
-    public enum ImagePosition { ImageLeft, ImageAbove, ImageOnly, TextOnly }
-    public enum FocusType { Passive = 2, Keyboard = 1 }
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Ignore = 11, Used = 12 }
+    [Flags] public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, Numeric = 16, CapsLock = 32 }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft, MiddleCenter, MiddleRight, LowerRight }
+    public enum FontStyle { Normal, Bold, BoldAndItalic }
+    public enum ScaleMode { StretchToFill, ScaleToFit }
+    public enum TextClipping { Clip }
 
     public class Event
     {
@@ -34,8 +32,6 @@ namespace UnityEngine
         public bool shift => (modifiers & EventModifiers.Shift) != 0;
         public bool control => (modifiers & EventModifiers.Control) != 0;
         public bool alt => (modifiers & EventModifiers.Alt) != 0;
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag || type == EventType.ContextClick;
         public void Use() { type = EventType.Used; }
         public static Event current { get; set; }
     }
@@ -135,7 +131,6 @@ namespace UnityEngine
         public static int hotControl { get; set; }
         public static int keyboardControl { get; set; }
         public static string systemCopyBuffer { get; set; } = "";
-        public static Vector2 ScreenToGUIPoint(Vector2 p) => Gui.ToLocal(p);
         // Rotation is not drawn, so placement is kept as it was.
         public static void RotateAroundPivot(float angle, Vector2 pivot) { }
     }

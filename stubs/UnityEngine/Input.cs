@@ -23,7 +23,6 @@ namespace UnityEngine
     {
         public static bool GetKey(KeyCode key) => InputState.held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => InputState.down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => InputState.up.Contains(key);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static float GetAxis(string name) => InputState.axes.TryGetValue(name, out var v) ? v : 0f;
@@ -36,7 +35,7 @@ namespace UnityEngine
     // Held keys and the edges of the current frame; Engine queues changes that take effect at the next Step.
     internal static class InputState
     {
-        internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>(), releaseAfter = new HashSet<KeyCode>();
+        internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), releaseAfter = new HashSet<KeyCode>();
         static readonly List<(KeyCode key, bool down)> pending = new List<(KeyCode, bool)>();
         internal static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
         // GUI events of the coming frame, in the order they were queued.
@@ -61,13 +60,13 @@ namespace UnityEngine
         }
         internal static void BeginFrame()
         {
-            down.Clear(); up.Clear();
-            foreach (var (k, d) in pending) { if (d) { if (held.Add(k)) down.Add(k); } else if (held.Remove(k)) up.Add(k); }
+            down.Clear();
+            foreach (var (k, d) in pending) { if (d) { if (held.Add(k)) down.Add(k); } else held.Remove(k); }
             pending.Clear();
             scroll = pendingScroll; pendingScroll = 0;
             if (scroll != 0) events.Add(new Event { type = EventType.ScrollWheel, delta = new Vector2(0, -scroll * 3f), guiPos = new Vector2(mouse.x, Screen.height - mouse.y) });
         }
         internal static void EndFrame() { foreach (var k in releaseAfter) Up(k); releaseAfter.Clear(); }
-        internal static void Reset() { held.Clear(); down.Clear(); up.Clear(); pending.Clear(); releaseAfter.Clear(); axes.Clear(); events.Clear(); scroll = pendingScroll = 0; mouse = Vector3.zero; }
+        internal static void Reset() { held.Clear(); down.Clear(); pending.Clear(); releaseAfter.Clear(); axes.Clear(); events.Clear(); scroll = pendingScroll = 0; mouse = Vector3.zero; }
     }
 }

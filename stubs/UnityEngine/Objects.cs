@@ -9,7 +9,7 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    [Flags] public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
     public enum Space { World = 0, Self = 1 }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
@@ -175,8 +175,6 @@ namespace UnityEngine
     {
         [NonSerialized] internal bool awoken, started;
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartRoutine(this, routine);
-        public void StopCoroutine(Coroutine routine) => Engine.StopRoutines(this, r => r.handle == routine);
-        public void StopAllCoroutines() => Engine.StopRoutines(this, r => true);
     }
 
     public class YieldInstruction { }

@@ -7,7 +7,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
     public enum IndexFormat { UInt16, UInt32 }
 }
 
@@ -121,16 +121,15 @@ namespace UnityEngine
         public bool HasProperty(string n) => sh != null && sh.props.Contains(n);
         public void SetColor(string n, Color c) => values[n] = c;
         public Color GetColor(string n) => values.TryGetValue(n, out var v) && v is Color c ? c : HasProperty(n) ? Color.white : default;
-        public void SetFloat(string n, float f) => values[n] = f;
         public void SetInt(string n, int i) => values[n] = (float)i;
         public float GetFloat(string n) => values.TryGetValue(n, out var v) && v is float f ? f : 0f;
         internal Material Copy(string suffix) => new Material(this) { name = name + suffix };
         internal override Object CloneAsset() => new Material(this);
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { Alpha8 = 1, RGBA32 = 4, ARGB32 = 5 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror }
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, Default = 7 }
 
     public class Texture : Object
@@ -150,7 +149,6 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { w = width; h = height; px = new Color32[w * h]; name = ""; }
         public static Texture2D whiteTexture { get { if (white == null) { white = new Texture2D(4, 4) { name = "UnityWhite" }; for (int i = 0; i < 16; i++) white.px[i] = Color.white; } return white; } }
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < w && y < h) px[y * w + x] = c; }
-        public Color GetPixel(int x, int y) => w * h == 0 ? default : (Color)px[Mathf.Clamp(y, 0, h - 1) * w + Mathf.Clamp(x, 0, w - 1)];
         public Color32[] GetPixels32() => (Color32[])px.Clone();
         public void SetPixels32(Color32[] colors) { if (colors.Length != px.Length) throw new ArgumentException("Array size must be at least width*height"); px = (Color32[])colors.Clone(); }
         public void Apply() { }
@@ -195,14 +193,12 @@ namespace UnityEngine
             return transform.position + transform.rotation * l;
         }
         public Vector3 WorldToScreenPoint(Vector3 p) { var v = WorldToViewportPoint(p); return new Vector3(v.x * W, v.y * H, v.z); }
-        public Vector3 ScreenToWorldPoint(Vector3 s) => ViewportToWorldPoint(new Vector3(s.x / W, s.y / H, s.z));
         // From the near plane, as Unity's rays start.
         public Ray ViewportPointToRay(Vector3 v)
         {
             var o = ViewportToWorldPoint(new Vector3(v.x, v.y, nearClipPlane));
             return new Ray(o, orthographic ? transform.forward : o - transform.position);
         }
-        public Ray ScreenPointToRay(Vector3 s) => ViewportPointToRay(new Vector3(s.x / W, s.y / H, 0));
     }
 
     public class Renderer : Component
@@ -265,6 +261,5 @@ namespace UnityEngine
     {
         LOD[] lods = new LOD[0];
         public LOD[] GetLODs() => (LOD[])lods.Clone();
-        internal void SetLODs(LOD[] l) => lods = (LOD[])l.Clone();
     }
 }
