@@ -885,6 +885,12 @@ namespace WeltaVik
                 autoStatus = remoteWaveRequested ? plugin.T("Сервер принял запрос на обработку; жди подтверждения запуска.", "Request sent to server; awaiting start acknowledgement.") : "";
                 return;
             }
+            // A wave bigger than the alive cap could never spawn, so the series would wait forever.
+            if (Mathf.Min(20, autoWaveBaseSize + (autoWaveCount - 1) * autoWaveIncrement) * ((bothSides ? 1 : 0) + (secondSide ? 1 : 0)) > autoAliveCap)
+            {
+                plugin.Warn(plugin.T("Волна больше лимита живых существ арены: подними лимит или уменьши волны.", "A wave is larger than the arena alive cap: raise the cap or make the waves smaller."));
+                return;
+            }
             EnsureRewardSettings(plugin);
             Vector3 posA = sideASet ? sideASpawn : arenaCenter + new Vector3(-radius*.65f, 0f, 0f);
             Vector3 posB = sideBSet ? sideBSpawn : arenaCenter + new Vector3(radius*.65f, 0f, 0f);

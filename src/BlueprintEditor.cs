@@ -1411,10 +1411,6 @@ namespace WeltaVik
                 queue.Add(new Part { Prefab = p.Prefab, Offset = previewAnchor + previewBasis * p.Offset, Rotation = previewBasis * p.Rotation });
             }
             if (queue.Count == 0) { plugin.Report(plugin.T("Нет доступных игровых префабов для размещения.", "No supported game prefabs for placement.")); return; }
-            // Starting a paste discards the previous undo/redo slot; history is then re-seeded for
-            // this paste. pasteWorld is set after the clear because the clear resets it.
-            ClearPasteHistory();
-            pasteWorld = GameBridge.Get(GameBridge.Type("ZNet"), "m_instance");
             cursor = 0; placed = 0; anchor = previewAnchor; basis = previewBasis; waitingFoundation = false;
             // The foundation rectangle is laid out in the final heading (fwd, with left = up ×
             // fwd), around floor pieces in mode 0 or all pieces otherwise, measured from the
@@ -1445,6 +1441,11 @@ namespace WeltaVik
                 // reports busy; otherwise running starts at once.
                 waitingFoundation = plugin.TerrainController.IsBusy;
             }
+            // Starting a paste discards the previous undo/redo slot, only once no foundation check
+            // can cancel it; history is then re-seeded for this paste. pasteWorld is set after the
+            // clear because the clear resets it.
+            ClearPasteHistory();
+            pasteWorld = GameBridge.Get(GameBridge.Type("ZNet"), "m_instance");
             running = !waitingFoundation;
             foundationWorkUnits = waitingFoundation ? plugin.TerrainController.ProgressTotal : 0;
             info = waitingFoundation ? plugin.T("Выравнивание фундамента...", "Preparing foundation...") : plugin.T("Строительство началось.", "Placing blueprint.");

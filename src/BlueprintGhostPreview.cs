@@ -159,9 +159,12 @@ internal sealed class BlueprintGhostPreview
                     // Only meshes that have a MeshRenderer next to them are copied.
                     if (localFilter == null || localFilter.sharedMesh == null || localFilter.GetComponent<MeshRenderer>() == null) continue;
                     Mesh mesh = localFilter.sharedMesh;
+                    // Each submesh instance below copies all of the mesh's vertices, so they count
+                    // once per submesh.
+                    int meshVertices = mesh.vertexCount * Mathf.Max(1, mesh.subMeshCount);
                     // A mesh that would break either ceiling is skipped, but smaller meshes after
                     // it can still fit.
-                    if (mesh.vertexCount < 3 || vertices + mesh.vertexCount > RealMeshBudget || combinedVertices + mesh.vertexCount > MaxCombinedVertices) continue;
+                    if (mesh.vertexCount < 3 || vertices + meshVertices > RealMeshBudget || combinedVertices + meshVertices > MaxCombinedVertices) continue;
                     // The original prefab child carries nested scale/rotation. Preserve that in prefab-local space.
                     Matrix4x4 local = part.Prefab.transform.worldToLocalMatrix * localFilter.transform.localToWorldMatrix;
                     // Unit scale here; any child scale survives through the local matrix.
@@ -169,9 +172,8 @@ internal sealed class BlueprintGhostPreview
                     // One instance per submesh, because CombineMeshes below merges them into the
                     // single submesh the one material draws.
                     for (int s = 0; s < mesh.subMeshCount; s++) groups[localGroup].Add(new CombineInstance { mesh = mesh, subMeshIndex = s, transform = world });
-                    // Counted once per mesh, not once per submesh.
-                    vertices += mesh.vertexCount;
-                    combinedVertices += mesh.vertexCount;
+                    vertices += meshVertices;
+                    combinedVertices += meshVertices;
                     copied = true;
                 }
             }
@@ -212,7 +214,9 @@ internal sealed class BlueprintGhostPreview
     {
         // Called before Ensure it does nothing and records no revision.
         if (root == null) return;
-        int revision = palette == null ? -1 : palette.Revision;
+        // No palette has its own revision, so the first Tint(null) from Ensure is not taken for the
+        // initial -1 and does set the default colours.
+        int revision = palette == null ? int.MinValue : palette.Revision;
         if (revision == paletteRevision) return;
         paletteRevision = revision;
         for (int i = 0; i < Groups; i++)

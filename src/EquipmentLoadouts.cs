@@ -16,7 +16,7 @@ namespace WeltaVik
     {
         private sealed class Preset { internal string Name; internal readonly List<string> Items = new List<string>(); }
         private readonly List<Preset> presets = new List<Preset>();
-        private bool loaded; private string inputName = "", selected = "", pendingDelete = "";
+        private bool loaded, saveQueued; private string inputName = "", selected = "", pendingDelete = "";
         private float pendingUntil;
 
         private static string FilePath { get { return Path.Combine(BepInEx.Paths.ConfigPath, "HackheimMenu", "equipment_loadouts.tsv"); } }
@@ -152,12 +152,14 @@ namespace WeltaVik
 
         internal void Draw(Plugin plugin)
         {
+            // A save waits for the layout pass, so the new preset's button is counted in it.
+            if (saveQueued && Event.current.type == EventType.Layout) { saveQueued = false; SaveCurrent(plugin); }
             Load(); GUILayout.Label(plugin.T("КОМПЛЕКТЫ ЭКИПИРОВКИ", "EQUIPMENT LOADOUTS"), GUI.skin.box);
             GUILayout.Label(plugin.T("Сохраняет список надетого снаряжения, не предметы. Применяет только реально имеющиеся вещи и использует штатные проверки Valheim.", "Saves equipped-item references, not items. Equips only owned items through vanilla checks."));
             GUILayout.BeginHorizontal();
             // The 48-character cap matches the name limit checked on save.
             inputName = GUILayout.TextField(inputName ?? "", 48);
-            if (GUILayout.Button(plugin.T("Сохранить текущий", "Save equipped"), GUILayout.Width(180))) SaveCurrent(plugin);
+            if (GUILayout.Button(plugin.T("Сохранить текущий", "Save equipped"), GUILayout.Width(180))) saveQueued = true;
             GUILayout.EndHorizontal();
             foreach (var p in presets) if (GUILayout.Button((selected == p.Name ? "◆ " : "  ") + p.Name + " (" + p.Items.Count + ")", GUILayout.Height(30))) selected = p.Name;
             // Equip and Delete are disabled with no selection. This is reset at the end, so later

@@ -271,7 +271,7 @@ namespace WeltaVik
             if (markerOutline != null) markerOutline.color = Color.Lerp(CurrentMarkerColor, Color.black, 0.83f);
             Vector3 currentAnchor, currentHeading;
             if (anchored) { currentAnchor = fixedAnchor; currentHeading = fixedHeading; }
-            else if (!TerrainGround.Aim(out currentAnchor, out currentHeading)) { cached.Clear(); cachedValid.Clear(); HideMarkers(); return; }
+            else if (!TerrainGround.Aim(out currentAnchor, out currentHeading)) { cached.Clear(); cachedValid.Clear(); HideMarkers(); HideGrowthPreview(); return; }
             // Each test compares with the previous tick, not with the last grid that was built.
             // The thresholds are 0.3 m of anchor movement and a heading turn of about 5.7 degrees
             // (cos = 0.995). A change of rows, columns, spacing of more than 0.01, or lock state

@@ -86,9 +86,9 @@ namespace WeltaVik {
         private void Update(){ if(removing||container==null||Time.unscaledTime<nextCheck)return; nextCheck=Time.unscaledTime+.07f; bool known; bool open=IsOpen(container,out known); if(!known)return; if(open){seenOpen=true;return;} if(!seenOpen||!Empty(container))return; removing=true; StartCoroutine(RemoveAfterClose()); }
         /// <summary>
         /// After 0.18 s it re-checks closed, known and empty, and aborts if any fails. It then
-        /// shrinks over 0.24 s down to 5% scale, and restores full scale if destruction fails.
+        /// shrinks over 0.24 s down to 5% scale, and restores full scale if destruction fails, so Update tries again.
         /// </summary>
-        private IEnumerator RemoveAfterClose(){ yield return new WaitForSecondsRealtime(.18f); if(container==null){removing=false;yield break;} bool known; if(IsOpen(container,out known)||!known||!Empty(container)){removing=false;yield break;} PlayPoof(transform.position); float t=0; var start=transform.localScale; while(t<.24f&&this!=null){t+=Time.unscaledDeltaTime; transform.localScale=start*Mathf.Max(.05f,1f-(t/.24f)); yield return null;} if(this!=null&&gameObject!=null&&!ArenaDestroy.TryDestroy(gameObject)){ transform.localScale=start; } }
+        private IEnumerator RemoveAfterClose(){ yield return new WaitForSecondsRealtime(.18f); if(container==null){removing=false;yield break;} bool known; if(IsOpen(container,out known)||!known||!Empty(container)){removing=false;yield break;} PlayPoof(transform.position); float t=0; var start=transform.localScale; while(t<.24f&&this!=null){t+=Time.unscaledDeltaTime; transform.localScale=start*Mathf.Max(.05f,1f-(t/.24f)); yield return null;} if(this!=null&&gameObject!=null&&!ArenaDestroy.TryDestroy(gameObject)){ transform.localScale=start; removing=false; } }
         /// <summary>
         /// The clip is built once and cached: 4410 mono samples at 22050 Hz, 0.2 s, decaying by
         /// exp(-28t) to about 0.4% at the end.

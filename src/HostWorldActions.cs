@@ -937,12 +937,8 @@ namespace WeltaVik
                     if (cmd[1].Length < 1 || cmd[1].Length > 90 || !int.TryParse(cmd[2], out int amount) ||
                         amount < 1 || amount > (arena ? 20 : 12) || !int.TryParse(cmd[3], out int level) ||
                         level < 1 || level > (arena ? 5 : 3) || !float.TryParse(cmd[4], NumberStyles.Float, Inv, out float scatter) ||
-                        scatter < 0f || scatter > (arena ? 40f : 12f) ||
-                        !float.TryParse(cmd[5], NumberStyles.Float, Inv, out float cx) ||
-                        !float.TryParse(cmd[6], NumberStyles.Float, Inv, out float cy) ||
-                        !float.TryParse(cmd[7], NumberStyles.Float, Inv, out float cz))
+                        float.IsNaN(scatter) || scatter < 0f || scatter > (arena ? 40f : 12f) || !ParsePoint(cmd, 5, out Vector3 center))
                     { result = "DENIED: invalid NPC parameters"; return; }
-                    Vector3 center = new Vector3(cx, cy, cz);
                     if (Vector3.Distance(playerPosition, center) > (arena ? 120f : 35f))
                     { result = "DENIED: target too far from player"; return; }
                     Type character = GameBridge.Type("Character"), playerType = GameBridge.Type("Player");

@@ -196,6 +196,9 @@ internal sealed class HostWorldJobs
                 !Float(a[6], out float delay) || delay < 8 || delay > 90 || !Integer(a[7], 10, 100, out int cap) || !Float(a[8], out float scatter) || scatter < 0 || scatter > 40 ||
                 !Point(a, 9, out Vector3 first) || !Point(a, 12, out Vector3 second) || Vector3.Distance(origin, first) > 120f || Vector3.Distance(origin, second) > 120f)
             { response = "DENIED: invalid ARENA_SERIES parameters"; return true; }
+            // A wave bigger than the alive cap could never spawn, so the series would wait forever.
+            if (Mathf.Min(20, baseSize + (waves - 1) * increment) * ((string.IsNullOrEmpty(a[1]) ? 0 : 1) + (string.IsNullOrEmpty(a[2]) ? 0 : 1)) > cap)
+            { response = "DENIED: ARENA_SERIES wave larger than the alive cap"; return true; }
             Type character = GameBridge.Type("Character"), player = GameBridge.Type("Player"), view = GameBridge.Type("ZNetView");
             GameObject f = string.IsNullOrEmpty(a[1]) ? null : Prefab(a[1]), s = string.IsNullOrEmpty(a[2]) ? null : Prefab(a[2]);
             // Each named prefab must be a networked Character and must not be a Player.

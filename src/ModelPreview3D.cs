@@ -20,6 +20,7 @@ namespace WeltaVik
         bool dragging;
         float opacity;
         Vector3 pivot;
+        Vector3 pivotLocal;
         float yaw = 18f;
         float pitch = 12f;
         float zoom = 1f;
@@ -232,6 +233,8 @@ namespace WeltaVik
                     return false;
                 }
                 pivot = bounds.center;
+                // The model turns about its bounds centre, which need not be its root.
+                pivotLocal = visual.transform.InverseTransformPoint(pivot);
                 modelRadius = Mathf.Max(0.035f, bounds.extents.magnitude);
                 zoom = 1f;
                 yaw = 18f;
@@ -270,6 +273,7 @@ namespace WeltaVik
             if (opacity <= 0f || visual == null || previewCamera == null) return;
             if (visible && !paused && !dragging) yaw = Mathf.Repeat(yaw + Time.unscaledDeltaTime * 28.8f, 360f);
             visual.transform.rotation = Quaternion.Euler(pitch, yaw, 0f);
+            visual.transform.position += pivot - visual.transform.TransformPoint(pivotLocal);
             if (visualAnimator != null) visualAnimator.speed = paused ? 0f : 1.2f;
             UpdateCamera();
             try { previewCamera.Render(); }

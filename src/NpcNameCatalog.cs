@@ -196,7 +196,7 @@ namespace WeltaVik
             if (x.Contains("eikthyr") || x == "boar" || x == "deer" || x == "neck") return "Meadows";
             if (x.Contains("greydwarf") || x.Contains("troll") || x == "gdking") return "BlackForest";
             if (x.Contains("bonemass") || x.Contains("draugr") || x.Contains("abomination")) return "Swamp";
-            if (x.Contains("wolf") || x.Contains("drake") || x == "dragon" || x.Contains("golem")) return "Mountain";
+            if (x.Contains("wolf") || x.Contains("drake") || x.Contains("hatchling") || x == "dragon" || x.Contains("golem")) return "Mountain";
             if (x.Contains("goblin") || x.Contains("lox") || x.Contains("deathsquito")) return "Plains";
             if (x.Contains("seeker") || x.Contains("gjall") || x.Contains("dverger")) return "Mistlands";
             if (x.Contains("serpent")) return "Ocean";

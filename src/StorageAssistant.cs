@@ -74,7 +74,7 @@ namespace WeltaVik
         private void Scan(Plugin plugin)
         {
             chests.Clear();
-            results.Clear();
+            results.Clear(); lastMatched = 0;
             scanned = true;
 
             object player = GameBridge.Player();

@@ -490,9 +490,11 @@ namespace WeltaVik
             GUILayout.Label(plugin.T("Используются реальные префабы деревьев из загруженной игры. В одиночном мире/у хоста или у гостя с выданным разрешением. Сохранение зависит от сетевых компонентов префаба.", "Solo/host, or an explicitly authorized guest; persistence depends on prefab network data."));
             if (Time.unscaledTime > nextRefresh) Refresh();
             search = GUILayout.TextField(search);
-            // Clears the selection when its prefab name no longer contains the search text, and
-            // closes its model preview.
-            if (!string.IsNullOrEmpty(search) && !string.IsNullOrEmpty(chosen) && chosen.IndexOf(search, StringComparison.OrdinalIgnoreCase) < 0)
+            // Clears the selection when neither its prefab name nor its title contains the search
+            // text any more (the list below filters the same way), and closes its model preview.
+            GameObject picked = trees.Find(t => t != null && t.name == chosen);
+            if (!string.IsNullOrEmpty(search) && !string.IsNullOrEmpty(chosen) && chosen.IndexOf(search, StringComparison.OrdinalIgnoreCase) < 0 &&
+                (picked == null || TreeTitle(picked, plugin.RU).IndexOf(search, StringComparison.OrdinalIgnoreCase) < 0))
             {
                 chosen = "";
                 plugin.HideModelPreview();

@@ -167,6 +167,11 @@ namespace WeltaVik.Tests
         {
             Ready();
             int wins = Mod.Get<int>(Arena, "victories");
+            // A wave larger than the alive cap could never come, so the series does not start.
+            run.SetSlider("Starting side size", 12); run.SetSlider("Arena alive cap", 10);
+            run.Click("START STAGED WAVES");
+            Assert.StartsWith("A wave is larger than the arena alive cap", Mod.Toast(run));
+            run.SetSlider("Arena alive cap", 65);
             Plan(); run.Click("START STAGED WAVES");
             Assert.Contains("Staged encounter armed", Mod.Status(run));
             Assert.False(Ctl("HorizontalSlider", "Number of waves").Enabled);

@@ -237,6 +237,11 @@ namespace WeltaVik.Tests
             Load("tbp_house", House);
             Preview(at); Paste(); run.Wait(2f);
             Assert.Equal(3, PiecesNear(at));
+            // A paste whose auto foundation is over 50 m is cancelled and leaves this one's undo.
+            Load("tbp_wide", House.Take(2).Concat(new[] { Part("wood_floor", -26f, .75f, 0f), Part("wood_floor", 26f, .75f, 0f) }).ToArray());
+            Preview(at, foundation: true); Paste();
+            Assert.StartsWith("Auto foundation exceeds 50m", Mod.Toast(run));
+            Toggle("Level foundation", false);
             run.Click("Undo paste (2 presses)");
             Assert.Contains("Undo last blueprint paste (3 pieces)?", Mod.Toast(run));
             Assert.Equal(3, PiecesNear(at));

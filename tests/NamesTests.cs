@@ -68,6 +68,8 @@ namespace WeltaVik.Tests
             Assert.Equal("Meadows", Call("BiomeCatalog", "Resolve", "Wood", null));
             Assert.Equal("Ocean", Call("BiomeCatalog", "Resolve", "SerpentScale", null));
             Assert.Equal("Other", Call("BiomeCatalog", "Resolve", "Coins", null));
+            // The drake's prefab id is its hatchling name.
+            Assert.Equal("Mountain", Call("NpcNameCatalog", "Biome", null, "Hatchling"));
         }
     }
 }

@@ -364,6 +364,10 @@ namespace WeltaVik.Tests
         public void NET18_Staged_series_runs_its_waves_on_the_host_to_the_end()
         {
             Arena();
+            // A wave larger than the alive cap (12 a side, cap 10) could never come: the host refuses the series.
+            G("slider Number of waves = 2", "slider Starting side size = 12", "slider Arena alive cap = 10", "click START STAGED WAVES");
+            Shows("DENIED: ARENA_SERIES wave larger than the alive cap");
+            G("slider Arena alive cap = 65", "wait 1.6");
             G("slider Number of waves = 2", "slider Time between waves = 8", "slider Starting side size = 1", "slider Extra per side = 0");
             int deer = Count("Deer");
             G("click START STAGED WAVES");

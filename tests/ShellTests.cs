@@ -123,6 +123,14 @@ namespace WeltaVik.Tests
             Assert.False(Mod.Get<bool>(viewer, "paused"));
             run.Click("");
             Assert.False(Mod.Get<bool>(viewer, "visible"));
+            // A model whose mesh is off its root turns about the mesh, so it stays where the camera looks.
+            GameObject model = new GameObject("OffsetModel");
+            GameObject.CreatePrimitive(PrimitiveType.Cube).transform.SetParent(model.transform, false);
+            model.transform.GetChild(0).localPosition = new Vector3(3f, 0f, 0f);
+            Mod.Call(run.Plugin, "ShowModelPreview", model, "Offset", null); run.Wait(1f);
+            Renderer shown = ((GameObject)Mod.Get(viewer, "visual")).GetComponentInChildren<MeshRenderer>();
+            Assert.True(Vector3.Distance(Mod.Get<Vector3>(viewer, "pivot"), shown.bounds.center) < .01f);
+            UnityEngine.Object.Destroy(model); run.Click("");
             Mod.Close(run);
         }
 

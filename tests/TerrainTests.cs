@@ -210,6 +210,17 @@ namespace WeltaVik.Tests
             run.Click("Plant selected trees");
             Assert.Equal(before + 6, Object.FindObjectsOfType<TreeBase>().Length);
             Assert.Contains("Trees planted: 6; skipped: 0", Mod.Toast(run));
+            // A tree found by its Russian title, not in its prefab name, stays picked.
+            run.Configure("General", "Language", "ru");
+            try
+            {
+                run.Frames(2); run.Type("Сохранение зависит", "Бук"); run.Frames(1);
+                if (Mod.Get<string>(trees, "chosen") == "Beech1") run.Click("◆  Бук  [Beech1]");
+                run.Click("Бук  [Beech1]"); run.Frames(2);
+                Assert.Equal("Beech1", Mod.Get<string>(trees, "chosen"));
+                run.Type("Сохранение зависит", "Beech");
+            }
+            finally { run.Configure("General", "Language", "en"); run.Frames(1); }
             run.Click("ENABLE planting and 3D preview");
         }
     }
