@@ -492,9 +492,8 @@ namespace WeltaVik
             search = GUILayout.TextField(search);
             // Clears the selection when neither its prefab name nor its title contains the search
             // text any more (the list below filters the same way), and closes its model preview.
-            GameObject picked = trees.Find(t => t != null && t.name == chosen);
             if (!string.IsNullOrEmpty(search) && !string.IsNullOrEmpty(chosen) && chosen.IndexOf(search, StringComparison.OrdinalIgnoreCase) < 0 &&
-                (picked == null || TreeTitle(picked, plugin.RU).IndexOf(search, StringComparison.OrdinalIgnoreCase) < 0))
+                !trees.Exists(t => t != null && t.name == chosen && TreeTitle(t, plugin.RU).IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0))
             {
                 chosen = "";
                 plugin.HideModelPreview();
