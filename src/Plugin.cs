@@ -596,7 +596,7 @@ namespace WeltaVik {
         }
         float[] ReadFloats(object player, string[] fields) => fields.Select(f => AsFloat(GameBridge.Get(player, f))).ToArray();
 
-        // Category order is fixed by the hotkey gates in Plugin.2.cs: 2 = Building, 4 = Creatures.
+        // Category order is fixed by the hotkey gates in Plugin.Update.cs: 2 = Building, 4 = Creatures.
         // The seven categories come first; Settings is the last tab.
         const int SettingsCategory=7;
         readonly Dictionary<int,Vector2> pageScroll=new Dictionary<int,Vector2>();
