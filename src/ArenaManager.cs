@@ -343,8 +343,8 @@ namespace WeltaVik
                 GUI.Label(new Rect(x + 15, y + 36, width - 30, 18), p.T("Волна ", "Wave ") + currentWaveNumber.ToString() + "/" + autoWaveCount.ToString() + p.T(" · осталось волн: ", " · waves left: ") + Mathf.Max(0, autoWaveCount - autoWaveIndex).ToString(), hudLabel);
                 // Seconds until the next wave, 0 once the last wave is out. The paused label
                 // replaces it while paused, because nextAutoWave is only shifted on resume.
-                float elapsed = lastWaveSpawned ? 0f : Mathf.Max(0f, nextAutoWave - Time.unscaledTime);
-                GUI.Label(new Rect(x + 15, y + 56, width - 30, 18), !autoWaveActive ? p.T("Серия закончена", "Encounter finished") : (seriesPaused ? p.T("Серия на паузе", "Encounter paused") : (lastWaveSpawned ? p.T("Ожидание зачистки врагов", "Eliminate remaining enemies") : p.T("Следующая волна через: ", "Next wave in: ") + Mathf.CeilToInt(elapsed).ToString() + p.T(" с", " s"))), hudSmall);
+                float untilNextWave = lastWaveSpawned ? 0f : Mathf.Max(0f, nextAutoWave - Time.unscaledTime);
+                GUI.Label(new Rect(x + 15, y + 56, width - 30, 18), !autoWaveActive ? p.T("Серия закончена", "Encounter finished") : (seriesPaused ? p.T("Серия на паузе", "Encounter paused") : (lastWaveSpawned ? p.T("Ожидание зачистки врагов", "Eliminate remaining enemies") : p.T("Следующая волна через: ", "Next wave in: ") + Mathf.CeilToInt(untilNextWave).ToString() + p.T(" с", " s"))), hudSmall);
                 // Fraction of waves spawned. Max(1, …) keeps a zero wave count from dividing by
                 // zero.
                 DrawHudMeter(x + 15, y + 79, width - 30, (float)autoWaveIndex / Mathf.Max(1, autoWaveCount), new Color(.97f,.19f,.31f));
