@@ -862,11 +862,11 @@ namespace WeltaVik
                 return;
             }
             // A side takes part only with a marked spawn and a resolvable creature prefab.
-            bool bothSides = sideASet && !string.IsNullOrEmpty(creatureId) &&
+            bool firstSide = sideASet && !string.IsNullOrEmpty(creatureId) &&
                              Lookup(creatureId) != null;
             bool secondSide = sideBSet && !string.IsNullOrEmpty(opponentId) &&
                               Lookup(opponentId) != null;
-            if (!bothSides && !secondSide)
+            if (!firstSide && !secondSide)
             {
                 plugin.Warn(plugin.T("Укажи хотя бы одну сторону и точку появления.",
                     "Set at least one valid creature side and spawn point."));
@@ -879,14 +879,14 @@ namespace WeltaVik
                 Vector3 remoteA = sideASet ? sideASpawn : arenaCenter + new Vector3(-radius * .65f, 0f, 0f);
                 Vector3 remoteB = sideBSet ? sideBSpawn : arenaCenter + new Vector3(radius * .65f, 0f, 0f);
                 remoteWaveRequested = plugin.HostActions.RequestArenaSeries(
-                    bothSides ? creatureId : "", secondSide ? opponentId : "",
+                    firstSide ? creatureId : "", secondSide ? opponentId : "",
                     autoWaveCount, autoWaveBaseSize, autoWaveIncrement, autoWaveDelay,
                     autoAliveCap, radius * 0.4f, remoteA, remoteB);
                 autoStatus = remoteWaveRequested ? plugin.T("Сервер принял запрос на обработку; жди подтверждения запуска.", "Request sent to server; awaiting start acknowledgement.") : "";
                 return;
             }
             // A wave bigger than the alive cap could never spawn, so the series would wait forever.
-            if (Mathf.Min(20, autoWaveBaseSize + (autoWaveCount - 1) * autoWaveIncrement) * ((bothSides ? 1 : 0) + (secondSide ? 1 : 0)) > autoAliveCap)
+            if (Mathf.Min(20, autoWaveBaseSize + (autoWaveCount - 1) * autoWaveIncrement) * ((firstSide ? 1 : 0) + (secondSide ? 1 : 0)) > autoAliveCap)
             {
                 plugin.Warn(plugin.T("Волна больше лимита живых существ арены: подними лимит или уменьши волны.", "A wave is larger than the arena alive cap: raise the cap or make the waves smaller."));
                 return;
@@ -894,12 +894,12 @@ namespace WeltaVik
             EnsureRewardSettings(plugin);
             Vector3 posA = sideASet ? sideASpawn : arenaCenter + new Vector3(-radius*.65f, 0f, 0f);
             Vector3 posB = sideBSet ? sideBSpawn : arenaCenter + new Vector3(radius*.65f, 0f, 0f);
-            activeSideA = bothSides;
+            activeSideA = firstSide;
             activeSideB = secondSide;
             // Example without a boundary: spawns 40 m apart give a range of max(35, 20 + 25) = 45
             // m around their midpoint.
             participantArenaCenter = boundary.Complete ? boundary.Center :
-                (bothSides && secondSide ? (posA + posB) * .5f : (bothSides ? posA : posB));
+                (firstSide && secondSide ? (posA + posB) * .5f : (firstSide ? posA : posB));
             participantArenaRange = boundary.Complete ? boundary.MaxRadius :
                 Mathf.Max(35f, Vector3.Distance(posA,posB) * .5f + 25f);
             // The player must be alive and inside the arena at the start, otherwise the series
