@@ -1031,10 +1031,10 @@ namespace WeltaVik
             // The alive cap counts every living tracked creature, including manual waves and
             // friendly sides, not just this series.
             int alive = 0;
-            foreach (GameObject gone in managed)
+            foreach (GameObject creature in managed)
             {
-                if (gone == null) continue;
-                try { Type charT=GameBridge.Type("Character"); Component ch=charT==null?null:gone.GetComponent(charT); object dead=ch==null?null:GameBridge.Call(ch,"IsDead"); if (dead is bool && (bool)dead) continue; }
+                if (creature == null) continue;
+                try { Type charT=GameBridge.Type("Character"); Component ch=charT==null?null:creature.GetComponent(charT); object dead=ch==null?null:GameBridge.Call(ch,"IsDead"); if (dead is bool && (bool)dead) continue; }
                 catch { }
                 alive++;
             }
