@@ -1110,8 +1110,8 @@ namespace WeltaVik
         /// </summary>
         private static GameObject Lookup(string name)
         {
-            object scene = GameBridge.Get(GameBridge.Get(GameBridge.Type("ZNetScene"), "instance") ?? GameBridge.Get(GameBridge.Type("ZNetScene"), "m_instance"), "m_namedPrefabs");
-            System.Collections.IDictionary dict = scene as System.Collections.IDictionary;
+            object namedPrefabs = GameBridge.Get(GameBridge.Get(GameBridge.Type("ZNetScene"), "instance") ?? GameBridge.Get(GameBridge.Type("ZNetScene"), "m_instance"), "m_namedPrefabs");
+            System.Collections.IDictionary dict = namedPrefabs as System.Collections.IDictionary;
             if (dict == null) return null;
             Type charT=GameBridge.Type("Character"), playerT=GameBridge.Type("Player");if(charT==null)return null;
             foreach (System.Collections.DictionaryEntry entry in dict)
