@@ -666,13 +666,13 @@ namespace WeltaVik
             nextOnlyAfterClear = GUILayout.Toggle(nextOnlyAfterClear, plugin.T("Следующая волна только после зачистки враждебных NPC", "Spawn next wave only after hostile NPCs are cleared"));
             GUILayout.Label(plugin.T("+1 уровень существ каждые N волн: ", "+1 creature level every N waves: ") + levelEveryWaves);
             levelEveryWaves = Mathf.RoundToInt(GUILayout.HorizontalSlider(levelEveryWaves, 1f, 5f));
-            int plannedWaves = 0;
+            int plannedPerSide = 0;
             // Mirrors the per-side size rule in Tick, including the cap of 20. For example, base
             // 3, +1 per wave, 5 waves gives 3+4+5+6+7 = 25 per side. Sides are counted from the
             // chosen creature IDs, not from the marked spawns.
-            for (int w = 0; w < autoWaveCount; w++) plannedWaves += Mathf.Min(20, autoWaveBaseSize + w * autoWaveIncrement);
+            for (int w = 0; w < autoWaveCount; w++) plannedPerSide += Mathf.Min(20, autoWaveBaseSize + w * autoWaveIncrement);
             int plannedSides = (!string.IsNullOrEmpty(creatureId)?1:0) + (!string.IsNullOrEmpty(opponentId)?1:0);
-            GUILayout.Label(plugin.T("План нагрузки (созданий NPC): ", "Planned NPC spawns: ") + plannedWaves * plannedSides + " · " + plugin.T("Сторон: ", "Sides: ") + plannedSides);
+            GUILayout.Label(plugin.T("План нагрузки (созданий NPC): ", "Planned NPC spawns: ") + plannedPerSide * plannedSides + " · " + plugin.T("Сторон: ", "Sides: ") + plannedSides);
             GUILayout.Label(plugin.T("Панель арены:", "Arena HUD:"));
             int locationBefore = hudLocation;
             hudLocation = GUILayout.SelectionGrid(hudLocation,
