@@ -37,11 +37,11 @@ namespace WeltaVik {
             var chestPrefab=FindPrefab("piece_chest_wood")??FindPrefab("piece_chest");
             var containerType=GameBridge.Type("Container");
             if(chestPrefab==null||containerType==null||chestPrefab.GetComponent(containerType)==null){ diagnostic="Chest prefab unavailable"; return false; }
-            Vector3 valid; if(!TerrainGround.Sample(center,out valid)){ diagnostic="Reward location is not valid terrain"; return false; }
+            Vector3 ground; if(!TerrainGround.Sample(center,out ground)){ diagnostic="Reward location is not valid terrain"; return false; }
             GameObject chest=null;
             try{
                 // The chest is raised 0.15 above the sampled ground point.
-                chest=UnityEngine.Object.Instantiate(chestPrefab,valid+Vector3.up*.15f,Quaternion.identity); if(chest==null){ diagnostic="Unable to instantiate chest"; return false; }
+                chest=UnityEngine.Object.Instantiate(chestPrefab,ground+Vector3.up*.15f,Quaternion.identity); if(chest==null){ diagnostic="Unable to instantiate chest"; return false; }
                 object container=chest.GetComponent(containerType);
                 object inventory=null; try{ inventory=GameBridge.Call(container,"GetInventory",Array.Empty<object>()); }catch{}
                 if(inventory==null) inventory=GameBridge.Get(container,"m_inventory");
