@@ -99,9 +99,9 @@ namespace WeltaVik
                 }
                 for (int level = 0; level < lods.Length; level++)
                 {
-                    Renderer[] group2 = lods[level].renderers;
-                    if (group2 == null) continue;
-                    foreach (Renderer renderer in group2)
+                    Renderer[] levelRenderers = lods[level].renderers;
+                    if (levelRenderers == null) continue;
+                    foreach (Renderer renderer in levelRenderers)
                     {
                         if (renderer == null) continue;
                         registered.Add(renderer);
