@@ -471,10 +471,10 @@ internal sealed class TerrainPermissions
         if (GameBridge.IsWorldOwner()) return;
         // "all" is a request-only pseudo-capability, never stored as a grant.
         if (capability != "all" && !Valid(capability)) return;
-        var local = Plugin.Instance;
+        var plugin = Plugin.Instance;
         if (capability != "all" && Allowed(capability))
         {
-            if (local != null) local.ShowInfo(local.T("Разрешение уже получено: ", "Permission already granted: ") + Caption(capability, local.RU));
+            if (plugin != null) plugin.ShowInfo(plugin.T("Разрешение уже получено: ", "Permission already granted: ") + Caption(capability, plugin.RU));
             return;
         }
         // The throttle is checked after the "already granted" notice, so that notice does not use
@@ -485,25 +485,25 @@ internal sealed class TerrainPermissions
         if (rpc == null || rpc != registeredRpc)
         {
             status = "Host RPC unavailable; Hackheim must be installed on the host/server.";
-            if (local != null) local.Warn(local.T("Нет связи с модулем прав хоста.", "No connection to the host permission service."));
+            if (plugin != null) plugin.Warn(plugin.T("Нет связи с модулем прав хоста.", "No connection to the host permission service."));
             return;
         }
         try
         {
             long server = ServerPeer(rpc);
-            if (server == 0L) { status = "Server peer unavailable"; if (local != null) local.Warn(status); return; }
+            if (server == 0L) { status = "Server peer unavailable"; if (plugin != null) plugin.Warn(status); return; }
             if (Send(rpc, server, RequestRpc, "ASK|" + capability))
             {
                 status = "Permission requested: " + capability;
-                if (local != null) local.Warn(local.T("Запрос разрешения отправлен хосту: ", "Host permission request sent: ") + (capability == "all" ? local.T("все доступные права", "all permissions") : Caption(capability, local.RU)));
+                if (plugin != null) plugin.Warn(plugin.T("Запрос разрешения отправлен хосту: ", "Host permission request sent: ") + (capability == "all" ? plugin.T("все доступные права", "all permissions") : Caption(capability, plugin.RU)));
             }
             else
             {
                 status = "Unable to send host request";
-                if (local != null) local.Warn(status);
+                if (plugin != null) plugin.Warn(status);
             }
         }
-        catch (Exception ex) { status = "Host request: " + ex.GetType().Name; if (local != null) local.Warn(status); }
+        catch (Exception ex) { status = "Host request: " + ex.GetType().Name; if (plugin != null) plugin.Warn(status); }
     }
 
     private void OnRequest(long sender, string payload)
@@ -532,8 +532,8 @@ internal sealed class TerrainPermissions
             // Each new ask restarts the 40-second expiry for all of the sender's pending requests.
             requestTimes[sender] = Time.unscaledTime;
             Send(rpc, sender, ReplyRpc, "PENDING|" + capability);
-            var local = Plugin.Instance;
-            if (local != null) local.Warn(local.T("Игрок запросил права: ", "Player requested permissions: ") + PeerName(sender) + " [" + PendingText(sender) + "]  " + local.T("Открой: Прочее → Администрирование.", "Open: Misc → Administration."));
+            var plugin = Plugin.Instance;
+            if (plugin != null) plugin.Warn(plugin.T("Игрок запросил права: ", "Player requested permissions: ") + PeerName(sender) + " [" + PendingText(sender) + "]  " + plugin.T("Открой: Прочее → Администрирование.", "Open: Misc → Administration."));
         }
         catch (Exception ex) { if (Plugin.Instance != null) Plugin.Instance.LogInternalWarning("Permission request: " + ex.Message); }
     }
