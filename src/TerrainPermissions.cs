@@ -556,7 +556,7 @@ internal sealed class TerrainPermissions
         string[] parts = payload.Split('|');
         if (parts.Length != Capabilities.Length + 1 || parts[0] != "GRANT") return;
         // Previous values are kept so that only newly gained permissions are announced.
-        var previous = new HashSet<string>(extraGrants); bool oT = terrain, oB = blueprints, oC = creatures, oR = recon, oBo = combat;
+        var previous = new HashSet<string>(extraGrants); bool hadTerrain = terrain, hadBlueprints = blueprints, hadCreatures = creatures, hadRecon = recon, hadCombat = combat;
         terrain = parts[1] == "1";
         blueprints = parts[2] == "1";
         creatures = parts[3] == "1";
@@ -577,7 +577,7 @@ internal sealed class TerrainPermissions
             for (int i = 0; i < Capabilities.Length; i++)
             {
                 string c = Capabilities[i];
-                bool before = c == "terrain" ? oT : c == "blueprints" ? oB : c == "creatures" ? oC : c == "recon" ? oR : c == "combat" ? oBo : previous.Contains(c);
+                bool before = c == "terrain" ? hadTerrain : c == "blueprints" ? hadBlueprints : c == "creatures" ? hadCreatures : c == "recon" ? hadRecon : c == "combat" ? hadCombat : previous.Contains(c);
                 if (!before && Allowed(c)) p.ShowInfo(p.T("Хост выдал разрешение: ", "Host granted permission: ") + Caption(c, p.RU));
             }
         }
