@@ -337,14 +337,14 @@ namespace WeltaVik
             if (string.IsNullOrWhiteSpace(name)) { message = "Choose a player / Выбери игрока"; return false; }
             if (string.Equals(name, LocalName(), StringComparison.OrdinalIgnoreCase)) { message = "Нельзя пригласить самого себя / Cannot invite yourself"; return false; }
             if (Time.unscaledTime < nextInviteAllowed) { message = "Wait before inviting again / Подожди перед повторным приглашением"; return false; }
-            bool onlineSnapshotAvailable = false;
+            bool isOnline = false;
             foreach (Target target in GetOnlinePlayers())
             {
                 if (!string.Equals(target.name, name, StringComparison.OrdinalIgnoreCase)) continue;
-                onlineSnapshotAvailable = true;
+                isOnline = true;
                 break;
             }
-            if (!onlineSnapshotAvailable) { message = "Player is offline / Игрок отключился"; return false; }
+            if (!isOnline) { message = "Player is offline / Игрок отключился"; return false; }
             // Registration is attempted here too, but it may be throttled, so the first invite
             // right after loading can report the RPC as unavailable.
             TickRegistration(); object routed = RoutedRpc();
