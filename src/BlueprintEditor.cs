@@ -1102,8 +1102,8 @@ namespace WeltaVik
             }
             // Unity's Euler applies Z, then X, then Y, so the yaw is applied last on top of any
             // tilt.
-            Quaternion three = Quaternion.Euler(tiltX, rotationDegrees, tiltZ);
-            return new Part { Prefab = source.Prefab, Offset = three * offset, Rotation = three * rot };
+            Quaternion tiltYaw = Quaternion.Euler(tiltX, rotationDegrees, tiltZ);
+            return new Part { Prefab = source.Prefab, Offset = tiltYaw * offset, Rotation = tiltYaw * rot };
         }
 
         /// <summary>
