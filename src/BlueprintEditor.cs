@@ -613,15 +613,15 @@ namespace WeltaVik
 
             Vector3 center = footprint.Center;
             Ray ray = cam.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0f));
-            Vector3 right = cam.transform.forward;
-            right.y = 0f;
-            if (right.sqrMagnitude < .001f)
+            Vector3 facing = cam.transform.forward;
+            facing.y = 0f;
+            if (facing.sqrMagnitude < .001f)
                 return false;
-            right.Normalize();
+            facing.Normalize();
 
             // The plane is vertical and faces the camera's flattened forward direction, so tilting
             // the view up or down moves the hit straight up or down over the centre.
-            Plane plane = new Plane(right, center);
+            Plane plane = new Plane(facing, center);
             float distance;
             if (!plane.Raycast(ray, out distance) || distance <= 0f || float.IsNaN(distance) || float.IsInfinity(distance))
                 return false;
