@@ -281,22 +281,22 @@ namespace WeltaVik
         /// </summary>
         bool Aim(out Vector3 pos, out Quaternion rotation)
         {
-            Vector3 n;
+            Vector3 forward;
             bool ok;
             if (alignGround)
             {
                 Camera cam = Camera.main;
-                n = cam == null ? Vector3.forward : cam.transform.forward;
+                forward = cam == null ? Vector3.forward : cam.transform.forward;
                 ok = TerrainGround.TryCrosshairGround(out pos);
             }
             else
             {
-                ok = AimHelpers.TryAim(out pos, out n);
+                ok = AimHelpers.TryAim(out pos, out forward);
             }
             // Looking almost straight down leaves less than 0.1 of horizontal length. Forward is
             // used then, because LookRotation needs a non-degenerate direction.
-            n.y = 0f; if (n.sqrMagnitude < .01f) n = Vector3.forward; else n.Normalize();
-            rotation = Quaternion.LookRotation(n, Vector3.up);
+            forward.y = 0f; if (forward.sqrMagnitude < .01f) forward = Vector3.forward; else forward.Normalize();
+            rotation = Quaternion.LookRotation(forward, Vector3.up);
             return ok;
         }
         static string Id(GameObject go) { return GameBridge.Label(go).Trim(); }
@@ -1293,9 +1293,9 @@ namespace WeltaVik
                 placementFailure = Plugin.Instance != null ? Plugin.Instance.T("В чертеже не найдено деталей пола. Скопируй пол вместе с домом или выбери режим «Нижняя деталь».", "No floor parts in blueprint. Re-capture with floor tiles or choose Lowest piece mode.") : "Blueprint contains no floor pieces";
                 return false;
             }
-            Vector3 pos; Quaternion n; if (!Aim(out pos, out n)) { placementFailure = Plugin.Instance != null ? Plugin.Instance.T("Направь прицел на землю. Без пересечения с грунтом чертёж не перемещается.", "Aim at visible terrain. The blueprint will not move without a ground hit.") : "Aim at terrain"; return false; }
+            Vector3 pos; Quaternion heading; if (!Aim(out pos, out heading)) { placementFailure = Plugin.Instance != null ? Plugin.Instance.T("Направь прицел на землю. Без пересечения с грунтом чертёж не перемещается.", "Aim at visible terrain. The blueprint will not move without a ground hit.") : "Aim at terrain"; return false; }
             // The aim heading is used only when no capture heading exists or preservation is off.
-            previewBasis = (preserveCapturedRotation && hasCaptureRotation) ? captureBasis : n;
+            previewBasis = (preserveCapturedRotation && hasCaptureRotation) ? captureBasis : heading;
             if (!TryGetPlacementPivotLocal(out placementPivotLocal))
             {
                 placementFailure = "Cannot resolve foundation centre";
