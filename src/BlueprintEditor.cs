@@ -1577,16 +1577,16 @@ namespace WeltaVik
             nextPasteUndoTick = Time.unscaledTime + 0.12f;
             if ((!GameBridge.IsWorldOwner() && !plugin.TerrainAccess.Allowed("blueprints")) || pasteWorld != GameBridge.Get(GameBridge.Type("ZNet"), "m_instance"))
             { pasteUndoRunning = false; pasteUndoQueue.Clear(); pasteRedoReady = false; plugin.EndWork(false, plugin.T("Мир или полномочия изменились; отмена остановлена.", "World or permissions changed; undo stopped.")); return; }
-            Type view = GameBridge.Type("ZNetView");
+            Type viewType = GameBridge.Type("ZNetView");
             for (int step = 0; step < 2 && pasteUndoIndex < pasteUndoQueue.Count; step++)
             {
                 int index = pasteUndoIndex++;
                 GameObject item = pasteUndoQueue[index];
                 // Stateful, vanished or view-less pieces are skipped and counted as rejected.
-                if (item == null || view == null || IsStatefulPiece(item)) { pasteRejected++; continue; }
+                if (item == null || viewType == null || IsStatefulPiece(item)) { pasteRejected++; continue; }
                 try
                 {
-                    Component netView = item.GetComponent(view);
+                    Component netView = item.GetComponent(viewType);
                     if (netView == null || !Convert.ToBoolean(GameBridge.Call(netView, "IsValid"))) { pasteRejected++; continue; }
                     if (!Convert.ToBoolean(GameBridge.Call(netView, "IsOwner")))
                     {
