@@ -94,7 +94,7 @@ namespace WeltaVik
         /// As driven by AdvanceCaptureStep: 0 waits for A, 1 for B, 2 for C, 3 for the height, and
         /// 4 means ready to copy. Pressing the step key again at 4 starts a new selection at A.
         /// </summary>
-        int captureStep; // 0,1=2D corners, 2=height
+        int captureStep;
         bool captureFloorLocked;
         Vector3 captureFloorPoint;
         /// <summary>
