@@ -41,12 +41,12 @@ namespace WeltaVik
                 // Without granted "tame" access, a client only sends a request and returns. The
                 // action must be repeated once access is given.
                 if (!plugin.TerrainAccess.Allowed("tame")) { plugin.TerrainAccess.Request("tame"); return; }
-                Camera request = Camera.main;
-                if (request == null) { plugin.Warn(plugin.T("Наведи прицел на животное.", "Aim at an animal.")); return; }
+                Camera cam = Camera.main;
+                if (cam == null) { plugin.Warn(plugin.T("Наведи прицел на животное.", "Aim at an animal.")); return; }
                 Type rt = GameBridge.Type("Tameable");
                 // Mask -5 is all layers except layer 2 (bit value 4). Trigger colliders are
                 // ignored.
-                RaycastHit[] rh = Physics.RaycastAll(request.ViewportPointToRay(new Vector3(.5f, .5f, 0)), 30f, -5, QueryTriggerInteraction.Ignore);
+                RaycastHit[] rh = Physics.RaycastAll(cam.ViewportPointToRay(new Vector3(.5f, .5f, 0)), 30f, -5, QueryTriggerInteraction.Ignore);
                 // RaycastAll results are unordered, so hits are sorted so the nearest animal is
                 // picked.
                 Array.Sort(rh, (a, b) => a.distance.CompareTo(b.distance));
