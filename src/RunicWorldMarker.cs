@@ -56,8 +56,8 @@ internal sealed class RunicWorldMarker : MonoBehaviour
         int[,] faces={{0,1,2,3},{7,6,5,4},{4,5,1,0},{3,2,6,7},{0,3,7,4},{5,6,2,1}};
         for(int i=0;i<6;i++)
         {
-            int w=start+faces[i,0],x=start+faces[i,1],y=start+faces[i,2],z2=start+faces[i,3];
-            t.Add(w);t.Add(x);t.Add(y);t.Add(w);t.Add(y);t.Add(z2);
+            int c0=start+faces[i,0],c1=start+faces[i,1],c2=start+faces[i,2],c3=start+faces[i,3];
+            t.Add(c0);t.Add(c1);t.Add(c2);t.Add(c0);t.Add(c2);t.Add(c3);
         }
     }
     static Mesh ToolRuneMesh(string key)
