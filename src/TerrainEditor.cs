@@ -13,7 +13,7 @@ namespace WeltaVik
         /// taskKind is 0 for an edit, 1 for undo and 2 for redo.
         /// </summary>
         private int index, taskKind; private bool running, hasAim, manuallyHidden; private Vector3 anchor, direction = Vector3.forward;
-        private float length = 8f, width = 6f, depth = 2f, step = 4f; private string ls = "8", ws = "6", ds = "2", ss = "4", wallText = "3"; private float wallThickness = 3f; private bool lastSuccess, bypassVanillaLimit = true, foundationJob; private float savedLength, savedWidth;
+        private float length = 8f, width = 6f, depth = 2f, step = 4f; private string lengthText = "8", widthText = "6", depthText = "2", stepText = "4", wallText = "3"; private float wallThickness = 3f; private bool lastSuccess, bypassVanillaLimit = true, foundationJob; private float savedLength, savedWidth;
         /// <summary>
         /// mode follows the button order: 0 dig, 1 raise, 2 perimeter, 3 level, 4 wall X, 5
         /// platform, 6 wall Y, 7 slope.
@@ -74,7 +74,7 @@ namespace WeltaVik
         private bool Validate(Plugin plugin)
         {
             // The plane offset is parsed only in level mode; other modes keep its last value.
-            if (!ReadNumber(ls, out length) || !ReadNumber(ws, out width) || !ReadNumber(ds, out depth) || !ReadNumber(ss, out step) || !ReadNumber(cornerText, out cornerRadius) || (mode == 3 && !ReadNumber(planeOffsetText, out planeOffset)) || !ReadNumber(wallText, out wallThickness)) { plugin.Report(plugin.T("Размеры должны быть числами.", "Dimensions must be numbers.")); return false; }
+            if (!ReadNumber(lengthText, out length) || !ReadNumber(widthText, out width) || !ReadNumber(depthText, out depth) || !ReadNumber(stepText, out step) || !ReadNumber(cornerText, out cornerRadius) || (mode == 3 && !ReadNumber(planeOffsetText, out planeOffset)) || !ReadNumber(wallText, out wallThickness)) { plugin.Report(plugin.T("Размеры должны быть числами.", "Dimensions must be numbers.")); return false; }
             // Corner radius may not exceed half the shorter side.
             if (length < 1 || width < 1 || length > 200 || width > 200 || depth < 0.1f || depth > 32 || step < 1 || step > 20 || cornerRadius < 0 || cornerRadius > Mathf.Min(length, width) * .5f || wallThickness < 1 || wallThickness > 16 || (mode == 3 && (planeOffset < -32 || planeOffset > 32))) { plugin.Report(plugin.T("Размеры 1–200 м; высота 0.1–32 м; ширина стены 1–16 м.", "Area 1–200m; height 0.1–32m; wall thickness 1–16m.")); return false; }
             if (GameBridge.Player() == null) { plugin.Report(plugin.T("Сначала зайди в мир.", "Enter a world first.")); return false; }
@@ -384,7 +384,7 @@ namespace WeltaVik
         /// </summary>
         private string PreviewSignature()
         {
-            return mode + "/" + ls + "/" + ws + "/" + ds + "/" + ss + "/" + wallText + "/" + bypassVanillaLimit + "/" + planeReference + "/" + planeOffsetText + "/" + smoothEdge + "/" + cornerText + "/" + circularBrush + "/" + slopeDown;
+            return mode + "/" + lengthText + "/" + widthText + "/" + depthText + "/" + stepText + "/" + wallText + "/" + bypassVanillaLimit + "/" + planeReference + "/" + planeOffsetText + "/" + smoothEdge + "/" + cornerText + "/" + circularBrush + "/" + slopeDown;
         }
 
         public void TriggerAtCrosshair(Plugin plugin)
@@ -404,7 +404,7 @@ namespace WeltaVik
             if (Mathf.Abs(depth - older) < .001f) return;
             // Rewriting the text changes the preview signature, and zeroing the throttle lets the
             // preview replan on the next tick.
-            ds = depth.ToString("0.00", CultureInfo.InvariantCulture); nextPreviewPlan = 0f;
+            depthText = depth.ToString("0.00", CultureInfo.InvariantCulture); nextPreviewPlan = 0f;
             plugin.Report(plugin.T("Высота / глубина: ", "Height / depth: ") + depth.ToString("0.00", CultureInfo.InvariantCulture) + " m");
         }
 
@@ -505,16 +505,16 @@ namespace WeltaVik
             }, 4);
 
             GUILayout.Space(3f);
-            DimensionRow(plugin.T("Длина, м", "Length, m"), ref ls, ref length, 1f, 200f, true);
-            DimensionRow(plugin.T("Ширина, м", "Width, m"), ref ws, ref width, 1f, 200f, true);
+            DimensionRow(plugin.T("Длина, м", "Length, m"), ref lengthText, ref length, 1f, 200f, true);
+            DimensionRow(plugin.T("Ширина, м", "Width, m"), ref widthText, ref width, 1f, 200f, true);
             float previewLength, previewWidth;
-            if (ReadNumber(ls, out previewLength) && ReadNumber(ws, out previewWidth) && (previewLength > FpsWarningSideMetres || previewWidth > FpsWarningSideMetres))
+            if (ReadNumber(lengthText, out previewLength) && ReadNumber(widthText, out previewWidth) && (previewLength > FpsWarningSideMetres || previewWidth > FpsWarningSideMetres))
             {
                 Color old = GUI.contentColor; GUI.contentColor = new Color(1f, .28f, .32f, 1f);
                 GUILayout.Label(plugin.T("⚠ Площадь ", "⚠ Area ") + previewLength.ToString("0.##", CultureInfo.InvariantCulture) + " × " + previewWidth.ToString("0.##", CultureInfo.InvariantCulture) + plugin.T(" м: зона больше 20 × 20 м — возможное снижение FPS при предпросмотре.", " m: zone exceeds 20 x 20 m — preview may reduce FPS.")); GUI.contentColor = old;
             }
-            DimensionRow(plugin.T("Глубина / высота, м", "Height / depth"), ref ds, ref depth, .1f, 32f);
-            DimensionRow(plugin.T("Ширина сглаживания краёв, м", "Edge smoothing width, m"), ref ss, ref step, 1f, 20f);
+            DimensionRow(plugin.T("Глубина / высота, м", "Height / depth"), ref depthText, ref depth, .1f, 32f);
+            DimensionRow(plugin.T("Ширина сглаживания краёв, м", "Edge smoothing width, m"), ref stepText, ref step, 1f, 20f);
             // The corner slider range never drops below 0.5 m.
             float maxCorner = Mathf.Max(.5f, Mathf.Min(length, width) * .5f);
             DimensionRow(plugin.T("Скругление углов, м", "Corner rounding, m"), ref cornerText, ref cornerRadius, 0f, maxCorner);
