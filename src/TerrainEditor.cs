@@ -250,12 +250,12 @@ namespace WeltaVik
             catch (Exception ex) { reason = "Preflight failed: " + ex.GetType().Name + " " + ex.Message; return false; }
         }
 
-        private static bool TryNoArg(object target, string method)
+        private static bool TryNoArg(object target, string methodName)
         {
             if (target == null) return false;
-            MethodInfo method0 = target.GetType().GetMethod(method, GameBridge.Flags, null, Type.EmptyTypes, null);
-            if (method0 == null) return false;
-            method0.Invoke(target, null);
+            MethodInfo method = target.GetType().GetMethod(methodName, GameBridge.Flags, null, Type.EmptyTypes, null);
+            if (method == null) return false;
+            method.Invoke(target, null);
             return true;
         }
         private bool PrepareCompilers(out string error)
@@ -790,7 +790,7 @@ namespace WeltaVik
                     if (ok) contourLines.Add(new[] { prev, p }); prev = p; ok = true;
                 }
                 // Target-height edges, drawn only while the computed plan is current; level mode is flat.
-                if (!previewPlaneStale && previewHasPlane && pending.Count > 0) { Vector3 planeA = a, planeB = b; if (mode == 7) { float rb = Vector3.Dot(a - anchor, direction), rc = Vector3.Dot(b - anchor, direction); planeA.y = referenceHeight + (slopeDown ? -depth : depth) * Mathf.Clamp01(rb / Mathf.Max(width, .01f) + .5f) + .08f; planeB.y = referenceHeight + (slopeDown ? -depth : depth) * Mathf.Clamp01(rc / Mathf.Max(width, .01f) + .5f) + .08f; } else { planeA.y = plannedPlane + .08f; planeB.y = plannedPlane + .08f; } targetPlaneLines.Add(new[] { planeA, planeB }); }
+                if (!previewPlaneStale && previewHasPlane && pending.Count > 0) { Vector3 planeA = a, planeB = b; if (mode == 7) { float alongA = Vector3.Dot(a - anchor, direction), alongB = Vector3.Dot(b - anchor, direction); planeA.y = referenceHeight + (slopeDown ? -depth : depth) * Mathf.Clamp01(alongA / Mathf.Max(width, .01f) + .5f) + .08f; planeB.y = referenceHeight + (slopeDown ? -depth : depth) * Mathf.Clamp01(alongB / Mathf.Max(width, .01f) + .5f) + .08f; } else { planeA.y = plannedPlane + .08f; planeB.y = plannedPlane + .08f; } targetPlaneLines.Add(new[] { planeA, planeB }); }
             }
         }
 
