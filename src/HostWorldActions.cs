@@ -129,15 +129,15 @@ namespace WeltaVik
                 // since it spawned.
                 for (int i = pendingNpcBehaviour.Count - 1; i >= 0; i--)
                 {
-                    PendingNpcBehaviour px = pendingNpcBehaviour[i];
-                    if (!px.Target || Time.unscaledTime > px.Deadline)
+                    PendingNpcBehaviour entry = pendingNpcBehaviour[i];
+                    if (!entry.Target || Time.unscaledTime > entry.Deadline)
                     {
                         pendingNpcBehaviour.RemoveAt(i);
                         continue;
                     }
-                    if (Time.unscaledTime < px.NextTry) continue;
-                    px.NextTry = Time.unscaledTime + 0.2f;
-                    if (MobBehaviorTools.Apply(px.Target, px.Friendly, px.AI, "ForestMonsters"))
+                    if (Time.unscaledTime < entry.NextTry) continue;
+                    entry.NextTry = Time.unscaledTime + 0.2f;
+                    if (MobBehaviorTools.Apply(entry.Target, entry.Friendly, entry.AI, "ForestMonsters"))
                         pendingNpcBehaviour.RemoveAt(i);
                 }
             }
