@@ -884,9 +884,9 @@ namespace WeltaVik
                     if (!float.TryParse(cmd[1], NumberStyles.Float, Inv, out float radius) || radius < 5f || radius > 150f)
                     { result = "DENIED: invalid radius"; return; }
                     string error;
-                    int ok = CombatTools.KillHostilesNear(playerPosition, radius, out error);
+                    int requested = CombatTools.KillHostilesNear(playerPosition, radius, out error);
                     // The count is of damage requests issued, not confirmed kills.
-                    result = "OK: " + ok.ToString() + " hostile damage requests";
+                    result = "OK: " + requested.ToString() + " hostile damage requests";
                 }
                 else if (cmd.Length == 5 && cmd[0] == "DELETE_TARGET")
                 {
@@ -957,7 +957,7 @@ namespace WeltaVik
                         friendlyMode = cmd[8] == "1"; aiEnabled = cmd[9] == "1";
                     }
                     System.Random random = new System.Random();
-                    int ok = 0;
+                    int created = 0;
                     for (int i = 0; i < amount; i++)
                     {
                         double angle = random.NextDouble() * Math.PI * 2;
@@ -981,9 +981,9 @@ namespace WeltaVik
                                 arenaEntities[sender] = group = new List<GameObject>();
                             group.Add(npc);
                         }
-                        ok++;
+                        created++;
                     }
-                    result = "OK: NPCs created " + ok.ToString() + " / " + amount.ToString();
+                    result = "OK: NPCs created " + created.ToString() + " / " + amount.ToString();
                 }
                 else if (cmd.Length == 12 && cmd[0] == "ARENA_BOTH")
                 {
