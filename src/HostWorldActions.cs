@@ -698,17 +698,17 @@ namespace WeltaVik
             if (!Send("JOB_STOP") && p != null) p.Warn(p.T("Не удалось отправить отмену хосту.", "Could not send cancel request to host."));
         }
 
-        internal bool RequestArenaSeries(string a, string b, int count, int size, int increment,
+        internal bool RequestArenaSeries(string sideA, string sideB, int count, int size, int increment,
             float delay, int cap, float scatter, Vector3 first, Vector3 second)
         {
             Plugin p = Plugin.Instance; if (p == null) return false;
             if (!p.TerrainAccess.Allowed("arena")) { p.TerrainAccess.Request("arena"); return false; }
             // At least one side must be named.
-            if (((string.IsNullOrEmpty(a) && string.IsNullOrEmpty(b)) ||
-                a.IndexOf('|') >= 0 || b.IndexOf('|') >= 0 || a.Length > 90 || b.Length > 90 ||
+            if (((string.IsNullOrEmpty(sideA) && string.IsNullOrEmpty(sideB)) ||
+                sideA.IndexOf('|') >= 0 || sideB.IndexOf('|') >= 0 || sideA.Length > 90 || sideB.Length > 90 ||
                 count < 2 || count > 30 || size < 1 || size > 12 || increment < 0 || increment > 3 ||
                 delay < 8f || delay > 90f || cap < 10 || cap > 100 || scatter < 0f || scatter > 40f)) return false;
-            string payload = "ARENA_SERIES|" + a + "|" + b + "|" + count.ToString() + "|" +
+            string payload = "ARENA_SERIES|" + sideA + "|" + sideB + "|" + count.ToString() + "|" +
                 size.ToString() + "|" + increment.ToString() + "|" + delay.ToString("R", Inv) + "|" +
                 cap.ToString() + "|" + scatter.ToString("R", Inv) + "|" + Coords(first) + "|" + Coords(second);
             if (!Send(payload)) { p.Warn(p.T("Нет связи с серверным модулем арены.", "Arena server service is unavailable.")); return false; }
