@@ -311,7 +311,7 @@ namespace WeltaVik
             referenceHeight = planeReference == 1 ? min : planeReference == 2 ? heights[heights.Count / 2] : planeReference == 3 ? max : aim;
             // Dig sits depth below the lowest point; slope shows its midpoint; level adds the
             // offset; the remaining modes add depth to the reference.
-            plannedPlane = mode == 0 ? min - depth : mode == 7 ? referenceHeight + (slopeDown ? -depth : depth) * .5f : mode == 3 ? referenceHeight + planeOffset : mode == 1 ? referenceHeight + depth : referenceHeight + depth;
+            plannedPlane = mode == 0 ? min - depth : mode == 7 ? referenceHeight + (slopeDown ? -depth : depth) * .5f : mode == 3 ? referenceHeight + planeOffset : referenceHeight + depth;
             // Raise moves every vertex up by depth, so there is no single plane and no gold
             // outline.
             previewHasPlane = mode != 1;
