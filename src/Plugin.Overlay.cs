@@ -52,26 +52,26 @@ namespace WeltaVik
                 text.CalcHeight(new GUIContent(confirmationToast), textWidth) + 96f,
                 120f, 188f);
             ToastScreenAnchor(width, height, out float targetX, out float y);
-            float dt = Time.unscaledTime;
+            float now = Time.unscaledTime;
             // The first toast snaps straight to its anchor instead of sliding in from the origin.
             if (!toastDrawPositionValid)
             {
                 toastDrawX = targetX;
                 toastDrawY = y;
                 toastDrawPositionValid = true;
-                toastLastPositionTime = dt;
+                toastLastPositionTime = now;
             }
             else
             {
                 // The step is capped at 0.08 s, so after a hitch the toast covers at most about 1
                 // - e^-1.04 ≈ 65% of the gap. At 60 fps the follow factor is about 0.19 per frame.
-                float elapsed = Mathf.Clamp(dt - toastLastPositionTime, 0f, 0.08f);
+                float elapsed = Mathf.Clamp(now - toastLastPositionTime, 0f, 0.08f);
                 // Exponential damping reacts quickly at the beginning but
                 // settles without oscillation after interface resizes.
                 float follow = 1f - Mathf.Exp(-13f * elapsed);
                 toastDrawX = Mathf.Lerp(toastDrawX, targetX, follow);
                 toastDrawY = Mathf.Lerp(toastDrawY, y, follow);
-                toastLastPositionTime = dt;
+                toastLastPositionTime = now;
             }
             // Info and warning toasts count down from 5 s, confirmations from 10 s. Remaining is
             // clamped to this so the bar fraction stays within 0..1.
