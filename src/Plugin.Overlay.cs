@@ -78,10 +78,10 @@ namespace WeltaVik
             float duration = confirmationInfo || confirmationWarning
                 ? 5f : 10f;
             float remaining = Mathf.Clamp(confirmationToastUntil - Time.unscaledTime, 0f, duration);
-            float openned = Mathf.Max(0f, Time.unscaledTime - confirmationToastStarted);
+            float shownFor = Mathf.Max(0f, Time.unscaledTime - confirmationToastStarted);
             // The toast fades in over 0.18 s and fades out over its last 0.25 s. It also rises 12
             // px into place while entering.
-            float enter = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(openned / 0.18f));
+            float enter = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(shownFor / 0.18f));
             float exit = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(remaining / 0.25f));
             float alpha = enter * exit;
             Rect r = new Rect(toastDrawX, toastDrawY + 12f * (1f - enter), width, height);
