@@ -366,25 +366,25 @@ namespace WeltaVik
                 GUIStyle line = new GUIStyle(GUI.skin.label);
                 line.fontSize = 13; line.wordWrap = true;
                 line.normal.textColor = Color.white;
-                float version = rect.y + 56f;
+                float lineY = rect.y + 56f;
                 if (modUpdate)
                 {
-                    GUI.Label(new Rect(rect.x + 23f, version, width - 46f, 23f),
+                    GUI.Label(new Rect(rect.x + 23f, lineY, width - 46f, 23f),
                         "Hackheim Menu v" + updateNotifier.LatestVersion, line);
-                    version += 25f;
+                    lineY += 25f;
                 }
                 if (launcherUpdate)
                 {
-                    GUI.Label(new Rect(rect.x + 23f, version, width - 46f, 23f),
+                    GUI.Label(new Rect(rect.x + 23f, lineY, width - 46f, 23f),
                         "Hackheim Launcher v" + updateNotifier.LatestLauncherVersion, line);
-                    version += 25f;
+                    lineY += 25f;
                 }
                 if (launcherUpdating)
                 {
                     GUIStyle progress = new GUIStyle(line);
                     progress.fontSize = 11;
                     progress.normal.textColor = new Color(1f, 0.8f, 0.45f, 1f);
-                    GUI.Label(new Rect(rect.x + 23f, version, width - 46f, 34f),
+                    GUI.Label(new Rect(rect.x + 23f, lineY, width - 46f, 34f),
                         T("Автообновление лаунчера началось.", "Launcher auto-update started."), progress);
                 }
                 GUIStyle hint = new GUIStyle(line);
