@@ -207,8 +207,8 @@ namespace WeltaVik {
                 else ShowInfo(T("Запрос отправлен. Ожидается подтверждение сервера.","Request sent; waiting for server confirmation."));
                 return;
             }
-            string error;if(LiveAdminGrants.Set(peer,grant,out error))ShowInfo(T("Список админов изменён на сервере: ","Server adminlist updated: ")+error);
-            else Warn(T("Не удалось изменить права: ","Cannot change permissions: ")+error);
+            string message;if(LiveAdminGrants.Set(peer,grant,out message))ShowInfo(T("Список админов изменён на сервере: ","Server adminlist updated: ")+message);
+            else Warn(T("Не удалось изменить права: ","Cannot change permissions: ")+message);
         }
     }
 }
