@@ -28,11 +28,11 @@ namespace WeltaVik {
                 // Only the horizontal x and z coordinates are shown, rounded to whole units. LIVE
                 // and ≈ mark whether the position came from the live feed or from game data that
                 // may be stale.
-                string d=t.hasPosition?" ("+t.position.x.ToString("0")+", "+t.position.z.ToString("0")+") "+(t.livePosition?"[LIVE]":"[≈]"):T(" [позиция скрыта/недоступна]"," [position hidden/unavailable]");
+                string location=t.hasPosition?" ("+t.position.x.ToString("0")+", "+t.position.z.ToString("0")+") "+(t.livePosition?"[LIVE]":"[≈]"):T(" [позиция скрыта/недоступна]"," [position hidden/unavailable]");
                 string name=t.name+(t.isLocal?T(" [ВЫ]"," [YOU]"):"");
                 // The row is selectable. The badge shows for the local player or for a name
                 // already badged as running the menu.
-                if(SelectPlayerRow(teleportSelection==t.name,name+d,t.isLocal||HasHackheimBadge(t.name),IsHostPlayer(t.name)))teleportSelection=t.name;
+                if(SelectPlayerRow(teleportSelection==t.name,name+location,t.isLocal||HasHackheimBadge(t.name),IsHostPlayer(t.name)))teleportSelection=t.name;
             }
             GUILayout.EndScrollView();GUILayout.Space(10);
             if(GUILayout.Button(T("Телепортироваться к выбранному игроку","Teleport to selected player"),GUILayout.Height(36))){
