@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection.Emit;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
@@ -273,7 +272,7 @@ namespace WeltaVik {
     {
         // The newest VersionHistory entry; the update check compares the feed against it.
         internal const string ModVersion = "1.4.7";
-        // The project's own DonatePay page is named nowhere in its sources; the service's start page stands in.
+        // Opened by the main-menu card's "Support the project" button.
         const string SupportUrl = "https://donatepay.ru/";
 
         internal static Plugin Instance { get; private set; }
