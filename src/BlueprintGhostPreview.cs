@@ -149,16 +149,16 @@ internal sealed class BlueprintGhostPreview
         for (int i = 0; i < pieces.Count; i++)
         {
             PieceGhost part = pieces[i];
-            int localGroup = GroupFor(part.Name);
+            int group = GroupFor(part.Name);
             bool copied = false;
             if (part.Prefab != null)
             {
                 MeshFilter[] filters = part.Prefab.GetComponentsInChildren<MeshFilter>(true);
-                foreach (MeshFilter localFilter in filters)
+                foreach (MeshFilter filter in filters)
                 {
                     // Only meshes that have a MeshRenderer next to them are copied.
-                    if (localFilter == null || localFilter.sharedMesh == null || localFilter.GetComponent<MeshRenderer>() == null) continue;
-                    Mesh mesh = localFilter.sharedMesh;
+                    if (filter == null || filter.sharedMesh == null || filter.GetComponent<MeshRenderer>() == null) continue;
+                    Mesh mesh = filter.sharedMesh;
                     // Each submesh instance below copies all of the mesh's vertices, so they count
                     // once per submesh.
                     int meshVertices = mesh.vertexCount * Mathf.Max(1, mesh.subMeshCount);
@@ -166,19 +166,19 @@ internal sealed class BlueprintGhostPreview
                     // it can still fit.
                     if (mesh.vertexCount < 3 || vertices + meshVertices > RealMeshBudget || combinedVertices + meshVertices > MaxCombinedVertices) continue;
                     // The original prefab child carries nested scale/rotation. Preserve that in prefab-local space.
-                    Matrix4x4 local = part.Prefab.transform.worldToLocalMatrix * localFilter.transform.localToWorldMatrix;
+                    Matrix4x4 local = part.Prefab.transform.worldToLocalMatrix * filter.transform.localToWorldMatrix;
                     // Unit scale here; any child scale survives through the local matrix.
                     Matrix4x4 world = Matrix4x4.TRS(part.Position, part.Rotation, Vector3.one) * local;
                     // One instance per submesh, because CombineMeshes below merges them into the
                     // single submesh the one material draws.
-                    for (int s = 0; s < mesh.subMeshCount; s++) groups[localGroup].Add(new CombineInstance { mesh = mesh, subMeshIndex = s, transform = world });
+                    for (int s = 0; s < mesh.subMeshCount; s++) groups[group].Add(new CombineInstance { mesh = mesh, subMeshIndex = s, transform = world });
                     vertices += meshVertices;
                     combinedVertices += meshVertices;
                     copied = true;
                 }
             }
             // Pieces without usable meshes get an approximate box while the vertex ceiling allows it.
-            if (!copied && combinedVertices + 8 <= MaxCombinedVertices) { AddProxy(groups[localGroup], part, localGroup); combinedVertices += 8; }
+            if (!copied && combinedVertices + 8 <= MaxCombinedVertices) { AddProxy(groups[group], part, group); combinedVertices += 8; }
         }
         for (int i = 0; i < Groups; i++)
         {
