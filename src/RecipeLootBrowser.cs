@@ -94,7 +94,7 @@ internal sealed class RecipeLootBrowser {
  private static string Name(object item) { GameObject g=item as GameObject;if(g!=null)return GameBridge.LocalItemName(g);Component c=item as Component;return c==null?Convert.ToString(item)??"?":c.gameObject.name; }
  private static string PrefabName(object thing) { GameObject g=thing as GameObject;if(g!=null)return GameBridge.Label(g);Component c=thing as Component;return c==null?"?":GameBridge.Label(c.gameObject); }
  private static GameObject Prefab(object thing) { GameObject g=thing as GameObject;Component c=thing as Component;return g??(c==null?null:c.gameObject); }
- private static object Shared(GameObject item) { if(item==null)return null;Type item_type=GameBridge.Type("ItemDrop");return GameBridge.Get(GameBridge.Get(item_type==null?null:item.GetComponent(item_type),"m_itemData"),"m_shared"); }
+ private static object Shared(GameObject item) { if(item==null)return null;Type itemDropType=GameBridge.Type("ItemDrop");return GameBridge.Get(GameBridge.Get(itemDropType==null?null:item.GetComponent(itemDropType),"m_itemData"),"m_shared"); }
  /// <summary>
  /// The colour encodes the resolved progression biome. Unresolved or null items get the neutral
  /// grey.
@@ -144,7 +144,7 @@ internal sealed class RecipeLootBrowser {
   if(prefab==null)return "Other";
   // Normalises the spaced form so it can match the BiomeNames key. A match returns the key's own
   // casing.
-  Type character_type=GameBridge.Type("Character");object value=GameBridge.Get(character_type==null?null:prefab.GetComponent(character_type),"m_biome");string biome=Convert.ToString(value)??"";if(biome=="Black Forest")biome="BlackForest";
+  Type characterType=GameBridge.Type("Character");object value=GameBridge.Get(characterType==null?null:prefab.GetComponent(characterType),"m_biome");string biome=Convert.ToString(value)??"";if(biome=="Black Forest")biome="BlackForest";
   foreach(string known in BiomeNames)if(String.Equals(biome,known,StringComparison.OrdinalIgnoreCase))return known;
   string name=prefab.name??"";
   // Each entry is "prefab key|biome". A name matches its exact key or the key followed by "_". So
