@@ -216,13 +216,13 @@ namespace WeltaVik
             // transfer.
             Scan(plugin);
             object playerInventory = GameBridge.Inventory();
-            IEnumerable enumerable = GameBridge.Items();
-            if (playerInventory == null || enumerable == null) return -1;
+            IEnumerable items = GameBridge.Items();
+            if (playerInventory == null || items == null) return -1;
 
             // The items are copied first because a move changes the player inventory while it
             // would otherwise still be enumerated.
             var playerItems = new List<object>();
-            foreach (object item in enumerable) if (item != null) playerItems.Add(item);
+            foreach (object item in items) if (item != null) playerItems.Add(item);
             int moved = 0;
 
             foreach (object item in playerItems)
