@@ -106,7 +106,7 @@ namespace WeltaVik
             // afterwards.
             for(int row=0;row<groups[selectedGroup].Length;row+=3){ GUILayout.BeginHorizontal(); for(int col=row;col<Math.Min(row+3,groups[selectedGroup].Length);col++){ int i=groups[selectedGroup][col]; Color c=Get(keys[i]); Color old=GUI.backgroundColor; GUI.backgroundColor=(i==selected)?Color.Lerp(c,Color.white,.25f):c; if(GUILayout.Button((i==selected?"◆ ":"")+(p.RU?namesRu[i]:namesEn[i]),GUILayout.Height(32))) selected=i; GUI.backgroundColor=old; } GUILayout.EndHorizontal(); }
             Color a=Get(keys[selected]); GUILayout.Space(6); GUILayout.Label((p.RU?namesRu[selected]:namesEn[selected])+"  "+values[selected].Value);
-            Color old2=GUI.color; GUI.color=a; GUILayout.Box("◆  "+values[selected].Value,GUILayout.Height(31)); GUI.color=old2;
+            Color oldColor=GUI.color; GUI.color=a; GUILayout.Box("◆  "+values[selected].Value,GUILayout.Height(31)); GUI.color=oldColor;
             float r=ColorSlider(p,"R",a.r), g=ColorSlider(p,"G",a.g), b=ColorSlider(p,"B",a.b);
             // The slider values are already quantised to 1/255, so the colour read back from the
             // hex string compares equal, and an idle frame writes nothing.
