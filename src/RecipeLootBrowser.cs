@@ -78,7 +78,7 @@ internal sealed class RecipeLootBrowser {
   object db=GameBridge.ObjectDB();var recipeValue=GameBridge.Get(db,"m_recipes") as IEnumerable;
   // PrefabName gives "?" when the item is neither GameObject nor Component. Such recipes are
   // skipped. Collection stops at 3000 in load order, before sorting.
-  if(recipeValue!=null)foreach(object recipe in recipeValue){object item=GameBridge.Get(recipe,"m_item");string n=PrefabName(item);if(String.IsNullOrEmpty(n)||n=="?")continue;object station=GameBridge.Get(recipe,"m_craftingStation");string sn=PrefabName(station);GameObject prefab=Prefab(item);recipes.Add(new Row{Name=LocalName(item,plugin),Extra=LocalName(station,plugin),Raw=n,Category=ItemCategory(prefab),Biome=BiomeCatalog.Resolve(n,Shared(prefab)),Prefab=prefab,Source=recipe});if(recipes.Count>=3000)break;}
+  if(recipeValue!=null)foreach(object recipe in recipeValue){object item=GameBridge.Get(recipe,"m_item");string n=PrefabName(item);if(String.IsNullOrEmpty(n)||n=="?")continue;object station=GameBridge.Get(recipe,"m_craftingStation");GameObject prefab=Prefab(item);recipes.Add(new Row{Name=LocalName(item,plugin),Extra=LocalName(station,plugin),Raw=n,Category=ItemCategory(prefab),Biome=BiomeCatalog.Resolve(n,Shared(prefab)),Prefab=prefab,Source=recipe});if(recipes.Count>=3000)break;}
   Type znet=GameBridge.Type("ZNetScene");object scene=GameBridge.Get(znet,"instance")??GameBridge.Get(znet,"m_instance");var named=GameBridge.Get(scene,"m_namedPrefabs") as IDictionary;Type dropType=GameBridge.Type("CharacterDrop");
   // Several dictionary keys can hold the same prefab. Deduplicating by name (case-insensitive)
   // lists each creature once. The cap is 1000.
