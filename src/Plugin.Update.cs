@@ -35,15 +35,15 @@ if(!showing&&blueprintEditor.ModeEnabled&&BlueprintUndoKey.Value.IsDown())bluepr
 if(!showing&&blueprintEditor.ModeEnabled&&BlueprintRedoKey.Value.IsDown())blueprintEditor.RedoLastPaste(this);
 if(!showing&&terrain.ModeEnabled&&TerrainUndoKey.Value.IsDown())terrain.UndoByHotkey(this);
 if(!showing&&terrain.ModeEnabled&&TerrainRedoKey.Value.IsDown())terrain.RedoByHotkey(this);
-if(!showing&&modernCategory==4&&modernSub[4]==0&&MobTargetKey.Value.IsDown())npcSpawner.ApplyBehaviourTarget(this);
-if(!showing&&modernCategory==4&&modernSub[4]==0&&MobRadiusKey.Value.IsDown())npcSpawner.ApplyBehaviourRadius(this);
+if(!showing&&selectedCategory==4&&selectedSub[4]==0&&MobTargetKey.Value.IsDown())npcSpawner.ApplyBehaviourTarget(this);
+if(!showing&&selectedCategory==4&&selectedSub[4]==0&&MobRadiusKey.Value.IsDown())npcSpawner.ApplyBehaviourRadius(this);
 // A hotkey with no main key counts as unbound and is skipped.
 if(!showing&&GameBridge.Player()!=null&&BlueprintCopyModeKey.Value.MainKey!=KeyCode.None&&BlueprintCopyModeKey.Value.IsDown())blueprintEditor.SetCopyMode(this,!blueprintEditor.CopyModeEnabled);
-if(!showing&&GameBridge.Player()!=null&&modernCategory==2&&modernSub[2]==0&&blueprintEditor.CopyModeEnabled&&BlueprintCaptureStepKey.Value.MainKey!=KeyCode.None&&BlueprintCaptureStepKey.Value.IsDown())blueprintEditor.AdvanceCaptureStep(this);
+if(!showing&&GameBridge.Player()!=null&&selectedCategory==2&&selectedSub[2]==0&&blueprintEditor.CopyModeEnabled&&BlueprintCaptureStepKey.Value.MainKey!=KeyCode.None&&BlueprintCaptureStepKey.Value.IsDown())blueprintEditor.AdvanceCaptureStep(this);
 if(!showing&&BlueprintRotateLeftKey.Value.IsDown())blueprintEditor.RotatePreview(this,-1);
 if(!showing&&BlueprintRotateRightKey.Value.IsDown())blueprintEditor.RotatePreview(this,1);
 // Called every frame, not only on key-down, so a release is seen and the drag stops.
-blueprintEditor.TickDragRotation(this,!showing&&modernCategory==2&&modernSub[2]==0&&blueprintEditor.ModeEnabled&&BlueprintDragRotateKey.Value.IsPressed());
+blueprintEditor.TickDragRotation(this,!showing&&selectedCategory==2&&selectedSub[2]==0&&blueprintEditor.ModeEnabled&&BlueprintDragRotateKey.Value.IsPressed());
 if(!showing&&farmPlanner.IsVisible&&!Input.GetKey(KeyCode.LeftShift)&&!Input.GetKey(KeyCode.RightShift)&&FarmAnchorKey.Value.IsDown())farmPlanner.ToggleAnchor(this);
 if(!showing&&farmPlanner.IsVisible&&FarmBatchPlantKey.Value.MainKey!=KeyCode.None&&FarmBatchPlantKey.Value.IsDown())farmPlanner.TriggerBatchPlanting(this);
 if(!showing&&QuickPanelKey.Value.IsDown())quickPanel.Toggle();
@@ -55,20 +55,20 @@ if(!showing&&MassUndoKey.Value.MainKey!=KeyCode.None&&MassUndoKey.Value.IsDown()
 if(!showing&&massBuildPlanner.ModeEnabled&&MassRedoKey.Value.MainKey!=KeyCode.None&&MassRedoKey.Value.IsDown())massBuildPlanner.RedoByHotkey(this);
 // Computed before the marker-point block so the same press doesn't also set a secondary point when
 // both actions share a key.
-bool rotateSelection=!showing&&modernCategory==2&&modernSub[2]==4&&MassRotateSelectionKey.Value.MainKey!=KeyCode.None&&MassRotateSelectionKey.Value.IsDown();if(rotateSelection)massBuildPlanner.BeginRotation(this);
+bool rotateSelection=!showing&&selectedCategory==2&&selectedSub[2]==4&&MassRotateSelectionKey.Value.MainKey!=KeyCode.None&&MassRotateSelectionKey.Value.IsDown();if(rotateSelection)massBuildPlanner.BeginRotation(this);
 if(!showing&&TreesModeKey.Value.IsDown())treePlacer.SetMode(this,!treePlacer.ModeEnabled);
-if(!showing&&!worldDeletion.TargetMode&&modernCategory==2&&modernSub[2]==1&&terrainSubtab==1&&treePlacer.ModeEnabled&&TreePlantKey.Value.MainKey!=KeyCode.None&&TreePlantKey.Value.IsDown())treePlacer.PlantFromHotkey(this);
+if(!showing&&!worldDeletion.TargetMode&&selectedCategory==2&&selectedSub[2]==1&&terrainSubtab==1&&treePlacer.ModeEnabled&&TreePlantKey.Value.MainKey!=KeyCode.None&&TreePlantKey.Value.IsDown())treePlacer.PlantFromHotkey(this);
 if(!showing&&ArenaModeKey.Value.IsDown())npcSpawner.SetArenaMode(this,!npcSpawner.ArenaModeEnabled);
 if(!showing&&ArenaPointAKey.Value.IsDown())npcSpawner.SetArenaPoint(this,0);
 if(!showing&&ArenaPointBKey.Value.IsDown())npcSpawner.SetArenaPoint(this,1);
 if(!showing&&ArenaCenterKey.Value.IsDown())npcSpawner.SetArenaPoint(this,2);
 // Outside the arena tab the drag is fed false every frame so a drag in progress ends.
-if(!showing&&modernCategory==4&&modernSub[4]==1&&npcSpawner.ArenaModeEnabled){if(!Input.GetKey(KeyCode.LeftShift)&&!Input.GetKey(KeyCode.RightShift)&&ArenaCornerKey.Value.IsDown())npcSpawner.MarkArenaBoundaryCorner(this);npcSpawner.DragArenaBoundaryCircle(this,ArenaCircleDragKey.Value.IsPressed());}else{npcSpawner.DragArenaBoundaryCircle(this,false);}
+if(!showing&&selectedCategory==4&&selectedSub[4]==1&&npcSpawner.ArenaModeEnabled){if(!Input.GetKey(KeyCode.LeftShift)&&!Input.GetKey(KeyCode.RightShift)&&ArenaCornerKey.Value.IsDown())npcSpawner.MarkArenaBoundaryCorner(this);npcSpawner.DragArenaBoundaryCircle(this,ArenaCircleDragKey.Value.IsPressed());}else{npcSpawner.DragArenaBoundaryCircle(this,false);}
 if(!showing&&FarmModeKey.Value.IsDown())farmPlanner.SetMode(!farmPlanner.IsVisible);
 // Marker keys are routed by the active tab, and Alt held skips them all. On the blueprint copy tab
 // the press is taken by the empty branch and reaches no other planner. On the mass-build tab,
 // primary is skipped while the drag owns it.
-if(!showing&&!worldDeletion.TargetMode&&GameBridge.Player()!=null&&!Input.GetKey(KeyCode.LeftAlt)&&!Input.GetKey(KeyCode.RightAlt)){bool primary=MarkerPointPrimaryKey.Value.IsDown();bool secondary=!rotateSelection&&MarkerPointSecondaryKey.Value.IsDown();bool center=MarkerPointCenterKey.Value.IsDown();if(primary||secondary||center){if(modernCategory==2&&modernSub[2]==0&&blueprintEditor.CopyModeEnabled){}else if(modernCategory==4&&modernSub[4]==1&&npcSpawner.ArenaModeEnabled){if(primary)npcSpawner.SetArenaPoint(this,0);else if(secondary)npcSpawner.SetArenaPoint(this,1);else npcSpawner.SetArenaPoint(this,2);}else if(modernCategory==2&&modernSub[2]==4&&massBuildPlanner.ModeEnabled){if(primary&&!massBuildPlanner.DragCapturesPrimary)massBuildPlanner.SetPoint(this,true);else if(secondary)massBuildPlanner.SetPoint(this,false);}else if(modernCategory==2&&modernSub[2]==2&&farmPlanner.IsVisible&&primary&&!Input.GetKey(KeyCode.LeftShift))farmPlanner.AnchorAtCrosshair(this);}}
+if(!showing&&!worldDeletion.TargetMode&&GameBridge.Player()!=null&&!Input.GetKey(KeyCode.LeftAlt)&&!Input.GetKey(KeyCode.RightAlt)){bool primary=MarkerPointPrimaryKey.Value.IsDown();bool secondary=!rotateSelection&&MarkerPointSecondaryKey.Value.IsDown();bool center=MarkerPointCenterKey.Value.IsDown();if(primary||secondary||center){if(selectedCategory==2&&selectedSub[2]==0&&blueprintEditor.CopyModeEnabled){}else if(selectedCategory==4&&selectedSub[4]==1&&npcSpawner.ArenaModeEnabled){if(primary)npcSpawner.SetArenaPoint(this,0);else if(secondary)npcSpawner.SetArenaPoint(this,1);else npcSpawner.SetArenaPoint(this,2);}else if(selectedCategory==2&&selectedSub[2]==4&&massBuildPlanner.ModeEnabled){if(primary&&!massBuildPlanner.DragCapturesPrimary)massBuildPlanner.SetPoint(this,true);else if(secondary)massBuildPlanner.SetPoint(this,false);}else if(selectedCategory==2&&selectedSub[2]==2&&farmPlanner.IsVisible&&primary&&!Input.GetKey(KeyCode.LeftShift))farmPlanner.AnchorAtCrosshair(this);}}
 if(!showing&&CameraKey.Value.IsDown())freeCamera.Toggle(this);if(!showing&&PhotoModeKey.Value.MainKey!=KeyCode.None&&PhotoModeKey.Value.IsDown())freeCamera.TogglePhoto(this);
 if(!showing&&BookmarkSaveKey.Value.MainKey!=KeyCode.None&&BookmarkSaveKey.Value.IsDown())teleportBookmarks.AddCurrent(this);
 if(!showing&&BookmarkTeleportKey.Value.MainKey!=KeyCode.None&&BookmarkTeleportKey.Value.IsDown())teleportBookmarks.TeleportSelected(this);
@@ -81,8 +81,8 @@ if(!showing&&StorageStackKey.Value.MainKey!=KeyCode.None&&StorageStackKey.Value.
 if(!showing&&terrain.ModeEnabled){float wheel=Input.mouseScrollDelta.y;if(Mathf.Abs(wheel)>0.01f)terrain.AdjustHeightFromWheel(this,wheel);}
 // Skipped while the tree-planting subtab is active, so one key doesn't both plant and reshape
 // terrain. Control held also blocks it.
-if(!showing&&terrain.ModeEnabled&&!worldDeletion.TargetMode&&!(modernCategory==2&&modernSub[2]==1&&terrainSubtab==1&&treePlacer.ModeEnabled)&&TerrainKey.Value.IsDown()&&!Input.GetKey(KeyCode.LeftControl)&&!Input.GetKey(KeyCode.RightControl))terrain.TriggerAtCrosshair(this);
-if(!showing&&modernCategory==2&&modernSub[2]==0&&blueprintEditor.ModeEnabled&&!blueprintEditor.CopyModeEnabled&&!worldDeletion.TargetMode&&BuildKey.Value.MainKey!=KeyCode.None&&BuildKey.Value.IsDown()&&!Input.GetKey(KeyCode.LeftAlt)&&!Input.GetKey(KeyCode.RightAlt)&&!Input.GetKey(KeyCode.LeftControl)&&!Input.GetKey(KeyCode.RightControl))blueprintEditor.PasteFromHotkey(this);
+if(!showing&&terrain.ModeEnabled&&!worldDeletion.TargetMode&&!(selectedCategory==2&&selectedSub[2]==1&&terrainSubtab==1&&treePlacer.ModeEnabled)&&TerrainKey.Value.IsDown()&&!Input.GetKey(KeyCode.LeftControl)&&!Input.GetKey(KeyCode.RightControl))terrain.TriggerAtCrosshair(this);
+if(!showing&&selectedCategory==2&&selectedSub[2]==0&&blueprintEditor.ModeEnabled&&!blueprintEditor.CopyModeEnabled&&!worldDeletion.TargetMode&&BuildKey.Value.MainKey!=KeyCode.None&&BuildKey.Value.IsDown()&&!Input.GetKey(KeyCode.LeftAlt)&&!Input.GetKey(KeyCode.RightAlt)&&!Input.GetKey(KeyCode.LeftControl)&&!Input.GetKey(KeyCode.RightControl))blueprintEditor.PasteFromHotkey(this);
 if(!showing&&GroundItemsDeleteKey.Value.MainKey!=KeyCode.None&&GroundItemsDeleteKey.Value.IsDown())worldDeletion.DeleteGroundDrops(this);
 if(!showing&&TargetDeleteModeKey.Value.MainKey!=KeyCode.None&&TargetDeleteModeKey.Value.IsDown())worldDeletion.SetTargetMode(this,!worldDeletion.TargetMode);
 if(!showing&&worldDeletion.TargetMode&&AreaDeleteStepKey.Value.MainKey!=KeyCode.None&&AreaDeleteStepKey.Value.IsDown())worldDeletion.AdvanceAreaSelection(this);

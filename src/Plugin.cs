@@ -308,7 +308,7 @@ namespace WeltaVik {
         // Window, navigation and input state shared by Update and the window.
         internal bool showing; Rect window; bool resizingWindow; Vector2 resizeMouseStart, resizeWindowStart;
         ConfigEntry<KeyboardShortcut> capture; internal int suppressGameEscapeFrame; float menuOpenFraction;
-        int modernCategory; readonly int[] modernSub = new int[8]; int terrainSubtab;
+        int selectedCategory; readonly int[] selectedSub = new int[8]; int terrainSubtab;
         bool cursorHeld, savedCursorVisible; CursorLockMode savedCursorLock;
         float nextHotkeyError, nextTick, nextVisualPreviewTick, nextGuiError, nextPlayerRefresh, nextUpdateAnnouncementAt, supportWelcomeNextCheck, nextAchievementCheck, nextHostLookup;
         string lastStatus = ""; bool? achievementState; string hostName = "";
@@ -557,7 +557,7 @@ namespace WeltaVik {
             profileReminderVisible = false;
             if (!yes) return;
             if (!showing) ToggleMenuVisibility();
-            modernCategory = SettingsCategory;
+            selectedCategory = SettingsCategory;
         }
         void TrackAchievementStatus()
         {
@@ -658,13 +658,13 @@ namespace WeltaVik {
             string[] cats=CategoryNames();float tw=(w-32f)/cats.Length;
             for(int i=0;i<cats.Length;i++){
                 Rect t=new Rect(16f+i*tw,62f,tw-4f,36f);
-                if(GUI.Button(t,cats[i],i==modernCategory?tabOnStyle:tabStyle))modernCategory=i;
+                if(GUI.Button(t,cats[i],i==selectedCategory?tabOnStyle:tabStyle))selectedCategory=i;
                 if(tabIcons!=null&&i<tabIcons.Length&&tabIcons[i]!=null)GUI.DrawTexture(new Rect(t.x+8f,t.y+7f,22f,22f),tabIcons[i],ScaleMode.ScaleToFit,true);
             }
-            string[] subs=SubNames(modernCategory);
+            string[] subs=SubNames(selectedCategory);
             for(int i=0;i<subs.Length;i++)
-                if(GUI.Button(new Rect(16f,110f+i*36f,176f,32f),subs[i],modernSub[modernCategory]==i?sideOnStyle:GUI.skin.button))modernSub[modernCategory]=i;
-            if(Event.current.type==EventType.Layout||shownCategory<0){shownCategory=modernCategory;shownSub=modernSub[modernCategory];shownTerrain=terrainSubtab;}
+                if(GUI.Button(new Rect(16f,110f+i*36f,176f,32f),subs[i],selectedSub[selectedCategory]==i?sideOnStyle:GUI.skin.button))selectedSub[selectedCategory]=i;
+            if(Event.current.type==EventType.Layout||shownCategory<0){shownCategory=selectedCategory;shownSub=selectedSub[selectedCategory];shownTerrain=terrainSubtab;}
             int key=shownCategory*100+shownSub*10+(shownCategory==2&&shownSub==1?shownTerrain:0);
             if(key!=lastPageKey){
                 // A page switch closes the 3D viewer; the piece catalogue rescans whenever shown.

@@ -33,7 +33,7 @@ namespace WeltaVik.Tests
         public void MS2_category_and_sub_tabs_switch_the_page()
         {
             Mod.Open(run, "Building", "Farming");
-            Assert.Equal(2, Mod.Get<int>(run.Plugin, "modernCategory"));
+            Assert.Equal(2, Mod.Get<int>(run.Plugin, "selectedCategory"));
             Assert.Contains("FARMING — PLANT SPACING GRID", run.Gui());
             Assert.Contains("HARVEST", run.Gui());
             Mod.Open(run, "Building", "Object removal");
