@@ -64,7 +64,7 @@ namespace WeltaVik
             // Each ghost adds 9 quads: 36 vertices, 60 body indices and 48 border indices. These
             // capacities are at or above that.
             List<Vector3> vertices = new List<Vector3>(ghosts.Count * 48);
-            List<int> citadelTriangles = new List<int>(ghosts.Count * 72);
+            List<int> bodyTriangles = new List<int>(ghosts.Count * 72);
             List<int> borderTriangles = new List<int>(ghosts.Count * 96);
             // Half extents are floored at 0.12, so a zero or tiny size still draws a 0.24 m square
             // instead of a degenerate one.
@@ -79,12 +79,12 @@ namespace WeltaVik
                 Vector3 c = g.Position + g.Rotation * new Vector3(hx, .045f, hy) - centre;
                 Vector3 d = g.Position + g.Rotation * new Vector3(-hx, .045f, hy) - centre;
                 Vector3 up = Vector3.up * .16f;
-                Face(vertices, citadelTriangles, a + up, b + up, c + up, d + up);
-                Face(vertices, citadelTriangles, a, b, b + up, a + up); Face(vertices, citadelTriangles, b, c, c + up, b + up);
-                Face(vertices, citadelTriangles, c, d, d + up, c + up); Face(vertices, citadelTriangles, d, a, a + up, d + up);
+                Face(vertices, bodyTriangles, a + up, b + up, c + up, d + up);
+                Face(vertices, bodyTriangles, a, b, b + up, a + up); Face(vertices, bodyTriangles, b, c, c + up, b + up);
+                Face(vertices, bodyTriangles, c, d, d + up, c + up); Face(vertices, bodyTriangles, d, a, a + up, d + up);
                 Border(vertices, borderTriangles, a + up, b + up, .045f); Border(vertices, borderTriangles, b + up, c + up, .045f); Border(vertices, borderTriangles, c + up, d + up, .045f); Border(vertices, borderTriangles, d + up, a + up, .045f);
             }
-            mesh.Clear(); mesh.SetVertices(vertices); mesh.subMeshCount = 2; mesh.SetTriangles(citadelTriangles, 0);
+            mesh.Clear(); mesh.SetVertices(vertices); mesh.subMeshCount = 2; mesh.SetTriangles(bodyTriangles, 0);
             mesh.SetTriangles(borderTriangles, 1); mesh.RecalculateBounds();
             root.transform.position = centre;
             fade.Show();
