@@ -288,8 +288,8 @@ namespace WeltaVik
                     return;
                 }
                 // Four pieces per 75 ms batch, about 53 pieces per second at most.
-                int done=4;
-                while(done-->0&&index<queue.Count)
+                int budget=4;
+                while(budget-->0&&index<queue.Count)
                 {
                     PlannedPiece p=queue[index++];
                     // Only successful placements are recorded, in step in both lists, so undo
@@ -578,8 +578,8 @@ namespace WeltaVik
                 undoing=false;undoQueue.Clear();plugin.EndWork(false,plugin.T("Изменились права/мир; отмена прервана.","World/host authority changed; undo stopped."));return;
             }
             // Two destroys per 120 ms, about 17 per second.
-            int done=2;Type z=GameBridge.Type("ZNetView");
-            while(done-->0&&undoIndex<undoQueue.Count)
+            int budget=2;Type z=GameBridge.Type("ZNetView");
+            while(budget-->0&&undoIndex<undoQueue.Count)
             {
                 GameObject o=undoQueue[undoIndex++];if(o==null||z==null){undoSkipped++;continue;}
                 try
