@@ -722,10 +722,10 @@ namespace WeltaVik
             }
             floorGhosts.Hide();
             Camera cam=Camera.main;
-            Color pulse=Plugin.Instance!=null && Plugin.Instance.VisualMarkers!=null
+            Color dotColor=Plugin.Instance!=null && Plugin.Instance.VisualMarkers!=null
                 ? Plugin.Instance.VisualMarkers.Get("mass_points")
                 : new Color(.18f,1f,.43f,.88f);
-            Color old=GUI.color; GUI.color=pulse;
+            Color old=GUI.color; GUI.color=dotColor;
             float minX=float.MaxValue,minZ=float.MaxValue,maxX=float.MinValue,maxZ=float.MinValue,baseGroundY=float.MaxValue;
             foreach(PlannedPiece p in preview)
             {
@@ -741,14 +741,14 @@ namespace WeltaVik
             if(maxX-minX>.01f&&maxZ-minZ>.01f)
             {
                 // Place the fill slightly below the lowest piece.
-                float markerLift=baseGroundY-.08f;
+                float fillY=baseGroundY-.08f;
                 // Fill the planning rectangle, rotated with the selection.
                 float sx=Mathf.Min(a.x,b.x),ex=Mathf.Max(a.x,b.x),sz=Mathf.Min(a.z,b.z),ez=Mathf.Max(a.z,b.z);
-                Vector3 center=(a+b)*.5f;Quaternion inverse=Quaternion.Euler(0f,yaw,0f);
-                Vector3 c1=center+(inverse*(new Vector3(sx,markerLift,sz)-center));
-                Vector3 c2=center+(inverse*(new Vector3(ex,markerLift,sz)-center));
-                Vector3 c3=center+(inverse*(new Vector3(ex,markerLift,ez)-center));
-                Vector3 c4=center+(inverse*(new Vector3(sx,markerLift,ez)-center));
+                Vector3 center=(a+b)*.5f;Quaternion rotation=Quaternion.Euler(0f,yaw,0f);
+                Vector3 c1=center+(rotation*(new Vector3(sx,fillY,sz)-center));
+                Vector3 c2=center+(rotation*(new Vector3(ex,fillY,sz)-center));
+                Vector3 c3=center+(rotation*(new Vector3(ex,fillY,ez)-center));
+                Vector3 c4=center+(rotation*(new Vector3(sx,fillY,ez)-center));
                 plannedZone.SetQuad(c1,c2,c3,c4);
                 plannedZone.UpdateColour(); return;
             }
