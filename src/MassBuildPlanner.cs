@@ -294,7 +294,7 @@ namespace WeltaVik
                     PlannedPiece p=queue[index++];
                     // Only successful placements are recorded, in step in both lists, so undo
                     // counts and redo replays exactly what exists.
-                    try{GameObject prefab=placingPrefab;GameObject o=Object.Instantiate(prefab,p.Position,p.Rotation);if(o!=null){placed++;lastCreated.Add(o);successfulPlacementPlan.Add(p);}else failed++;}
+                    try{GameObject o=Object.Instantiate(placingPrefab,p.Position,p.Rotation);if(o!=null){placed++;lastCreated.Add(o);successfulPlacementPlan.Add(p);}else failed++;}
                     catch(Exception ex){failed++;plugin.LogInternalWarning("MassBuild: "+ex.Message);}
                 }
                 plugin.UpdateWork(plugin.T("Массовая стройка: ","Mass construction: ")+placed+plugin.T(" установлено, "," placed, ")+failed+plugin.T(" ошибок"," failed"),index,queue.Count,-1);
