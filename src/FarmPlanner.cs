@@ -353,7 +353,7 @@ namespace WeltaVik
             EnsureStableRuneLayout();
             // At most 6 new rune objects are created per pass. When that budget runs out, the next
             // pass is moved up to 0.018 s instead of 0.22 s, so the rest appear quickly.
-            int createdThisPass = 6;
+            int creationBudget = 6;
             for (int runePosition = 0; runePosition < detailedRuneCells.Count; runePosition++)
             {
                 int cell = detailedRuneCells[runePosition];
@@ -364,8 +364,8 @@ namespace WeltaVik
                 GameObject rune = detailedRunes[runePosition];
                 if (rune == null)
                 {
-                    if (createdThisPass <= 0) { nextDetailedRuneUpdate = Time.unscaledTime + 0.018f; continue; }
-                    createdThisPass--;
+                    if (creationBudget <= 0) { nextDetailedRuneUpdate = Time.unscaledTime + 0.018f; continue; }
+                    creationBudget--;
                     rune = RunicWorldMarker.Create("Hackheim_Farm_Cell_" + cell, "farm_runes", "", cell * 0.37f);
                     detailedRunes[runePosition] = rune;
                 }
