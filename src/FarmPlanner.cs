@@ -322,7 +322,7 @@ namespace WeltaVik
         private void HideMarkers()
         {
             if (markerRoot != null && markerRoot.activeSelf) markerRoot.SetActive(false);
-            foreach (GameObject completeRune in detailedRunes) if (completeRune != null) { RunicWorldMarker marker = completeRune.GetComponent<RunicWorldMarker>(); if (marker != null) marker.SetVisible(false); else completeRune.SetActive(false); }
+            foreach (GameObject rune in detailedRunes) if (rune != null) { RunicWorldMarker marker = rune.GetComponent<RunicWorldMarker>(); if (marker != null) marker.SetVisible(false); else rune.SetActive(false); }
         }
         /// <summary>
         /// Picks the cells nearest the grid centre to get individual rune objects. It is rebuilt
