@@ -51,7 +51,7 @@ namespace WeltaVik
         private bool pendingFarmGeometry;
         internal bool BatchMode => batchMode;
         private Color CurrentMarkerColor => Plugin.Instance != null && Plugin.Instance.VisualMarkers != null ? Plugin.Instance.VisualMarkers.Get("farm") : new Color(0.10f, 0.94f, 1.00f, 1f);
-        private sealed class Crop { internal string Name, English, Id; internal float Radius; }
+        private sealed class Crop { internal string Russian, English, Id; internal float Radius; }
         private static string RussianPlant(string id, string localization)
         {
             string text = (id ?? "").ToLowerInvariant() + " " + (localization ?? "").ToLowerInvariant();
@@ -188,20 +188,20 @@ namespace WeltaVik
                     string en = PrefabLocalization.Token(localized, false);
                     if (string.IsNullOrWhiteSpace(ru)) ru = RussianPlant(prefab.name, "");
                     if (string.IsNullOrWhiteSpace(en)) en = EnglishPlant(prefab.name);
-                    crops.Add(new Crop { Name = ru, English = en, Id = prefab.name, Radius = radius });
+                    crops.Add(new Crop { Russian = ru, English = en, Id = prefab.name, Radius = radius });
                 }
             }
             if (crops.Count == 0)
             {
-                crops.Add(new Crop { Name = "Морковь", English = "Carrot", Id = "Carrot", Radius = 0.5f });
-                crops.Add(new Crop { Name = "Репа", English = "Turnip", Id = "Turnip", Radius = 0.5f });
-                crops.Add(new Crop { Name = "Лук", English = "Onion", Id = "Onion", Radius = 0.5f });
-                crops.Add(new Crop { Name = "Ячмень", English = "Barley", Id = "Barley", Radius = 0.5f });
-                crops.Add(new Crop { Name = "Лён", English = "Flax", Id = "Flax", Radius = 0.5f });
+                crops.Add(new Crop { Russian = "Морковь", English = "Carrot", Id = "Carrot", Radius = 0.5f });
+                crops.Add(new Crop { Russian = "Репа", English = "Turnip", Id = "Turnip", Radius = 0.5f });
+                crops.Add(new Crop { Russian = "Лук", English = "Onion", Id = "Onion", Radius = 0.5f });
+                crops.Add(new Crop { Russian = "Ячмень", English = "Barley", Id = "Barley", Radius = 0.5f });
+                crops.Add(new Crop { Russian = "Лён", English = "Flax", Id = "Flax", Radius = 0.5f });
             }
             // Sorts by the Russian name, and lastLanguageRussian records that order. Draw sorts
             // again when English is in use.
-            crops.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase));
+            crops.Sort((a, b) => string.Compare(a.Russian, b.Russian, StringComparison.OrdinalIgnoreCase));
             lastLanguageRussian = true;
             localeRevision = PrefabLocalization.Revision;
             // The fallback list above means there is always at least one crop here, so the clamp
@@ -652,12 +652,12 @@ namespace WeltaVik
                 // The selection is kept by prefab Id across the re-sort. If the Id is not found,
                 // the first crop is selected.
                 string selectedId = crops[Mathf.Clamp(selection, 0, crops.Count - 1)].Id;
-                crops.Sort((a, b) => string.Compare(plugin.RU ? a.Name : a.English, plugin.RU ? b.Name : b.English, StringComparison.OrdinalIgnoreCase));
+                crops.Sort((a, b) => string.Compare(plugin.RU ? a.Russian : a.English, plugin.RU ? b.Russian : b.English, StringComparison.OrdinalIgnoreCase));
                 selection = Mathf.Max(0, crops.FindIndex(c => c.Id == selectedId));
                 lastLanguageRussian = plugin.RU;
             }
             List<string> names = new List<string>();
-            for (int i = 0; i < crops.Count && i < 60; i++) names.Add(plugin.RU ? crops[i].Name : crops[i].English);
+            for (int i = 0; i < crops.Count && i < 60; i++) names.Add(plugin.RU ? crops[i].Russian : crops[i].English);
             int previousSelection = selection;
             // Only the first 60 crops are shown, so the selection is clamped to the visible
             // buttons.
