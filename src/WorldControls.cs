@@ -13,13 +13,13 @@ namespace WeltaVik
         private string chosenWeather = "";
         private string[] knownWeather = new string[0];
         private bool useLocalTime;
-        private float lastScan;
+        private float nextWeatherScan;
         private string[] eventNames = new string[0];
         private readonly Dictionary<string, object> eventEntries = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         private string chosenEvent = "";
         private int weatherPage;
         private int eventPage;
-        private float lastEventScan;
+        private float nextEventScan;
         private float eventConfirmUntil;
         private static readonly Dictionary<string, string> WeatherRu = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         { {"Clear","Ясно"},{"Caves","Пещеры"},{"Crypt","Склеп"},{"CryptHildir","Склеп Хильдир"},
@@ -60,10 +60,10 @@ namespace WeltaVik
 
         private void RefreshWeather(object env)
         {
-            // The first call always scans because lastScan starts at 0. After that, the
+            // The first call always scans because nextWeatherScan starts at 0. After that, the
             // environment list is read at most every 5 s.
-            if (Time.unscaledTime < lastScan) return;
-            lastScan = Time.unscaledTime + 5f;
+            if (Time.unscaledTime < nextWeatherScan) return;
+            nextWeatherScan = Time.unscaledTime + 5f;
             List<string> found = new List<string>();
             IEnumerable list = GameBridge.Get(env, "m_environments") as IEnumerable;
             if (list != null)
@@ -286,8 +286,8 @@ namespace WeltaVik
         }
         private void RefreshEvents()
         {
-            if (Time.unscaledTime < lastEventScan) return;
-            lastEventScan = Time.unscaledTime + 5f;
+            if (Time.unscaledTime < nextEventScan) return;
+            nextEventScan = Time.unscaledTime + 5f;
             List<string> found = new List<string>();
             // The cache is rebuilt only when the throttle passes. Between rebuilds, lookups in
             // HostStartEvent see the previous scan.
