@@ -516,7 +516,7 @@ namespace WeltaVik
             if((b-a).magnitude>60f||preview.Count>4096){plugin.Warn(plugin.T("Слишком большой участок: максимум 60 м и 4096 деталей.","Maximum 60m and 4096 pieces."));return;}
             // Any change to the plan requires a new confirmation.
             string stamp=selectedName+"|"+a.x.ToString("0.0")+"|"+a.z.ToString("0.0")+"|"+b.x.ToString("0.0")+"|"+b.z.ToString("0.0")+"|"+rows+"|"+spacing+"|"+shape+"|"+yaw;
-            if(confirmation!=stamp||Time.unscaledTime>confirmUntil){confirmation=stamp;confirmUntil=Time.unscaledTime+10f;plugin.Report(plugin.T("Подтверди создание "," Confirm placing ".Trim()+" ").Length>0?plugin.T("Подтверди создание ","Confirm placing ")+preview.Count+plugin.T(" деталей: нажми ещё раз в течение 10 секунд."," pieces: click again within 10 seconds."):"");return;}
+            if(confirmation!=stamp||Time.unscaledTime>confirmUntil){confirmation=stamp;confirmUntil=Time.unscaledTime+10f;plugin.Report(plugin.T("Подтверди создание ","Confirm placing ")+preview.Count+plugin.T(" деталей: нажми ещё раз в течение 10 секунд."," pieces: click again within 10 seconds."));return;}
             if(!GameBridge.IsWorldOwner())
             {
                 // Guests cannot send a custom floor pitch to the host.
