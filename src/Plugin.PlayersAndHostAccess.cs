@@ -41,7 +41,7 @@ namespace WeltaVik {
                     // Player names are compared case-insensitively, so the player cannot pick
                     // themselves under a different casing.
                     if(string.Equals(teleportSelection,teleport.OwnName,StringComparison.OrdinalIgnoreCase))Warn(T("Телепортация к себе невозможна","Cannot teleport to yourself"));
-                    else{RefreshPlayers();string msg;bool ok=teleport.TryTeleport(teleportSelection,out msg);Report(ok?T("Телепортация запущена к ",("Teleport started to "))+teleportSelection:msg);}
+                    else{RefreshPlayers();string msg;bool ok=teleport.TryTeleport(teleportSelection,out msg);Report(ok?T("Телепортация запущена к ","Teleport started to ")+teleportSelection:msg);}
                 }catch(Exception ex){Report("Teleport: "+ex.GetType().Name+": "+ex.Message);}
             }
             GUILayout.Space(6);
@@ -127,7 +127,7 @@ namespace WeltaVik {
                 GUILayout.Label(T("Красная V — игрок с подтверждённым Hackheim Menu. Список присутствия обновляет хост.","Red V — player running Hackheim Menu; host refreshes the authenticated roster."),tiny);
                 if(players.Count==0)GUILayout.Label(T("Нет подключённых игроков для выдачи прав.","No connected players available for grants."),tiny);
                 if(selectedPermissionPeer!=0){
-                    GUILayout.Label(T("Выбранный ID: ",("Selected peer ID: "))+selectedPermissionPeer,label);GUILayout.Space(5);
+                    GUILayout.Label(T("Выбранный ID: ","Selected peer ID: ")+selectedPermissionPeer,label);GUILayout.Space(5);
                     GUILayout.Label(T("ПРАВА АДМИНИСТРАТОРА VALHEIM (ТОЛЬКО ХОСТ)","VALHEIM ADMIN PRIVILEGES (HOST ONLY)"),label);
                     GUILayout.Label(T("Используется платформенный ID подключённого игрока, а не ник.","Uses the connected player's platform ID, not nickname."),tiny);
                     // Admin buttons are enabled only when a platform ID could be resolved for the

@@ -250,8 +250,8 @@ namespace WeltaVik
             // Worked values: shown 0.5 gives 0.15 + 0.25 / 0.5 * 0.7 = 0.5, shown 0.1 gives 0.06,
             // and shown 0.9 gives 0.85 + 0.15 / 0.25 * 0.15 = 0.94. The three pieces meet at 0.25
             // and 0.75, so the result rises steadily from 0 to 1 with no jumps.
-            if (shown >= 0.25f && shown <= 0.75f) return 0.15 + (((double)shown - 0.25) / 0.5 * 0.7);
-            return shown < 0.25f ? ((double)shown / 0.25 * 0.15) : (0.85 + (((double)shown - 0.75) / 0.25 * 0.15));
+            if (shown >= 0.25f && shown <= 0.75f) return 0.15 + ((shown - 0.25) / 0.5 * 0.7);
+            return shown < 0.25f ? (shown / 0.25 * 0.15) : (0.85 + ((shown - 0.75) / 0.25 * 0.15));
         }
         private void ApplyHostTime(Plugin plugin)
         {
