@@ -375,8 +375,6 @@ namespace WeltaVik
             captureFloorNormal = Vector3.up;
             hasCornerA = hasCornerB = hasCornerC = false;
             captureStep = 0;
-            captureFloorLocked = false;
-            captureFloorNormal = Vector3.up;
             liveThirdFrame = -1;
             if (!on)
             {
