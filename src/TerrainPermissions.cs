@@ -24,7 +24,7 @@ internal sealed class TerrainPermissions
     };
     private const string RequestRpc = "Hackheim_Permissions_Request_v5";
     private const string ReplyRpc = "Hackheim_Permissions_Reply_v5";
-    private object? registeredRpc;
+    private object registeredRpc;
     private float nextRegister;
     private float nextPoll;
     private float authorizedUntil;
@@ -137,7 +137,7 @@ internal sealed class TerrainPermissions
         }
     }
 
-    private static object? Routed()
+    private static object Routed()
     {
         var type = GameBridge.Type("ZRoutedRpc");
         return GameBridge.Get(type, "instance") ?? GameBridge.Get(type, "m_instance");
@@ -172,7 +172,7 @@ internal sealed class TerrainPermissions
         return false;
     }
 
-    internal static bool Send(object? rpc, long peer, string name, string payload)
+    internal static bool Send(object rpc, long peer, string name, string payload)
     {
         // Payloads over 12000 characters are refused. A GRANT reply is about 6 + 2×18 = 42
         // characters.
@@ -207,12 +207,12 @@ internal sealed class TerrainPermissions
         return false;
     }
 
-    internal static object? CurrentRouted() => Routed();
+    internal static object CurrentRouted() => Routed();
 
-    internal static long ServerPeer(object? rpc)
+    internal static long ServerPeer(object rpc)
     {
         if (rpc == null) return 0L;
-        object? value = GameBridge.Call(rpc, "GetServerPeerID");
+        object value = GameBridge.Call(rpc, "GetServerPeerID");
         // 0 stands for "no server peer", and every caller treats it as unavailable.
         return value == null ? 0L : Convert.ToInt64(value, CultureInfo.InvariantCulture);
     }
@@ -221,7 +221,7 @@ internal sealed class TerrainPermissions
     {
         // Peer id 0 is never a connected peer.
         if (sender == 0L) return false;
-        object? net = GameBridge.Get(GameBridge.Type("ZNet"), "instance") ?? GameBridge.Get(GameBridge.Type("ZNet"), "m_instance");
+        object net = GameBridge.Get(GameBridge.Type("ZNet"), "instance") ?? GameBridge.Get(GameBridge.Type("ZNet"), "m_instance");
         if (net == null) return false;
         try { return GameBridge.Call(net, "GetPeer", sender) != null; }
         catch { return false; }
@@ -230,9 +230,9 @@ internal sealed class TerrainPermissions
     internal static bool IsListedAdmin(long sender)
     {
         if (!IsConnectedPeer(sender)) return false;
-        object? net = GameBridge.Get(GameBridge.Type("ZNet"), "instance") ?? GameBridge.Get(GameBridge.Type("ZNet"), "m_instance");
-        object? peer = GameBridge.Get(GameBridge.Call(net, "GetPeer", sender), "m_socket");
-        object? id = null;
+        object net = GameBridge.Get(GameBridge.Type("ZNet"), "instance") ?? GameBridge.Get(GameBridge.Type("ZNet"), "m_instance");
+        object peer = GameBridge.Get(GameBridge.Call(net, "GetPeer", sender), "m_socket");
+        object id = null;
         try { id = GameBridge.Call(peer, "GetPeerID"); } catch { }
         string playerId = id == null ? "" : id.ToString()!;
         if (playerId.Length == 0) return false;
@@ -244,10 +244,10 @@ internal sealed class TerrainPermissions
             if (string.Equals(playerId, token.Trim(), StringComparison.OrdinalIgnoreCase)) return true;
 
         // Fall back to the game's own server-admin list.
-        object? adminList = GameBridge.Get(net, "m_adminList");
+        object adminList = GameBridge.Get(net, "m_adminList");
         try
         {
-            object? result = GameBridge.Call(adminList, "Contains", playerId);
+            object result = GameBridge.Call(adminList, "Contains", playerId);
             if (result is bool && (bool)result) return true;
         }
         catch
@@ -277,7 +277,7 @@ internal sealed class TerrainPermissions
 
     private static string PeerName(long sender)
     {
-        object? net = GameBridge.Get(GameBridge.Type("ZNet"), "instance") ?? GameBridge.Get(GameBridge.Type("ZNet"), "m_instance");
+        object net = GameBridge.Get(GameBridge.Type("ZNet"), "instance") ?? GameBridge.Get(GameBridge.Type("ZNet"), "m_instance");
         try
         {
             var name = Convert.ToString(GameBridge.Get(GameBridge.Call(net, "GetPeer", sender), "m_playerName"));
@@ -294,11 +294,11 @@ internal sealed class TerrainPermissions
     {
         var result = new List<PeerInfo>();
         if (!GameBridge.IsWorldOwner()) return result;
-        object? net = GameBridge.Get(GameBridge.Type("ZNet"), "instance") ?? GameBridge.Get(GameBridge.Type("ZNet"), "m_instance");
+        object net = GameBridge.Get(GameBridge.Type("ZNet"), "instance") ?? GameBridge.Get(GameBridge.Type("ZNet"), "m_instance");
         var peersObj = GameBridge.Get(net, "m_peers");
         var seen = new HashSet<long>();
         if (peersObj is IEnumerable peers)
-            foreach (object? peer in peers)
+            foreach (object peer in peers)
             {
                 if (peer == null) continue;
                 long id = 0L;
@@ -379,7 +379,7 @@ internal sealed class TerrainPermissions
 
     internal void Tick()
     {
-        object? rpc = Routed();
+        object rpc = Routed();
         // No routed RPC: drop all cached service state.
         if (rpc == null)
         {
@@ -451,7 +451,7 @@ internal sealed class TerrainPermissions
     private void Poll()
     {
         if (GameBridge.IsWorldOwner()) return;
-        object? rpc = Routed();
+        object rpc = Routed();
         if (rpc == null || rpc != registeredRpc) return;
         try
         {
@@ -481,7 +481,7 @@ internal sealed class TerrainPermissions
         // up the 2-second window.
         if (Time.unscaledTime < nextAsk) return;
         nextAsk = Time.unscaledTime + 2f;
-        object? rpc = Routed();
+        object rpc = Routed();
         if (rpc == null || rpc != registeredRpc)
         {
             status = "Host RPC unavailable; Hackheim must be installed on the host/server.";
@@ -509,7 +509,7 @@ internal sealed class TerrainPermissions
     private void OnRequest(long sender, string payload)
     {
         if (!GameBridge.IsWorldOwner() || !IsConnectedPeer(sender) || string.IsNullOrEmpty(payload)) return;
-        object? rpc = Routed();
+        object rpc = Routed();
         if (rpc != registeredRpc) return;
         // Only CHECK and ASK refresh presence. Malformed payloads do not.
         if (payload == "CHECK" || payload.StartsWith("ASK|", StringComparison.Ordinal))
@@ -541,7 +541,7 @@ internal sealed class TerrainPermissions
     private void OnReply(long sender, string payload)
     {
         if (GameBridge.IsWorldOwner() || payload == null) return;
-        object? rpc = Routed();
+        object rpc = Routed();
         // Replies are accepted only from the server peer on the handle registered this session.
         if (rpc != registeredRpc || sender != ServerPeer(rpc)) return;
         if (payload.StartsWith("PENDING|", StringComparison.Ordinal))
